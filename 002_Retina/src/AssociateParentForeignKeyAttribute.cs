@@ -1,0 +1,23 @@
+using System;
+
+
+namespace Retina
+{
+    /// <summary>
+    /// Provides a way to create loose associations between types, without the need for real foreign keys.
+    /// Many AssociateParentForeignKeyAttribute can be defined per type, allowing for many parent associations. 
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = true)]
+    public sealed class AssociateParentForeignKeyAttribute : Attribute
+    {
+        /// <summary>
+        /// Parent field to associate with.
+        /// </summary>
+        public string ParentFieldName;
+
+        /// <summary>
+        /// The name of the application layer field to associate with.
+        /// </summary>
+        public string ParentAssociatedFieldName;
+    }
+}

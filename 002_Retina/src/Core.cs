@@ -1,0 +1,8 @@
+namespace Retina {
+    /// <summary>
+    /// Has no members; creating it has no effect.
+    /// </summary>
+    internal class Core {
+        public Core() { }
+    }
+}

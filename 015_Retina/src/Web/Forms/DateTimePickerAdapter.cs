@@ -1,0 +1,33 @@
+namespace Retina.Web.Forms
+{
+	using System;
+	using System.Web.UI.WebControls;
+
+	internal sealed class DateTimePickerAdapter : IControlAdapter
+	{
+		#region IControlAdapter Members
+
+		public Type ControlType
+		{
+			get { return typeof(Calendar); }
+		}
+
+		/// <summary>
+		/// The direct DateTime cast throws InvalidCastException if dataValue is null.
+		/// </summary>
+		public void SetValue(object control, EntityMember member, object dataValue)
+		{
+			Calendar calendarControl = (Calendar) control;
+
+			calendarControl.SelectedDate = (DateTime) dataValue;
+		}
+
+		public object GetValue(object control, EntityMember member)
+		{
+			Calendar calendarControl = (Calendar) control;
+			return member.GetDataType().ConvertValue(calendarControl.SelectedDate);
+		}
+
+		#endregion
+	}
+}
