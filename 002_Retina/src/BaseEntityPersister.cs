@@ -262,9 +262,8 @@ namespace Retina
                             // GetBinaryColumnDownloadStream.
                             if (loadedColumnFieldDefns[x].DataType is StreamDataType)
                             {
-                                builder.Append("NULL AS '");
-                                builder.Append(dataStore.GetQualifiedName(fieldTableName, loadedColumnFieldDefns[x].ColumnName));
-                                builder.Append("'");
+                                builder.Append("NULL AS ");
+                                builder.Append(dataStore.GetQualifiedName(loadedColumnFieldDefns[x].ColumnName));
                                 continue;
                             }
 
@@ -969,7 +968,7 @@ namespace Retina
         /// <param name="childCollectionDefn">The child collection definition metadata.</param>
         /// <param name="parentEntity">Specifies the instance of the entity type to retrieve collections for.</param>
         /// <returns>A instance of ADO.NET command to retrieve the child collection.</returns>
-        protected virtual IDbCommand GetChildCollectionCommand(IDataStore dataStore, ChildCollectionDefn childCollectionDefn, Entity parentEntity)
+        protected internal virtual IDbCommand GetChildCollectionCommand(IDataStore dataStore, ChildCollectionDefn childCollectionDefn, Entity parentEntity)
         {
             if (dataStore == null)
             {
@@ -2759,7 +2758,7 @@ namespace Retina
                 conj.Add(new Expression(
                                         new Argument(keyField),
                                         CriteriaOperator.Equal,
-                                        keyField.Member.GetValue(entity)
+                                        new Argument(keyField.Member.GetValue(entity))
                                        )
                 );
             }

@@ -11,7 +11,7 @@ namespace Retina
 		/// <summary>
 		/// Aggregated collection
 		/// </summary>
-		private ChildCollection	col;
+		private IList	col;
 
 		/// <summary>
 		/// Index of current item
@@ -40,7 +40,7 @@ namespace Retina
 		/// <summary>
 		/// Initialise enumerator with the collection
 		/// </summary>
-		public ChildCollectionEnumerator(ChildCollection col)
+		public ChildCollectionEnumerator(IList col)
 		{
 			this.col = col;
 			this.index = -1;

@@ -23,7 +23,7 @@ namespace Retina
 		/// the constructor argument for NullableByteDataType.
 		/// </summary>
 		public NullableByteDataTypeAttribute(object nullvalue)
-			: base(nullvalue, typeof(NullableByteDataType).AssemblyQualifiedName, nullvalue)
+			: base(nullvalue, typeof(NullableByteDataType).AssemblyQualifiedName, new object[] { nullvalue })
 		{
 		}
 		#endregion
@@ -122,7 +122,7 @@ namespace Retina
 		}
 
 		public NullableGuidDataTypeAttribute(object nullvalue)
-			: base(nullvalue, typeof(NullableGuidDataType).AssemblyQualifiedName, nullvalue)
+			: base(nullvalue, typeof(NullableGuidDataType).AssemblyQualifiedName, new object[] { nullvalue })
 		{
 		}
 		#endregion

@@ -664,12 +664,12 @@ namespace Retina
                             // -- Local executing assembly base for retrieving configuration (the PersistenceBroker itself)
                             string _local = (string)_callingAssembly[_idlocal];
 
-                            // -- Strip off the file:/// part of the CodeBase
+                            // -- Turn the file:/// CodeBase into a local path
                             if (!String.IsNullOrEmpty(_primary) && _primary.StartsWith("file:///"))
-                                _primary = _primary.Substring(8);
+                                _primary = new Uri(_primary).LocalPath;
 
                             if (!String.IsNullOrEmpty(_local) && _local.StartsWith("file:///"))
-                                _local = _local.Substring(8);
+                                _local = new Uri(_local).LocalPath;
 
                             // -- remove file:// from the network URI
                             if (!String.IsNullOrEmpty(_primary) && _primary.StartsWith(@"file://"))

@@ -52,10 +52,10 @@ namespace Retina.DataStore.Postgre
 
         public override string DecodeParameters(NameValueCollection parameters)
         {
-            // A missing "Port" entry becomes -1. A non-numeric value makes Int32.Parse throw
-            // FormatException.
+            // A missing "Port" entry becomes PostgreSQL's default, 5432. A non-numeric value makes
+            // Int32.Parse throw FormatException.
             if (parameters["Port"] == null)
-                return BuildConnectionString(parameters["Server"], parameters["Database"], parameters["User"], parameters["Password"], -1);
+                return BuildConnectionString(parameters["Server"], parameters["Database"], parameters["User"], parameters["Password"], 5432);
             else
                 return BuildConnectionString(parameters["Server"], parameters["Database"], parameters["User"], parameters["Password"], Int32.Parse(parameters["Port"]));
         }
@@ -79,10 +79,9 @@ namespace Retina.DataStore.Postgre
             // Side effect: records the name that GetConnection(String) later swaps out.
             DatabaseName = database;
             StringBuilder sb = new StringBuilder();
-            // Values are inserted as they are, with no escaping, so none may contain ';'. A port
-            // of -1 is written literally as "Port=-1".
+            // Values are inserted as they are, with no escaping, so none may contain ';'.
             sb.AppendFormat(
-                "Server={0};Database={1};User ID={2};Password={3};Port={4};Encoding=UNICODE;",
+                "Server={0};Database={1};User ID={2};Password={3};Port={4};Encoding=UTF8;",
                 server,
                 database,
                 user,
@@ -163,7 +162,7 @@ namespace Retina.DataStore.Postgre
                 // Reported as unsupported; paging SQL is added by
                 // Postgre7EntityPersister.PrepareCommandForPaging.
                 case DataStoreFeature.ServerPaging: return false;
-                case DataStoreFeature.MultipleResultSets: return true;
+                case DataStoreFeature.BatchQueryExecution: return true;
                 case DataStoreFeature.StoreTimestamp: return true;
                 case DataStoreFeature.StoredProcedures: return true;
                 default: return false;
@@ -172,19 +171,23 @@ namespace Retina.DataStore.Postgre
 
         public override string GetComparisonSql(String field, String columnName, BaseDataType dataType, Object value, CriteriaOperator op, Int32 parameterIndex)
         {
-            // For the "Intensive" operators the wildcards are joined to the parameter inside SQL,
-            // so the bound value needs no '%' of its own. ContainsIntensive gives: field LIKE ('%'
-            // || <param> || '%'). Every other operator falls through to the base.
+            // For the pattern operators the wildcards are joined to the parameter inside SQL with
+            // PostgreSQL's || , so the bound value needs no '%' of its own. Contains gives: field
+            // LIKE ('%' || <param> || '%'). Every other operator falls through to the base.
             switch (op)
             {
-                case CriteriaOperator.ContainsIntensive:
+                case CriteriaOperator.Contains:
                     return field + " LIKE (" + GetWilcard(dataType) + CONCAT + GetParameterText(columnName, parameterIndex) + CONCAT + GetWilcard(dataType) + ")";
-                case CriteriaOperator.StartswithIntensive:
+                case CriteriaOperator.StartsWith:
                     return field + " LIKE (" + GetParameterText(columnName, parameterIndex) + CONCAT + GetWilcard(dataType) + ")";
-                case CriteriaOperator.NotContainsIntensive:
+                case CriteriaOperator.NotContains:
                     return "NOT (" + field + " LIKE (" + GetWilcard(dataType) + CONCAT + GetParameterText(columnName, parameterIndex) + CONCAT + GetWilcard(dataType) + "))";
-                case CriteriaOperator.NotStartswithIntensive:
+                case CriteriaOperator.NotStartsWith:
                     return "NOT (" + field + " LIKE (" + GetParameterText(columnName, parameterIndex) + CONCAT + GetWilcard(dataType) + ")" + ")";
+                case CriteriaOperator.EndsWith:
+                    return field + " LIKE (" + GetWilcard(dataType) + CONCAT + GetParameterText(columnName, parameterIndex) + ")";
+                case CriteriaOperator.NotEndsWith:
+                    return "NOT (" + field + " LIKE (" + GetWilcard(dataType) + CONCAT + GetParameterText(columnName, parameterIndex) + "))";
             }
             return base.GetComparisonSql(field, columnName, dataType, value, op, parameterIndex);
         }

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Microsoft.VisualStudio.Modeling.Design;
 
 namespace Retina.Designer
 {

@@ -37,12 +37,12 @@ namespace Retina.Configuration
         /// <returns>A new <see cref="ConfigSettings"/> object.</returns>
         internal static ConfigSettings GetSettings(String configFile)
         {
-            // The path is assigned before the section is read so the lookup uses it. Each call
-            // replaces the static settings, so the file loaded last wins.
-            ConfigurationSettings.AppPathConfig = configFile;
-            // The cast gives null rather than an exception when the section yields something other
-            // than a ConfigSettings.
-            _settings = ConfigurationSettings.GetConfig(_sectionName) as ConfigSettings;
+            // The section is read from the named file itself. Each call replaces the static
+            // settings, so the file loaded last wins; a file without the section gives null.
+            System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+            document.Load(configFile);
+            System.Xml.XmlNode section = document.SelectSingleNode("configuration/" + _sectionName);
+            _settings = section == null ? null : new ConfigSettingsSectionHandler().Create(null, null, section) as ConfigSettings;
             return _settings;
         }
     }

@@ -228,7 +228,7 @@ namespace Retina.DataStoreBrokers
             // id.
             var keyValues = new object[def.KeyDefns.Length];
             var i = 0;
-            foreach (var fieldDefn in def.KeyDefns)
+            foreach (FieldDefn fieldDefn in def.KeyDefns)
             {
                 keyValues[i++] = fieldDefn.Member.GetValue(entity);
             }

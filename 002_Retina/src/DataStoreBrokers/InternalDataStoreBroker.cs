@@ -3,9 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
-using Retina.DataStoreBrokers.Xml;
-using Retina.DataStores;
-using Retina.DataStores.Relational;
 using Retina.Proxy;
 using Retina.Utility;
 namespace Retina.DataStoreBrokers 
@@ -141,7 +138,7 @@ namespace Retina.DataStoreBrokers
 				// so the key is available for foreign keys and link records.
 				foreach (FieldDefn idFieldDefn in entityDefn.KeyDefns)
 				{
-					if (idFieldDefn.IsIdentity && idFieldDefn.IdGenerationLocation == IdGenerationLocation.Client && idFieldDefn.IdGenerator != null)
+					if (idFieldDefn.IsIdentity && idFieldDefn.IdGenerationLocation == IdentityGenerationLocation.Retina && idFieldDefn.IdGenerator != null)
 					{
 						object idKeyValue = idFieldDefn.IdGenerator.GenerateId(txnContext, entity, idFieldDefn, appContext);
 						idFieldDefn.Member.SetValue(entity, idKeyValue);
@@ -236,7 +233,7 @@ namespace Retina.DataStoreBrokers
 
 			// The parent row is written before child collections, because collection children and
 			// link records need the parent's key, which an insert may only now have set.
-			Persister persister = txnContext.DataStore.GetPersister();
+			IEntityPersister persister = txnContext.DataStore.GetPersister();
 			persister.Persist(txnContext, appContext, entity);
 
 			// Process the child collections after including the parent
@@ -735,13 +732,6 @@ namespace Retina.DataStoreBrokers
 				else
 				{
 					heldConstraints.Add(constraintResult);
-				}
-			}
-			if (!entity.IsValid)
-			{
-				foreach (Retina.Validation.ErrorDetail error in entity.ValidationErrors)
-				{
-					brokenConstraints.Add(new BrokenConstraint(error.Message,error.FieldName));
 				}
 			}
 			// Server constraints take the transaction and only run outside client validation, so a

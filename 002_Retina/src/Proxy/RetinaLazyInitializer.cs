@@ -12,7 +12,7 @@ namespace Retina.Proxy
     /// </summary>
     [Serializable]
     [System.CLSCompliant(false)]
-    public class RetinaLazyInitializer : BasicLazyInitializer, Castle.Core.Interceptor.IInterceptor
+    public class RetinaLazyInitializer : BasicLazyInitializer, Castle.DynamicProxy.IInterceptor
     {
         /// <summary>
         /// Until this is true, intercepted calls are answered with the invocation's default return
@@ -27,7 +27,7 @@ namespace Retina.Proxy
         {
         }
 
-        public virtual void Intercept(Castle.Core.Interceptor.IInvocation invocation)
+        public virtual void Intercept(Castle.DynamicProxy.IInvocation invocation)
         {
             try
             {

@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Specialized;
+
+namespace Retina.Tests
+{
+	/// <summary>
+	/// Where the test servers are: environment variables, defaulting to what .ci/run starts on this machine.
+	/// </summary>
+	internal static class Settings
+	{
+		internal static string Get(string name, string fallback)
+		{
+			return Environment.GetEnvironmentVariable(name) ?? fallback;
+		}
+
+		internal static NameValueCollection Postgre(string database)
+		{
+			NameValueCollection parameters = new NameValueCollection();
+			parameters.Add("Server", Get("RETINA_PG_HOST", "127.0.0.1"));
+			parameters.Add("Port", Get("RETINA_PG_PORT", "15432"));
+			parameters.Add("Database", database ?? Get("RETINA_PG_DATABASE", "retina"));
+			parameters.Add("User", Get("RETINA_PG_USER", "retina"));
+			parameters.Add("Password", Get("RETINA_PG_PASSWORD", "retina"));
+			return parameters;
+		}
+	}
+}
