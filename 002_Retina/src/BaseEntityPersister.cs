@@ -1161,7 +1161,8 @@ namespace Retina
                 {
                     builder.Append(criteria.GetJoinString(dataStore));
                 }
-                builder.Append(" WHERE ");
+                // The SQL may already filter on the selector column of a type-based mapping.
+                builder.Append(sql.IndexOf(" WHERE ") == -1 ? " WHERE " : " AND ");
                 builder.Append(criteria.GetCriteriaString(dataStore, ref paramIndex));
             }
 
@@ -1180,7 +1181,9 @@ namespace Retina
 
             if (entityDefn.SelectorColumnName != string.Empty)
             {
-                IDbDataParameter param = dataStore.AddCommandParameter(command, dataStore.GetParameterText(entityDefn.SelectorColumnName, paramIndex++));
+                // The selector parameter is named with index 0, as in the SQL; the criteria's own
+                // parameters are numbered from 0 too, as ProcessCriteria and FillParameters number them.
+                IDbDataParameter param = dataStore.AddCommandParameter(command, dataStore.GetParameterText(entityDefn.SelectorColumnName, 0));
                 SetParameterDataType(param, entityDefn.FieldDefns[entityDefn.SelectorFieldName], entityDefn.SelectorFieldValue);
             }
             
@@ -2339,7 +2342,7 @@ namespace Retina
                 {
                     foreach (FieldDefn field in entityDefn.VersionFieldDefns)
                     {
-                        object val = field.Member.GetValue(entity);
+                        object val = entity.GetOriginalValue(field);
                         IDbDataParameter param = (IDbDataParameter)cmd.Parameters[paramIndex];
 
                         object storageValue = field.DataType.GetStorageValue(val);
@@ -2466,10 +2469,11 @@ namespace Retina
 
                     if (entityDefn.VersionControl == EntityVersionControl.Timestamp)
                     {
-                        // The first NextResult skips past the result set of the INSERT or UPDATE,
-                        // or of an identity SELECT already read, before looking for the timestamp
-                        // SELECT appended last.
-                        reader.NextResult();
+                        // An identity SELECT already read is skipped first; then empty results,
+                        // such as that of the INSERT or UPDATE where the provider returns one, are
+                        // skipped up to the timestamp SELECT appended last.
+                        if (entity.IsNew && (hasIdentityKeys || hasIdentityFields))
+                            reader.NextResult();
                         while (reader.FieldCount < 1)
                             reader.NextResult();
 

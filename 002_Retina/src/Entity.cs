@@ -115,6 +115,15 @@ namespace Retina
 		}
 
 		/// <summary>
+		/// The field's value at the last load or save, which an update compares to find what another writer
+		/// changed; the current value when there is none.
+		/// </summary>
+		internal object GetOriginalValue(FieldDefn fieldDefn)
+		{
+			return GetOriginalValue(fieldDefn.Member.Name, fieldDefn.Member.GetValue(this));
+		}
+
+		/// <summary>
 		/// Whether the child held in memberName has changes of its own to save.
 		/// </summary>
 		internal bool GetIsChildDirty(string memberName, Entity child, bool isReference)

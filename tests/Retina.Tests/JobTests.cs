@@ -68,13 +68,338 @@ namespace Retina.Tests
 			Assert.Equal(new DateTime(2020, 5, 17), read.Since);
 			Assert.False(read.IsDirty);
 		}
+
+		[Fact]
+		public void CreateMakesTheDatabaseItsStoreNames()
+		{
+			IDataStore created = CreateStoreOnDatabase("retina_created");
+			created.GetBuilder().Create(true);
+			created.GetBuilder().CreateTable(typeof(Tag), true);
+			new DataStoreBroker(created).Persist(new Tag { Id = 1, Label = "new" });
+			Assert.Equal("new", ((Tag)new DataStoreBroker(created).Retrieve(typeof(Tag), 1)).Label);
+		}
+
+		[Fact]
+		public void KeysGeneratedByRetinaAndChildrenAreSavedWithTheirParent()
+		{
+			Customer customer = NewCustomer("Grace", "Arlington");
+			customer.Orders.Add(new Order { Customer = customer, Item = "Compiler", Quantity = 2 });
+			customer.Orders.Add(new Order { Customer = customer, Item = "Nanosecond", Quantity = 5 });
+			Broker.Persist(customer);
+
+			Order first = customer.Orders[0];
+			Assert.StartsWith("ORD-", first.Number);
+			Assert.Equal(customer.Id, first.CustomerId);
+
+			Order read = (Order)Broker.Retrieve(typeof(Order), first.Number);
+			Assert.Equal("Compiler", read.Item);
+			Assert.IsAssignableFrom<IRetinaProxy>(read.Customer);
+			Assert.Equal("Grace", read.Customer.Name);
+
+			Customer owner = (Customer)Broker.Retrieve(typeof(Customer), customer.Id);
+			Assert.Equal(new[] { "Compiler", "Nanosecond" }, owner.Orders.Select(o => o.Item).OrderBy(i => i).ToArray());
+		}
+
+		[Fact]
+		public void ManyToManyLinksAreAddedAndRemoved()
+		{
+			Tag red = new Tag { Id = 1, Label = "red" }, big = new Tag { Id = 2, Label = "big" };
+			Broker.Persist(red);
+			Broker.Persist(big);
+			Product product = new Product { Id = Guid.NewGuid(), Name = "Ball" };
+			product.Tags.Add(red);
+			product.Tags.Add(big);
+			Broker.Persist(product);
+
+			Product read = (Product)Broker.Retrieve(typeof(Product), product.Id);
+			Assert.Equal(2, read.Tags.Count);
+			read.Tags.Remove(read.Tags.First(t => t.Id == 1));
+			read.Name = "Red-less ball";
+			Broker.Persist(read);
+
+			Product again = (Product)Broker.Retrieve(typeof(Product), product.Id);
+			Assert.Equal(new[] { "big" }, again.Tags.Select(t => t.Label).ToArray());
+			Assert.NotNull(Broker.Retrieve(typeof(Tag), 1));
+		}
+
+		[Fact]
+		public void TimestampVersionRefusesAStaleUpdate()
+		{
+			Broker.Persist(new Note { Id = 1, Text = "first" });
+			Note mine = (Note)Broker.Retrieve(typeof(Note), 1);
+			Note theirs = (Note)Broker.Retrieve(typeof(Note), 1);
+			System.Threading.Thread.Sleep(20);
+			theirs.Text = "theirs";
+			Broker.Persist(theirs);
+			mine.Text = "mine";
+			Assert.Throws<ConcurrencyException>(() => Broker.Persist(mine));
+			Assert.Equal("theirs", ((Note)Broker.Retrieve(typeof(Note), 1)).Text);
+		}
+
+		[Fact]
+		public void FieldVersionRefusesAStaleUpdate()
+		{
+			Broker.Persist(new Account { Id = 1, Balance = 10m, Owner = "Ann" });
+			Account mine = (Account)Broker.Retrieve(typeof(Account), 1);
+			Account theirs = (Account)Broker.Retrieve(typeof(Account), 1);
+			theirs.Balance = 20m;
+			Broker.Persist(theirs);
+			mine.Balance = 30m;
+			Assert.Throws<ConcurrencyException>(() => Broker.Persist(mine));
+		}
+
+		[Fact]
+		public void InheritanceMapsOneTablePerTypeAndTypeBasedMapping()
+		{
+			Broker.Persist(new Employee { Id = 7, Name = "Linus", Title = "Engineer" });
+			Employee employee = (Employee)Broker.Retrieve(typeof(Employee), 7);
+			Assert.Equal("Linus", employee.Name);
+			Assert.Equal("Engineer", employee.Title);
+			Assert.Equal("Linus", ((Person)Broker.Retrieve(typeof(Person), 7)).Name);
+
+			Broker.Persist(new Animal { Id = 1, Name = "Tom" });
+			Broker.Persist(new Dog { Id = 2, Name = "Rex" });
+			Broker.Persist(new Dog { Id = 3, Name = "Fido" });
+			IEntitySet dogs = Broker.RetrieveMatches(Where(typeof(Dog), "Name", CriteriaOperator.NotEqual, "Fido"));
+			Assert.Equal(new[] { "Rex" }, dogs.Cast<Dog>().Select(d => d.Name).ToArray());
+			Assert.Equal("Dog", ((Dog)Broker.Retrieve(typeof(Dog), 2)).Kind);
+			Assert.Null(Broker.Retrieve(typeof(Dog), 1));
+		}
+
+		[Fact]
+		public void RetrieveStopsAtMaxDepth()
+		{
+			Product product = new Product { Id = Guid.NewGuid(), Name = "Kite" };
+			Tag tag = new Tag { Id = 5, Label = "air" };
+			Broker.Persist(tag);
+			product.Tags.Add(tag);
+			Broker.Persist(product);
+			BaseChildCollection shallow = (BaseChildCollection)((Product)Broker.Retrieve(typeof(Product), product.Id, 0)).Tags;
+			Assert.False(shallow.IsLoaded);
+			Assert.True(((BaseChildCollection)((Product)Broker.Retrieve(typeof(Product), product.Id, 1)).Tags).IsLoaded);
+		}
+
+		protected void SaveCustomers()
+		{
+			string[] names = { "Ada", "Alan", "Barbara", "Edsger", "Grace" };
+			for (int i = 0; i < names.Length; i++)
+			{
+				Customer customer = NewCustomer(names[i], i % 2 == 0 ? "London" : "Boston");
+				customer.Credit = i * 10;
+				customer.Orders.Add(new Order { Customer = customer, Item = "Item of " + names[i], Quantity = i + 1 });
+				Broker.Persist(customer);
+			}
+		}
+
+		[Fact]
+		public void QueriesByCriteriaAnswerEveryForm()
+		{
+			SaveCustomers();
+			Criteria london = Criteria.Parse(typeof(Customer), Store, "[City] = 'London' And [Name] STARTSWITH 'A'");
+			Assert.Equal("Ada", ((Customer)Broker.RetrieveMatch(london)).Name);
+			Assert.Equal(1, Broker.RetrieveMatches(london).Count);
+			Assert.Equal(1, Broker.RetrieveMatches<Customer>(london).Count);
+			Assert.Equal(1L, Broker.RetrieveMatchCount(london));
+			Assert.True(Broker.RetrieveMatchExists(london));
+			Assert.False(Broker.RetrieveMatchExists(Where(typeof(Customer), "Name", CriteriaOperator.EndsWith, "xyz")));
+			Assert.Single(Broker.RetrieveKeyMatches(london));
+			Assert.Equal(new[] { "Ada" }, Broker.RetrieveEntityReader<Customer>(null, london, 0).Select(c => c.Name).ToArray());
+			Assert.Equal(new[] { "Ada" }, Broker.RetrieveEnumerable(null, london, 0).Cast<Customer>().Select(c => c.Name).ToArray());
+			DataSet dataSet = Broker.RetrieveDataSet(london);
+			Assert.Equal(1, dataSet.Tables[0].Rows.Count);
+			using (IDataReader reader = Broker.RetrieveDataReader(london))
+			{
+				Assert.True(reader.Read());
+				Assert.Equal("Ada", reader["Name"]);
+			}
+		}
+
+		[Fact]
+		public void QueriesOrderPageJoinAndAggregate()
+		{
+			SaveCustomers();
+			Conjunction all = new Conjunction(typeof(Customer), CriteriaConjunction.And);
+			all.OrderBy.Add(new OrderBy(Entity.GetField(typeof(Customer), "Name"), OrderByDirection.Descending));
+			all.PageSize = 2;
+			all.PageNumber = 2;
+			Assert.Equal(new[] { "Barbara", "Alan" }, Broker.RetrieveMatches<Customer>(all).Select(c => c.Name).ToArray());
+
+			Conjunction byItem = new Conjunction(typeof(Customer), CriteriaConjunction.And);
+			byItem.Add(Where(typeof(Order), "Item", CriteriaOperator.Contains, "Edsger"));
+			Assert.Equal("Edsger", ((Customer)Broker.RetrieveMatch(byItem)).Name);
+
+			Conjunction credit = new Conjunction(typeof(Customer), CriteriaConjunction.Or);
+			credit.Add(Where(typeof(Customer), "Credit", CriteriaOperator.Between, new object[] { 15m, 25m }));
+			credit.Add(new Expression(new FieldArgument(typeof(Customer), "City"), CriteriaOperator.IsNull));
+			Assert.Equal("Barbara", ((Customer)Broker.RetrieveMatch(credit)).Name);
+
+			Conjunction custom = new Conjunction(typeof(Customer), CriteriaConjunction.And);
+			custom.Add(new Expression(new CustomFunction("LOWER({0})", new StringDataType(0, 40, false, false), new Argument(Store.GetQualifiedName("Customer", "Name"))), CriteriaOperator.Equal, new Argument("grace")));
+			Assert.Equal(1L, Broker.RetrieveMatchCount(custom));
+		}
+
+		[Fact]
+		public void QueryByExampleMatchesTheFieldsSet()
+		{
+			SaveCustomers();
+			Customer example = new Customer { EntityRole = EntityRole.Criteria, City = "Boston" };
+			Assert.Equal(new[] { "Alan", "Edsger" }, Broker.RetrieveMatches<Customer>(new QueryByExampleCriteria(example)).Select(c => c.Name).OrderBy(n => n).ToArray());
+			Assert.Throws<RetinaPersistenceException>(() => Broker.Persist(example));
+		}
+
+		[Fact]
+		public void BinaryColumnIsReadThroughAStream()
+		{
+			byte[] picture = Enumerable.Range(0, 70000).Select(i => (byte)(i % 251)).ToArray();
+			Product product = new Product { Id = Guid.NewGuid(), Name = "Photo", Picture = new MemoryStream(picture) };
+			Broker.Persist(product);
+			Product read = (Product)Broker.Retrieve(typeof(Product), product.Id);
+			MemoryStream copy = new MemoryStream();
+			read.Picture.CopyTo(copy);
+			read.Picture.Dispose();
+			Assert.Equal(picture, copy.ToArray());
+		}
+
+		[Fact]
+		public void DeleteRemovesByEntityByIdAndByMatch()
+		{
+			SaveCustomers();
+			Customer ada = (Customer)Broker.RetrieveMatch(Where(typeof(Customer), "Name", CriteriaOperator.Equal, "Ada"));
+			Broker.Delete(ada);
+			Assert.Null(Broker.Retrieve(typeof(Customer), ada.Id));
+			Assert.Equal(0L, Broker.RetrieveMatchCount(Where(typeof(Order), "CustomerId", CriteriaOperator.Equal, ada.Id)));
+
+			Customer alan = (Customer)Broker.RetrieveMatch(Where(typeof(Customer), "Name", CriteriaOperator.Equal, "Alan"));
+			Broker.Delete(typeof(Customer), alan.Id);
+			Assert.Null(Broker.Retrieve(typeof(Customer), alan.Id));
+
+			Broker.DeleteMatches(Where(typeof(Customer), "City", CriteriaOperator.Equal, "London"));
+			Assert.Equal(new[] { "Edsger" }, Broker.RetrieveMatches<Customer>(new Conjunction(typeof(Customer), CriteriaConjunction.And)).Select(c => c.Name).ToArray());
+		}
+
+		[Fact]
+		public void BrokenConstraintStopsTheSaveAndConstraintManagerHearsBoth()
+		{
+			List<string> broken = new List<string>(), held = new List<string>();
+			BrokenConstraintDelegate onBroken = delegate (Entity e, ValidationError[] errors, out bool ignore) { ignore = false; broken.AddRange(errors.Select(x => x.Message)); };
+			HeldConstraintDelegate onHeld = (e, constraints) => held.AddRange(constraints.Select(x => x.Message));
+			ConstraintManager.OnBrokenConstraint += onBroken;
+			ConstraintManager.OnHeldConstraint += onHeld;
+			try
+			{
+				Customer customer = NewCustomer("Ada", null);
+				customer.Credit = 5m;
+				BrokenConstraintException refused = Assert.Throws<BrokenConstraintException>(() => Broker.Persist(customer));
+				Assert.Equal(new[] { "Credit", "City" }, refused.Errors[0].FieldsInError);
+				Assert.True(customer.IsNew);
+				Assert.Equal(0L, Broker.RetrieveMatchCount(new Conjunction(typeof(Customer), CriteriaConjunction.And)));
+				Assert.Contains("A customer with credit needs a city.", broken);
+				Assert.Contains("Name given.", held);
+
+				Customer owner = NewCustomer("Bob", "Oslo");
+				owner.Orders.Add(new Order { Customer = owner, Item = "Nothing", Quantity = 0 });
+				Assert.Throws<BrokenConstraintException>(() => Broker.Persist(owner));
+				Assert.Equal(0L, Broker.RetrieveMatchCount(new Conjunction(typeof(Customer), CriteriaConjunction.And)));
+			}
+			finally
+			{
+				ConstraintManager.OnBrokenConstraint -= onBroken;
+				ConstraintManager.OnHeldConstraint -= onHeld;
+			}
+		}
+
+		[Fact]
+		public void TransactionsCommitAndRollBack()
+		{
+			Broker.BeginTransaction();
+			Broker.Persist(new Tag { Id = 1, Label = "kept" });
+			Broker.Commit();
+			Broker.BeginTransaction();
+			Broker.Persist(new Tag { Id = 2, Label = "dropped" });
+			Broker.Rollback();
+			Assert.NotNull(Broker.Retrieve(typeof(Tag), 1));
+			Assert.Null(Broker.Retrieve(typeof(Tag), 2));
+
+			Guid changes = Broker.StartTrackingChanges();
+			Broker.Persist(new Tag { Id = 3, Label = "tracked" });
+			Broker.PersistChanges(changes);
+			Broker.DiscardChanges(Broker.StartTrackingChanges());
+			Assert.NotNull(Broker.Retrieve(typeof(Tag), 3));
+
+			Broker.ExecuteTxnScript(new PersistEntitiesTxnScript(new Entity[] { new Tag { Id = 4, Label = "a" }, new Tag { Id = 5, Label = "b" } }));
+			Broker.ExecuteTxnScript(new DeleteEntitiesTxnScript(new Entity[] { (Tag)Broker.Retrieve(typeof(Tag), 4) }));
+			Assert.Null(Broker.Retrieve(typeof(Tag), 4));
+			Assert.NotNull(Broker.Retrieve(typeof(Tag), 5));
+			Assert.Throws<BrokenConstraintException>(() => Broker.ExecuteTxnScript(new PersistEntitiesTxnScript(new Entity[] { new Tag { Id = 6, Label = "c" }, NewCustomer("", "x") })));
+			Assert.Null(Broker.Retrieve(typeof(Tag), 6));
+		}
+
+		[Fact]
+		public void QueryScriptsRunSqlProceduresAndCommands()
+		{
+			Broker.Persist(new Tag { Id = 1, Label = "one" });
+			Broker.Persist(new Tag { Id = 2, Label = "two" });
+			string table = Store.GetQualifiedName("Tag"), label = Store.GetQualifiedName("Label"), id = Store.GetQualifiedName("Id");
+			string parameter = Store.GetParameterText("Id", 0);
+			SqlQueryScript select = new SqlQueryScript("SELECT " + label + " FROM " + table + " WHERE " + id + " = " + parameter, new[] { parameter }, new object[] { 2 });
+			Assert.Equal("two", Broker.RunQueryScript(select).Tables[0].Rows[0][0]);
+			using (IDataReader reader = Broker.RunQueryScriptReader(select))
+			{
+				Assert.True(reader.Read());
+				Assert.Equal("two", reader.GetString(0));
+			}
+			Broker.ExecuteQueryScript(new SqlQueryScript("UPDATE " + table + " SET " + label + " = 'changed'"));
+			Assert.Equal("changed", ((Tag)Broker.Retrieve(typeof(Tag), 1)).Label);
+
+			IDbCommand command = Store.GetCommand("SELECT COUNT(*) FROM " + table);
+			Assert.Equal(2L, Convert.ToInt64(Broker.RunQueryScript(new DbCommandQueryScript(command)).Tables[0].Rows[0][0]));
+			CreateTagCountProcedure();
+			Assert.Equal(2L, Convert.ToInt64(Broker.RunQueryScript(new StoredProcedureQueryScript(TagCountProcedure)).Tables[0].Rows[0][0]));
+		}
+
+		[Fact]
+		public void AuditManagerHearsEveryCommand()
+		{
+			List<string> heard = new List<string>();
+			PersistenceActionDelegate listener = (defn, entity, action, txnId, command) => heard.Add(action + " " + defn.TableName);
+			AuditManager.OnPersistenceAction += listener;
+			try
+			{
+				Tag tag = new Tag { Id = 1, Label = "audited" };
+				Broker.Persist(tag);
+				tag.Label = "again";
+				Broker.Persist(tag);
+				Broker.Delete(tag);
+			}
+			finally
+			{
+				AuditManager.OnPersistenceAction -= listener;
+			}
+			Assert.Equal(new[] { "Insert Tag", "Update Tag", "Delete Tag" }, heard.ToArray());
+		}
+
+		protected abstract IDataStore CreateStoreOnDatabase(string database);
+
+		protected const string TagCountProcedure = "tag_count";
+
+		protected abstract void CreateTagCountProcedure();
 	}
 
 	public class PostgreJobTests : JobTests
 	{
 		protected override IDataStore CreateStore()
 		{
-			return new Retina.DataStore.Postgre.Postgre7DataStore(Settings.Postgre(null));
+			return CreateStoreOnDatabase(null);
+		}
+
+		protected override IDataStore CreateStoreOnDatabase(string database)
+		{
+			return new Retina.DataStore.Postgre.Postgre7DataStore(Settings.Postgre(database));
+		}
+
+		protected override void CreateTagCountProcedure()
+		{
+			Broker.ExecuteQueryScript(new SqlQueryScript("CREATE OR REPLACE FUNCTION tag_count() RETURNS bigint AS 'SELECT COUNT(*) FROM \"Tag\"' LANGUAGE sql"));
 		}
 	}
 }

@@ -235,6 +235,8 @@ namespace Retina.DataStoreBrokers
 			// link records need the parent's key, which an insert may only now have set.
 			IEntityPersister persister = txnContext.DataStore.GetPersister();
 			persister.Persist(txnContext, appContext, entity);
+			// The row now exists, so a child below that refers back to this entity does not save it again.
+			entity.SetIsNew(false);
 
 			// Process the child collections after including the parent
 			foreach (ChildCollectionDefn childCollectionDefn in entityDefn.ChildCollectionDefns)

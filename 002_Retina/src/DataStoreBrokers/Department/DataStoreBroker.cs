@@ -528,20 +528,13 @@ namespace Retina.DataStoreBrokers.Department
             ITxnContext dbCall = new TxnContext(this.DataStore, connection, this.transaction, this);
             try
             {
-                // The reader is returned after the finally block has run. Outside a transaction
-                // its connection is already closed.
+                // The connection is left open for the returned reader, as RetrieveDataReader
+                // leaves it; its owner is whoever consumes the reader.
                 return dbCall.RunQueryScriptReader(appContext, queryScript);
             }
             catch (Exception ex)
             {
                 throw InternalErrorHandler.Handle(ex);
-            }
-            finally
-            {
-                if (!this.InTransaction)
-                {
-                    connection.Close();
-                }
             }
         }
 
