@@ -18,7 +18,7 @@ namespace Retina.Tests
 	/// </summary>
 	public abstract class JobTests
 	{
-		protected static readonly Type[] TableTypes = { typeof(Customer), typeof(Order), typeof(Product), typeof(Tag), typeof(ProductTag), typeof(Note), typeof(Account), typeof(Person), typeof(Employee), typeof(Animal) };
+		protected static readonly Type[] TableTypes = { typeof(Customer), typeof(Order), typeof(Product), typeof(Tag), typeof(ProductTag), typeof(Note), typeof(Account), typeof(Person), typeof(Employee), typeof(Animal), typeof(Country) };
 
 		protected readonly IDataStore Store;
 		protected readonly IDataStoreBroker Broker;
@@ -376,6 +376,21 @@ namespace Retina.Tests
 				AuditManager.OnPersistenceAction -= listener;
 			}
 			Assert.Equal(new[] { "Insert Tag", "Update Tag", "Delete Tag" }, heard.ToArray());
+		}
+
+		[Fact]
+		public void CacheAnswersRetrievesOfCacheableTypes()
+		{
+			CacheManager.Instance.ClearCache();
+			Broker.Persist(new Country { Code = "NO", Name = "Norway" });
+			Broker.ExecuteQueryScript(new SqlQueryScript("UPDATE " + Store.GetQualifiedName("Country") + " SET " + Store.GetQualifiedName("Name") + " = 'changed'"));
+
+			Country cached = (Country)Broker.Retrieve(typeof(Country), "NO");
+			Assert.Equal("Norway", cached.Name);
+			Assert.True(cached.FromCache);
+
+			CacheManager.Instance.Remove(typeof(Country), "NO");
+			Assert.Equal("changed", ((Country)Broker.Retrieve(typeof(Country), "NO")).Name);
 		}
 
 		protected abstract IDataStore CreateStoreOnDatabase(string database);

@@ -205,4 +205,15 @@ namespace Retina.Tests
 	public class Dog : Animal
 	{
 	}
+
+	[Serializable]
+	[TypeStorage(TableName = "Country", Cacheable = CachingBehavior.ReadWrite, DefaultPersistencePolicy = PersistencePolicy.None)]
+	public class Country : Entity
+	{
+		[FieldStorage(IsKey = true)]
+		public string Code;
+
+		[FieldStorage]
+		public string Name;
+	}
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Specialized;
 
+// The job tests of every store share the databases, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Retina.Tests
 {
 	/// <summary>
