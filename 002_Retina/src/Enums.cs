@@ -190,6 +190,20 @@ namespace Retina
 		Timestamp,
 		StoreTimestamp,
 		ServerPaging,
-		StoredProcedures
+		StoredProcedures,
+		Query,
+		SingleResultQuery,
+		Paging,
+		LazyLoad,
+		CursorQuery,
+		ConstraintTransactions,
+		ManualTransactions,
+		NamedParameters,
+		NativeDateTime,
+		Boolean,
+		Transactions,
+		PartialResultSet,
+		DataReader,
+		NativeGuid
 	}
 }

@@ -207,7 +207,7 @@ namespace Retina.DataStore.MsSql
 			{
 				case DataStoreFeature.Query:
 					return true;
-				case DataStoreFeature.BatchedQueries:
+				case DataStoreFeature.BatchQueryExecution:
 					return true;
 				case DataStoreFeature.SingleResultQuery:
 					return true;

@@ -146,11 +146,11 @@ namespace Retina.DataStore.MsSql {
         }
 
         public override ExecutionOrder GetRowGuidExecutionOrder() {
-            return ExecutionOrder.After;
+            return ExecutionOrder.AfterInsert;
         }
 
         public override ExecutionOrder GetTimeStampExecutionOrder() {
-            return ExecutionOrder.After;
+            return ExecutionOrder.AfterInsert;
         }
 
         public override bool Supports(DataStoreFeature feature) {
@@ -171,7 +171,7 @@ namespace Retina.DataStore.MsSql {
                     return true;
                 case DataStoreFeature.NativeGuid:
                     return false;
-                case DataStoreFeature.MultipleCommands:
+                case DataStoreFeature.BatchQueryExecution:
                     return true;
             }
 

@@ -133,7 +133,7 @@ namespace Retina.DataStore.MsSql {
 
             // Store-generated Guid keys get ROWGUIDCOL plus a newid() default; other
             // store-generated keys use IDENTITY.
-            if(fieldDefn.IsIdentity && fieldDefn.IdGenerationLocation == IdentityGenerationLocation.DataStore) {
+            if(fieldDefn.IsIdentity && fieldDefn.IdGenerationLocation == IdentityGenerationLocation.Repository) {
                 if(fieldDefn.DataType is GuidDataType) {
                     sb.Append(" ROWGUIDCOL");
                     columnAdded = true;
@@ -178,7 +178,7 @@ namespace Retina.DataStore.MsSql {
 
             bool columnAdded = false;
 
-            if(fieldDefn.IsIdentity && fieldDefn.IdGenerationLocation == IdentityGenerationLocation.DataStore) {
+            if(fieldDefn.IsIdentity && fieldDefn.IdGenerationLocation == IdentityGenerationLocation.Repository) {
                 if(fieldDefn.DataType is GuidDataType) {
                     sb.Append(" ROWGUIDCOL");
                     columnAdded = true;
