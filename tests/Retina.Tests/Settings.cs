@@ -16,6 +16,14 @@ namespace Retina.Tests
 			return Environment.GetEnvironmentVariable(name) ?? fallback;
 		}
 
+		/// <summary>
+		/// The SQL Server stand-in (stubs/SqlServer) that .ci/run starts, as a connection string for a catalog.
+		/// </summary>
+		internal static string SqlServer(string catalog)
+		{
+			return "Server=" + Get("RETINA_MSSQL_SERVER", "127.0.0.1,14333") + ";User ID=sa;Password=x;Initial Catalog=" + catalog;
+		}
+
 		internal static NameValueCollection Postgre(string database)
 		{
 			NameValueCollection parameters = new NameValueCollection();
