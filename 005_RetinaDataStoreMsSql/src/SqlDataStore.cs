@@ -209,6 +209,12 @@ namespace Retina.DataStore.MsSql
 					return true;
 				case DataStoreFeature.BatchQueryExecution:
 					return true;
+				// Generated keys and timestamps come back in output parameters, and timestamp
+				// columns are rowversions that the server updates itself.
+				case DataStoreFeature.OutputParameters:
+					return true;
+				case DataStoreFeature.AutoUpdateTimeStampColumns:
+					return true;
 				case DataStoreFeature.SingleResultQuery:
 					return true;
 				case DataStoreFeature.Paging:

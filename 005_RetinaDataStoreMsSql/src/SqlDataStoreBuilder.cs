@@ -179,7 +179,7 @@ namespace Retina.DataStore.MsSql
 					return "bit";
 		
 				case "Int16":
-					return "tinyint";
+					return "smallint";
 
 				case "UInt16":
 				case "Int32":

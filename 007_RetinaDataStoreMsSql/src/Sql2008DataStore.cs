@@ -173,6 +173,9 @@ namespace Retina.DataStore.MsSql {
                     return false;
                 case DataStoreFeature.BatchQueryExecution:
                     return true;
+                // Generated keys and timestamps come back in output parameters.
+                case DataStoreFeature.OutputParameters:
+                    return true;
             }
 
             return false;

@@ -814,7 +814,7 @@ namespace Retina.DataStore.MsSql
                     ((SqlParameter)param).SqlDbType = SqlDbType.DateTimeOffset;
                     param.Value = data;
                     break;
-                case "Datetime":
+                case "DateTime":
                     if (dataType is DateDataType)
                         ((SqlParameter)param).SqlDbType = SqlDbType.Date;
                     else if (dataType is TimeDataType)

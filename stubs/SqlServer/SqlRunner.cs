@@ -1,14 +1,16 @@
 // Part of the SQL Server stand-in (see TdsServer.cs): runs the T-SQL of one connection on SQLite.
-// The statements the Retina providers send are rewritten where SQLite lacks them; the rest runs as
-// it is (SQLite reads [bracketed] names and @parameters itself).
+// The statements the Retina providers send are rewritten where SQLite lacks them: sysobjects and
+// sysdatabases look-ups, IDENTITY and timestamp (rowversion) columns, table variables and OUTPUT
+// INTO (as RETURNING), variables set by SET and SELECT, SET ROWCOUNT, SCOPE_IDENTITY and NEWID.
+// The rest runs as it is (SQLite reads [bracketed] names and @parameters itself).
 
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Mono.Data.Sqlite;
 
 namespace Retina.Stubs.SqlServer
@@ -18,23 +20,52 @@ namespace Retina.Stubs.SqlServer
 		private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
 
 		/// <summary>
-		/// Rewrites of T-SQL into SQLite, in order.
+		/// Rewrites of the whole batch, in order.
 		/// </summary>
 		private static readonly KeyValuePair<Regex, string>[] Rewrites =
 		{
 			Rewrite(@"if exists \(select \* from dbo\.sysobjects where id = object_id\(N'(?:\[dbo\]\.)?\[?([^\]']+)\]?'\) and OBJECTPROPERTY\(id, N'IsUserTable'\) = 1\)\s*drop table \S+", ";DROP TABLE IF EXISTS [$1];"),
+			Rewrite(@"if exists \(select \* from dbo\.sysdatabases where dbid = db_id\(N'\[?([^\]']+)\]?'\)\)\s*drop database \S+", ";DROP DATABASE [$1];"),
+			Rewrite(@"select COUNT\(\*\) from dbo\.sysdatabases where dbid = db_id\(N'([^']+)'\)", "SELECT DB_COUNT('$1')"),
 			Rewrite(@"ALTER TABLE (\S+) WITH NOCHECK ADD\s+CONSTRAINT (\S+) PRIMARY KEY CLUSTERED\s*\(([^)]*)\)", ";CREATE UNIQUE INDEX $2 ON $1 ($3);"),
+			Rewrite(@"PRIMARY KEY CLUSTERED", "PRIMARY KEY"),
 			Rewrite(@"\s*ON \[PRIMARY\]", ""),
 			Rewrite(@"\bsys\.objects\b", "(SELECT name, 'USER_TABLE' AS type_desc FROM sqlite_master WHERE type = 'table')"),
 			Rewrite(@"\[dbo\]\.|\bdbo\.", ""),
 			Rewrite(@"(?<![\w'])N'", "'"),
+			Rewrite(@"\(max\)|\bFILESTREAM\b|\bROWGUIDCOL\b", ""),
+			Rewrite(@"DEFAULT \(0x\)", "DEFAULT (X'')"),
+			Rewrite(@"SCOPE_IDENTITY\(\)", "last_insert_rowid()"),
+			Rewrite(@"(\[\w+\]\s+)timestamp\b", "$1rowversion"),
+			Rewrite(@"CAST\(CURRENT_TIMESTAMP as BINARY\(8\)\)", "DATETIME_BINARY()"),
 		};
 
+		private static readonly Regex Like = new Regex(@"LIKE \(([^()]*)\)", Options);
+		private static readonly Regex TableVariable = new Regex(@"DECLARE\s+(@\w+)\s+TABLE\s*\(", Options);
+		private static readonly Regex Identity = new Regex(@"(\[\w+\])\s+\w+\s+IDENTITY(\s+NOT NULL)?", Options);
+		private static readonly Regex InlineKey = new Regex(@",\s*CONSTRAINT\s+\S+\s+PRIMARY KEY\s*\([^)]*\)", Options);
+		private static readonly Regex RowVersion = new Regex(@"(\[\w+\])\s+rowversion\b", Options);
+		private static readonly Regex OutputInto = new Regex(@"^((?:INSERT INTO \S+\s*\([^)]*\))|(?:UPDATE .*?))\s+OUTPUT\s+(.*?)\s+INTO\s+(\[tv_\w+\])\s*((?:VALUES|WHERE).*)$", Options);
+		private static readonly Regex CreateProcedure = new Regex(@"^\s*CREATE\s+PROC(?:EDURE)?\s+(\S+).*?\bAS\b(.*)$", Options);
+		private static readonly Regex Assignment = new Regex(@"^\s*(@\w+)\s*=\s*(.*)$", Options);
+
 		private readonly SqliteConnection _db;
+		private readonly string _folder;
 		private SqliteTransaction _transaction;
+		private int _rowCount;
+
+		static SqlRunner()
+		{
+			SqliteFunction.RegisterFunction(typeof(NewIdFunction));
+			SqliteFunction.RegisterFunction(typeof(RowVersionFunction));
+			SqliteFunction.RegisterFunction(typeof(DateTimeBinaryFunction));
+			SqliteFunction.RegisterFunction(typeof(DbCountFunction));
+		}
 
 		internal SqlRunner(string folder, string database)
 		{
+			_folder = folder;
+			DbCountFunction.Folder = folder;
 			// WAL lets the connections of other sessions read while one writes.
 			_db = new SqliteConnection("Data Source=" + Path.Combine(folder, database + ".sqlite") + ";Version=3;Journal Mode=WAL;");
 			_db.Open();
@@ -67,26 +98,57 @@ namespace Retina.Stubs.SqlServer
 			_transaction = null;
 		}
 
+		/// <summary>
+		/// Runs a stored procedure that CREATE PROCEDURE stored, with the call's parameters as its variables.
+		/// </summary>
 		internal List<SqlResult> Call(string procedure, List<RpcParameter> parameters, Dictionary<string, object> variables)
 		{
-			throw new SqlError(2812, "Could not find stored procedure '" + procedure + "'.");
+			object body = null;
+			if (Query(Command("SELECT name FROM sqlite_master WHERE name = '__procedures'", variables)).Rows.Count > 0)
+			{
+				variables["@__name"] = Unbracket(procedure);
+				body = Evaluate("body FROM __procedures WHERE name = @__name", variables);
+			}
+			if (body == null)
+			{
+				throw new SqlError(2812, "Could not find stored procedure '" + procedure + "'.");
+			}
+			return Execute((string)body, variables);
 		}
 
 		/// <summary>
-		/// Runs a batch, statement by statement, with the given parameters and variables.
+		/// Runs a batch, statement by statement, with the given parameters; variables the batch sets are
+		/// left in the dictionary, where output parameters are read.
 		/// </summary>
 		internal List<SqlResult> Execute(string sql, Dictionary<string, object> variables)
 		{
+			// CREATE PROCEDURE is a batch of its own: the body is kept, to run when the procedure is called.
+			Match procedure = CreateProcedure.Match(sql);
+			if (procedure.Success)
+			{
+				Command("CREATE TABLE IF NOT EXISTS __procedures (name TEXT PRIMARY KEY, body TEXT)", variables).ExecuteNonQuery();
+				variables["@__name"] = Unbracket(procedure.Groups[1].Value);
+				variables["@__body"] = procedure.Groups[2].Value;
+				Command("INSERT OR REPLACE INTO __procedures VALUES (@__name, @__body)", variables).ExecuteNonQuery();
+				return new List<SqlResult>();
+			}
 			foreach (KeyValuePair<Regex, string> rewrite in Rewrites)
 			{
 				sql = rewrite.Key.Replace(sql, rewrite.Value);
 			}
+			sql = Like.Replace(sql, m => "LIKE (" + m.Groups[1].Value.Replace(" + ", " || ") + ")");
+			sql = DeclareTableVariables(sql);
 			List<SqlResult> results = new List<SqlResult>();
+			_rowCount = 0;
 			foreach (string statement in Split(sql))
 			{
 				try
 				{
-					results.Add(Run(statement, variables));
+					SqlResult result = Run(statement, variables);
+					if (result != null)
+					{
+						results.Add(result);
+					}
 				}
 				catch (SqliteException ex)
 				{
@@ -94,6 +156,28 @@ namespace Retina.Stubs.SqlServer
 				}
 			}
 			return results;
+		}
+
+		/// <summary>
+		/// A table variable becomes a temporary table named tv_name, made anew for the batch.
+		/// </summary>
+		private static string DeclareTableVariables(string sql)
+		{
+			Match match;
+			while ((match = TableVariable.Match(sql)).Success)
+			{
+				int depth = 1, end = match.Index + match.Length;
+				while (depth > 0)
+				{
+					depth += sql[end] == '(' ? 1 : sql[end] == ')' ? -1 : 0;
+					end++;
+				}
+				string table = "[tv_" + match.Groups[1].Value.Substring(1) + "]";
+				string columns = sql.Substring(match.Index + match.Length, end - match.Index - match.Length - 1);
+				sql = sql.Substring(0, match.Index) + ";DROP TABLE IF EXISTS temp." + table + ";CREATE TEMP TABLE " + table + " (" + columns + ");" + sql.Substring(end);
+				sql = Regex.Replace(sql, Regex.Escape(match.Groups[1].Value) + @"(?!\w)", table);
+			}
+			return sql;
 		}
 
 		/// <summary>
@@ -142,35 +226,72 @@ namespace Retina.Stubs.SqlServer
 			current.Length = 0;
 		}
 
+		/// <summary>
+		/// Runs one statement; returns what the client sees of it, or null for none.
+		/// </summary>
 		private SqlResult Run(string statement, Dictionary<string, object> variables)
 		{
+			string[] words = statement.Split(new[] { ' ', '\t', '\r', '\n', '(' }, 3, StringSplitOptions.RemoveEmptyEntries);
+			string verb = words[0].ToUpperInvariant();
+			string second = words.Length > 1 ? words[1].ToUpperInvariant() : string.Empty;
+			Match match;
+			if (verb == "DECLARE")
+			{
+				match = Regex.Match(statement, @"^DECLARE\s+(@\w+)[^=]*(?:=\s*(.*))?$", Options);
+				variables[match.Groups[1].Value] = match.Groups[2].Success ? Evaluate(match.Groups[2].Value, variables) : null;
+				return null;
+			}
+			if (verb == "SET" && second == "ROWCOUNT")
+			{
+				_rowCount = int.Parse(words[2].Trim(), CultureInfo.InvariantCulture);
+				return null;
+			}
+			if (verb == "SET" && (match = Assignment.Match(statement.Substring(3))).Success)
+			{
+				variables[match.Groups[1].Value] = Evaluate(match.Groups[2].Value, variables);
+				return null;
+			}
+			if (verb == "SELECT" && second.StartsWith("@"))
+			{
+				return Assign(statement, variables);
+			}
+			if (verb == "CREATE" && second == "DATABASE")
+			{
+				new SqlRunner(_folder, Unbracket(words[2])).Dispose();
+				return null;
+			}
+			if (verb == "DROP" && second == "DATABASE")
+			{
+				File.Delete(Path.Combine(_folder, Unbracket(words[2]) + ".sqlite"));
+				return null;
+			}
+			if (verb == "CREATE" && second == "TABLE")
+			{
+				CreateTable(statement, variables);
+				return new SqlResult();
+			}
+			if ((match = OutputInto.Match(statement)).Success)
+			{
+				return OutputIntoTable(match, verb, variables);
+			}
 			SqliteCommand command = Command(statement, variables);
-			string verb = statement.Split(new[] { ' ', '\t', '\r', '\n', '(' }, 2)[0].ToUpperInvariant();
-			SqlResult result = new SqlResult();
 			if (verb == "SELECT" || verb == "WITH")
 			{
-				using (SqliteDataReader reader = command.ExecuteReader())
-				{
-					while (reader.Read())
-					{
-						object[] row = new object[reader.FieldCount];
-						for (int i = 0; i < row.Length; i++)
-						{
-							row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
-						}
-						result.Rows.Add(row);
-					}
-					result.Columns = new TdsColumn[reader.FieldCount];
-					for (int i = 0; i < reader.FieldCount; i++)
-					{
-						result.Columns[i] = Column(reader.GetName(i), reader.GetDataTypeName(i), result.Rows, i);
-					}
-				}
-				result.RowCount = result.Rows.Count;
+				SqlResult result = Query(command);
 				result.Command = 0xC1;
 				return result;
 			}
-			int count = command.ExecuteNonQuery();
+			return Counted(verb, command.ExecuteNonQuery());
+		}
+
+		private static string Unbracket(string name)
+		{
+			return name.Trim().Trim('[', ']');
+		}
+
+		private static SqlResult Counted(string verb, int count)
+		{
+			SqlResult result = new SqlResult();
 			switch (verb)
 			{
 				case "INSERT": result.Command = 0xC3; result.RowCount = count; break;
@@ -180,12 +301,135 @@ namespace Retina.Stubs.SqlServer
 			return result;
 		}
 
+		/// <summary>
+		/// An IDENTITY column becomes SQLite's INTEGER PRIMARY KEY, and a timestamp column takes a new
+		/// rowversion on insert (its default) and on every update (a trigger), as SQL Server's does.
+		/// </summary>
+		private void CreateTable(string statement, Dictionary<string, object> variables)
+		{
+			// T-SQL lets a table's key constraint follow the last column without a comma.
+			statement = Regex.Replace(statement, @"([^,\s])(\s+CONSTRAINT\s+\S+\s+PRIMARY KEY\s*\()", "$1,$2", Options);
+			if (Identity.IsMatch(statement))
+			{
+				statement = InlineKey.Replace(Identity.Replace(statement, "$1 INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL"), string.Empty);
+			}
+			Match version = RowVersion.Match(statement);
+			Command(RowVersion.Replace(statement, "$1 rowversion DEFAULT (ROWVERSION())"), variables).ExecuteNonQuery();
+			if (version.Success)
+			{
+				string table = Regex.Match(statement, @"^CREATE\s+TABLE\s+(\S+)", Options).Groups[1].Value;
+				Command(string.Format("CREATE TRIGGER [{0}_rowversion] AFTER UPDATE ON {1} WHEN NEW.{2} IS OLD.{2} BEGIN UPDATE {1} SET {2} = ROWVERSION() WHERE rowid = NEW.rowid; END",
+					Unbracket(table), table, version.Groups[1].Value), variables).ExecuteNonQuery();
+			}
+		}
+
+		/// <summary>
+		/// INSERT or UPDATE ... OUTPUT INSERTED.c ... INTO @table: the statement returns the columns, which go
+		/// into the table variable's table.
+		/// </summary>
+		private SqlResult OutputIntoTable(Match match, string verb, Dictionary<string, object> variables)
+		{
+			string columns = Regex.Replace(match.Groups[2].Value, @"\bINSERTED\.", string.Empty, RegexOptions.IgnoreCase);
+			SqlResult returned = Query(Command(match.Groups[1].Value + " " + match.Groups[4].Value + " RETURNING " + columns, variables));
+			foreach (object[] row in returned.Rows)
+			{
+				SqliteCommand insert = _db.CreateCommand();
+				insert.Transaction = _transaction;
+				StringBuilder values = new StringBuilder();
+				for (int i = 0; i < row.Length; i++)
+				{
+					values.Append(i == 0 ? "@c0" : ", @c" + i);
+					insert.Parameters.Add(new SqliteParameter("@c" + i, ToSqlite(row[i])));
+				}
+				insert.CommandText = "INSERT INTO " + match.Groups[3].Value + " VALUES (" + values + ")";
+				insert.ExecuteNonQuery();
+			}
+			return Counted(verb, returned.Rows.Count);
+		}
+
+		/// <summary>
+		/// SELECT @a = x, @b = y FROM ...: the variables take the values of the last row read.
+		/// </summary>
+		private SqlResult Assign(string statement, Dictionary<string, object> variables)
+		{
+			Match select = Regex.Match(statement, @"^SELECT\s+(.*?)(\s+FROM\s+.*)?$", Options);
+			List<string> names = new List<string>();
+			List<string> expressions = new List<string>();
+			foreach (string item in SplitTopLevel(select.Groups[1].Value))
+			{
+				Match assignment = Assignment.Match(item);
+				names.Add(assignment.Groups[1].Value);
+				expressions.Add(assignment.Groups[2].Value);
+			}
+			SqlResult rows = Query(Command("SELECT " + string.Join(", ", expressions.ToArray()) + select.Groups[2].Value, variables));
+			if (rows.Rows.Count > 0)
+			{
+				object[] last = rows.Rows[rows.Rows.Count - 1];
+				for (int i = 0; i < names.Count; i++)
+				{
+					variables[names[i]] = last[i];
+				}
+			}
+			return new SqlResult { Command = 0xC1 };
+		}
+
+		private static List<string> SplitTopLevel(string list)
+		{
+			List<string> items = new List<string>();
+			int depth = 0, start = 0;
+			for (int i = 0; i < list.Length; i++)
+			{
+				if (list[i] == '(') depth++;
+				else if (list[i] == ')') depth--;
+				else if (list[i] == ',' && depth == 0)
+				{
+					items.Add(list.Substring(start, i - start));
+					start = i + 1;
+				}
+			}
+			items.Add(list.Substring(start));
+			return items;
+		}
+
+		private object Evaluate(string expression, Dictionary<string, object> variables)
+		{
+			SqlResult result = Query(Command("SELECT " + expression, variables));
+			return result.Rows.Count > 0 ? result.Rows[0][0] : null;
+		}
+
+		/// <summary>
+		/// Reads the rows of a query, no more than SET ROWCOUNT allows.
+		/// </summary>
+		private SqlResult Query(SqliteCommand command)
+		{
+			SqlResult result = new SqlResult();
+			using (SqliteDataReader reader = command.ExecuteReader())
+			{
+				while ((_rowCount == 0 || result.Rows.Count < _rowCount) && reader.Read())
+				{
+					object[] row = new object[reader.FieldCount];
+					for (int i = 0; i < row.Length; i++)
+					{
+						row[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+					}
+					result.Rows.Add(row);
+				}
+				result.Columns = new TdsColumn[reader.FieldCount];
+				for (int i = 0; i < reader.FieldCount; i++)
+				{
+					result.Columns[i] = Column(reader.GetName(i), reader.GetDataTypeName(i), result.Rows, i);
+				}
+			}
+			result.RowCount = result.Rows.Count;
+			return result;
+		}
+
 		private SqliteCommand Command(string sql, Dictionary<string, object> variables)
 		{
 			SqliteCommand command = _db.CreateCommand();
 			command.CommandText = sql;
 			command.Transaction = _transaction;
-			foreach (Match name in Regex.Matches(sql, @"@\w+"))
+			foreach (Match name in Regex.Matches(sql, @"(?<!@)@\w+"))
 			{
 				object value;
 				if (!command.Parameters.Contains(name.Value) && variables.TryGetValue(name.Value, out value))
@@ -225,12 +469,16 @@ namespace Retina.Stubs.SqlServer
 				case "smallmoney": return new TdsColumn(name, TdsType.MoneyN, 8);
 				case "datetime":
 				case "smalldatetime": return new TdsColumn(name, TdsType.DateTimeN, 8);
+				case "datetime2": return new TdsColumn(name, TdsType.DateTime2N, 8) { Scale = 7 };
+				case "date": return new TdsColumn(name, TdsType.DateN, 3);
+				case "time": return new TdsColumn(name, TdsType.TimeN, 5) { Scale = 7 };
+				case "datetimeoffset": return new TdsColumn(name, TdsType.DateTimeOffsetN, 10) { Scale = 7 };
 				case "uniqueidentifier": return new TdsColumn(name, TdsType.Guid, 16);
 				case "timestamp":
-				case "rowversion": return new TdsColumn(name, TdsType.Binary, 8);
+				case "rowversion":
+				case "binary": return new TdsColumn(name, TdsType.Binary, 8);
 				case "image":
-				case "varbinary":
-				case "binary": return new TdsColumn(name, TdsType.VarBinary, TdsType.Max);
+				case "varbinary": return new TdsColumn(name, TdsType.VarBinary, TdsType.Max);
 				case "char":
 				case "nchar":
 				case "varchar":
@@ -257,6 +505,61 @@ namespace Retina.Stubs.SqlServer
 				return new TdsColumn(name, TdsType.IntN, fitInt ? 4 : 8);
 			}
 			return new TdsColumn(name, TdsType.NVarChar, TdsType.Max);
+		}
+	}
+
+	/// <summary>
+	/// NEWID(): a new uniqueidentifier, stored as the 16 bytes the client sends for one.
+	/// </summary>
+	[SqliteFunction(Name = "NEWID", Arguments = 0, FuncType = FunctionType.Scalar)]
+	internal sealed class NewIdFunction : SqliteFunction
+	{
+		public override object Invoke(object[] args)
+		{
+			return Guid.NewGuid().ToByteArray();
+		}
+	}
+
+	/// <summary>
+	/// ROWVERSION(): the next value of a rowversion, 8 bytes, high byte first, rising for the life of the server.
+	/// </summary>
+	[SqliteFunction(Name = "ROWVERSION", Arguments = 0, FuncType = FunctionType.Scalar)]
+	internal sealed class RowVersionFunction : SqliteFunction
+	{
+		private static long s_Last = DateTime.UtcNow.Ticks;
+
+		public override object Invoke(object[] args)
+		{
+			return TdsType.ToBytes(Interlocked.Increment(ref s_Last));
+		}
+	}
+
+	/// <summary>
+	/// DATETIME_BINARY(): CAST(CURRENT_TIMESTAMP AS BINARY(8)), the datetime value's 8 bytes: days since 1900
+	/// and 1/300 seconds, each high byte first.
+	/// </summary>
+	[SqliteFunction(Name = "DATETIME_BINARY", Arguments = 0, FuncType = FunctionType.Scalar)]
+	internal sealed class DateTimeBinaryFunction : SqliteFunction
+	{
+		public override object Invoke(object[] args)
+		{
+			DateTime now = DateTime.Now;
+			long value = ((long)(now.Date - new DateTime(1900, 1, 1)).TotalDays << 32) | (uint)Math.Round(now.TimeOfDay.TotalMilliseconds * 0.3);
+			return TdsType.ToBytes(value);
+		}
+	}
+
+	/// <summary>
+	/// DB_COUNT('name'): 1 when the database's file exists, else 0.
+	/// </summary>
+	[SqliteFunction(Name = "DB_COUNT", Arguments = 1, FuncType = FunctionType.Scalar)]
+	internal sealed class DbCountFunction : SqliteFunction
+	{
+		internal static string Folder;
+
+		public override object Invoke(object[] args)
+		{
+			return File.Exists(Path.Combine(Folder, args[0] + ".sqlite")) ? 1L : 0L;
 		}
 	}
 }

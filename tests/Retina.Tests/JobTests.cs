@@ -18,7 +18,7 @@ namespace Retina.Tests
 	/// </summary>
 	public abstract class JobTests
 	{
-		protected static readonly Type[] TableTypes = { typeof(Customer), typeof(Order), typeof(Product), typeof(Tag), typeof(ProductTag), typeof(Note), typeof(Account), typeof(Person), typeof(Employee), typeof(Animal), typeof(Country) };
+		protected static readonly Type[] TableTypes = { typeof(Customer), typeof(Order), typeof(Product), typeof(Tag), typeof(ProductTag), typeof(Note), typeof(Account), typeof(Person), typeof(Employee), typeof(Animal), typeof(Country), typeof(Photo) };
 
 		protected readonly IDataStore Store;
 		protected readonly IDataStoreBroker Broker;
@@ -220,9 +220,12 @@ namespace Retina.Tests
 			SaveCustomers();
 			Conjunction all = new Conjunction(typeof(Customer), CriteriaConjunction.And);
 			all.OrderBy.Add(new OrderBy(Entity.GetField(typeof(Customer), "Name"), OrderByDirection.Descending));
-			all.PageSize = 2;
-			all.PageNumber = 2;
-			Assert.Equal(new[] { "Barbara", "Alan" }, Broker.RetrieveMatches<Customer>(all).Select(c => c.Name).ToArray());
+			Assert.Equal(new[] { "Grace", "Edsger", "Barbara", "Alan", "Ada" }, Broker.RetrieveMatches<Customer>(all).Select(c => c.Name).ToArray());
+			Conjunction page = new Conjunction(typeof(Customer), CriteriaConjunction.And);
+			page.OrderBy.Add(new OrderBy(Entity.GetField(typeof(Customer), "Name"), OrderByDirection.Ascending));
+			page.PageSize = 2;
+			page.PageNumber = 2;
+			Assert.Equal(new[] { "Barbara", "Edsger" }, Broker.RetrieveMatches<Customer>(page).Select(c => c.Name).ToArray());
 
 			Conjunction byItem = new Conjunction(typeof(Customer), CriteriaConjunction.And);
 			byItem.Add(Where(typeof(Order), "Item", CriteriaOperator.Contains, "Edsger"));
@@ -248,12 +251,11 @@ namespace Retina.Tests
 		}
 
 		[Fact]
-		public void BinaryColumnIsReadThroughAStream()
+		public virtual void BinaryColumnIsReadThroughAStream()
 		{
 			byte[] picture = Enumerable.Range(0, 70000).Select(i => (byte)(i % 251)).ToArray();
-			Product product = new Product { Id = Guid.NewGuid(), Name = "Photo", Picture = new MemoryStream(picture) };
-			Broker.Persist(product);
-			Product read = (Product)Broker.Retrieve(typeof(Product), product.Id);
+			Broker.Persist(new Photo { Id = 1, Picture = new MemoryStream(picture) });
+			Photo read = (Photo)Broker.Retrieve(typeof(Photo), 1);
 			MemoryStream copy = new MemoryStream();
 			read.Picture.CopyTo(copy);
 			read.Picture.Dispose();

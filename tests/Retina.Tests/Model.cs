@@ -111,9 +111,6 @@ namespace Retina.Tests
 		[FieldStorage]
 		public string Name;
 
-		[FieldStorage, StreamDataType(true)]
-		public Stream Picture;
-
 		[ChildStorage(ChildType = typeof(Tag), AssociateType = typeof(ProductTag))]
 		[AssociateParentForeignKey(ParentFieldName = "Id", ParentAssociatedFieldName = "ProductId")]
 		[AssociateChildForeignKey(ChildFieldName = "Id", ChildAssociatedFieldName = "TagId")]
@@ -215,5 +212,16 @@ namespace Retina.Tests
 
 		[FieldStorage]
 		public string Name;
+	}
+
+	[Serializable]
+	[TypeStorage(TableName = "Photo", DefaultPersistencePolicy = PersistencePolicy.None)]
+	public class Photo : Entity
+	{
+		[FieldStorage(IsKey = true)]
+		public int Id;
+
+		[FieldStorage, StreamDataType(true)]
+		public Stream Picture;
 	}
 }
