@@ -16,6 +16,7 @@ namespace Retina
 		private IDataReader _reader;
 		private int _ordinal = -1;
 		private long _position;
+		private long _length;
 
 		public DataReaderStream(string columnName, IDataStoreBroker broker, Criteria criteria)
 		{
@@ -32,9 +33,11 @@ namespace Retina
 				if (_reader.Read())
 				{
 					_ordinal = _reader.GetOrdinal(_columnName);
+					_length = _reader.IsDBNull(_ordinal) ? 0 : _reader.GetBytes(_ordinal, 0, null, 0, 0);
 				}
 			}
-			if (_ordinal < 0 || _reader.IsDBNull(_ordinal))
+			count = (int)Math.Min(count, _length - _position);
+			if (count <= 0)
 			{
 				return 0;
 			}

@@ -204,6 +204,12 @@ namespace Retina
 		Transactions,
 		PartialResultSet,
 		DataReader,
-		NativeGuid
+		NativeGuid,
+		ForeignKeys,
+		SearchConditions,
+		SharedMemory,
+		BulkRowUpdate,
+		Triggers,
+		Views
 	}
 }

@@ -260,6 +260,9 @@ namespace Retina.DataStore.MySql
 					return true;
 				case DataStoreFeature.StoredProcedures:
 					return true;
+				// The TIMESTAMP columns GetColumnTypeDdl makes are set by the server on insert and update.
+				case DataStoreFeature.AutoUpdateTimeStampColumns:
+					return true;
 				default:
 					return false;
 			}
@@ -273,19 +276,25 @@ namespace Retina.DataStore.MySql
 		{
 			switch (op)
 			{
-			case CriteriaOperator.InstanceOf:
+			case CriteriaOperator.Contains:
 				// Wildcards on both sides make this a substring match: value "ab" gives LIKE
 				// ('%ab%').
 				return field +  " LIKE ('" + GetWilcard(dataType) + EscapeLiteral(value.ToString()) + GetWilcard(dataType) + "')";
 				
-			case CriteriaOperator.BeginsWith:
+			case CriteriaOperator.StartsWith:
 				return field +  " LIKE ('" + EscapeLiteral(value.ToString()) + GetWilcard(dataType) + "')";
 				
-			case CriteriaOperator.NotInstanceOf:
+			case CriteriaOperator.NotContains:
 				return "NOT ("+ field +  " LIKE ('" + GetWilcard(dataType) + EscapeLiteral(value.ToString()) + GetWilcard(dataType) + "'))";
 
 			case CriteriaOperator.EndsWith:
+				return field +  " LIKE ('" + GetWilcard(dataType) + EscapeLiteral(value.ToString()) + "')";
+
+			case CriteriaOperator.NotStartsWith:
 				return "NOT ("+ field +  " LIKE ('" + EscapeLiteral(value.ToString()) + GetWilcard(dataType) + "'))";
+
+			case CriteriaOperator.NotEndsWith:
+				return "NOT ("+ field +  " LIKE ('" + GetWilcard(dataType) + EscapeLiteral(value.ToString()) + "'))";
 
 			default:
 				return base.GetComparisonSql(field, columnName, dataType, value, op, parameterIndex);

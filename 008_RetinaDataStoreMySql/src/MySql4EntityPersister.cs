@@ -101,18 +101,16 @@ namespace Retina.DataStore.MySql
 		public override void SetParameterDataType(IDbDataParameter param, BaseDataType dataType, object data )
 		{
 			MySqlParameter parm = (MySqlParameter)param;
-			// Unsigned integer types reuse the signed MySqlDbType with IsUnsigned set. Boolean is
-			// sent as an unsigned byte.
+			// Unsigned integer types use the unsigned MySqlDbType values. Boolean is sent as an
+			// unsigned byte.
 			switch (dataType.BaseTypeName)
 			{
 				case "Byte":
-					parm.MySqlDbType = MySqlDbType.Byte;
-					parm.IsUnsigned = true;
+					parm.MySqlDbType = MySqlDbType.UByte;
 					parm.Value = data;
 					break;
 				case "Boolean":
-					parm.MySqlDbType = MySqlDbType.Byte;
-					parm.IsUnsigned = true;
+					parm.MySqlDbType = MySqlDbType.UByte;
 					parm.Value = data;
 					break;
 				case "Decimal":
@@ -129,32 +127,26 @@ namespace Retina.DataStore.MySql
 					break;
 				case "Int16":
 					parm.MySqlDbType = MySqlDbType.Int16;
-					parm.IsUnsigned = false;
 					parm.Value = data;
 					break;
 				case "UInt16":
-					parm.MySqlDbType = MySqlDbType.Int16;
-					parm.IsUnsigned = true;
+					parm.MySqlDbType = MySqlDbType.UInt16;
 					parm.Value = data;
 					break;
 				case "Int32":
 					parm.MySqlDbType = MySqlDbType.Int32;
-					parm.IsUnsigned = false;
 					parm.Value = data;
 					break;
 				case "UInt32":
-					parm.MySqlDbType = MySqlDbType.Int32;
-					parm.IsUnsigned = true;
+					parm.MySqlDbType = MySqlDbType.UInt32;
 					parm.Value = data;
 					break;
 				case "Int64":
 					parm.MySqlDbType = MySqlDbType.Int64;
-					parm.IsUnsigned = false;
 					parm.Value = data;
 					break;
 				case "UInt64":
-					parm.MySqlDbType = MySqlDbType.Int64;
-					parm.IsUnsigned = true;
+					parm.MySqlDbType = MySqlDbType.UInt64;
 					parm.Value = data;
 					break;
 				case "String":
@@ -184,8 +176,7 @@ namespace Retina.DataStore.MySql
 				case "TimeSpan":
 					// A TimeSpan is stored as its tick count: 1 second is 10,000,000. Null values
 					// pass through unchanged.
-					parm.MySqlDbType = MySqlDbType.Int64;
-					parm.IsUnsigned = true;
+					parm.MySqlDbType = MySqlDbType.UInt64;
 					if (!Retina.Utility.DataUtils.IsNullValue(data))
 						parm.Value = ((TimeSpan)data).Ticks;
 					else

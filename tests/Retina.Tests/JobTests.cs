@@ -419,4 +419,23 @@ namespace Retina.Tests
 			Broker.ExecuteQueryScript(new SqlQueryScript("CREATE OR REPLACE FUNCTION tag_count() RETURNS bigint AS 'SELECT COUNT(*) FROM \"Tag\"' LANGUAGE sql"));
 		}
 	}
+
+	public class MySqlJobTests : JobTests
+	{
+		protected override IDataStore CreateStore()
+		{
+			return CreateStoreOnDatabase(null);
+		}
+
+		protected override IDataStore CreateStoreOnDatabase(string database)
+		{
+			return new Retina.DataStore.MySql.MySql4DataStore(Settings.MySql(database));
+		}
+
+		protected override void CreateTagCountProcedure()
+		{
+			Broker.ExecuteQueryScript(new SqlQueryScript("DROP PROCEDURE IF EXISTS tag_count"));
+			Broker.ExecuteQueryScript(new SqlQueryScript("CREATE PROCEDURE tag_count() SELECT COUNT(*) FROM `Tag`"));
+		}
+	}
 }

@@ -24,6 +24,17 @@ namespace Retina.Tests
 			return "Server=" + Get("RETINA_MSSQL_SERVER", "127.0.0.1,14333") + ";User ID=sa;Password=x;Initial Catalog=" + catalog;
 		}
 
+		internal static NameValueCollection MySql(string database)
+		{
+			NameValueCollection parameters = new NameValueCollection();
+			parameters.Add("Server", Get("RETINA_MY_HOST", "127.0.0.1"));
+			parameters.Add("Port", Get("RETINA_MY_PORT", "13306"));
+			parameters.Add("Database", database ?? Get("RETINA_MY_DATABASE", "retina"));
+			parameters.Add("User", Get("RETINA_MY_USER", "retina"));
+			parameters.Add("Password", Get("RETINA_MY_PASSWORD", "retina"));
+			return parameters;
+		}
+
 		internal static NameValueCollection Postgre(string database)
 		{
 			NameValueCollection parameters = new NameValueCollection();
