@@ -1,7 +1,7 @@
 // Stand-in for Microsoft SQL Server, which can't be had here. A small TDS 7.4 server for the
 // SqlClient of Mono: it answers PRELOGIN (no encryption), LOGIN7, SQL batches, RPC requests
 // (sp_executesql and stored procedures) and transaction-manager requests, and runs the T-SQL
-// the Retina SQL Server providers send on SQLite (SqlRunner.cs), one database file per catalog.
+// the Retina SQL Server providers send on SQLite (stubs/Sqlite), one database file per catalog.
 //
 //   mono SqlServerStandIn.exe <port> [data folder]      listens on 127.0.0.1:<port>
 
@@ -12,6 +12,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Retina.Stubs.Sqlite;
 
 namespace Retina.Stubs.SqlServer
 {
@@ -45,6 +46,20 @@ namespace Retina.Stubs.SqlServer
 	internal sealed class TdsSession
 	{
 		private const byte SqlBatch = 0x01, Rpc = 0x03, Reply = 0x04, Attention = 0x06, Login7 = 0x10, TransactionManager = 0x0E, PreLogin = 0x12;
+
+		/// <summary>
+		/// The T-SQL of the SQL Server providers beyond what every T-SQL dialect needs: sysobjects and
+		/// sysdatabases look-ups, clustered keys added by ALTER TABLE, filegroups and the dbo owner.
+		/// </summary>
+		private static readonly SqlDialect Dialect = new SqlDialect(SqlDialect.TransactSql,
+			@"if exists \(select \* from dbo\.sysobjects where id = object_id\(N'(?:\[dbo\]\.)?\[?([^\]']+)\]?'\) and OBJECTPROPERTY\(id, N'IsUserTable'\) = 1\)\s*drop table \S+", ";DROP TABLE IF EXISTS [$1];",
+			@"if exists \(select \* from dbo\.sysdatabases where dbid = db_id\(N'\[?([^\]']+)\]?'\)\)\s*drop database \S+", ";DROP DATABASE [$1];",
+			@"select COUNT\(\*\) from dbo\.sysdatabases where dbid = db_id\(N'([^']+)'\)", "SELECT DB_COUNT('$1')",
+			@"ALTER TABLE (\S+) WITH NOCHECK ADD\s+CONSTRAINT (\S+) PRIMARY KEY CLUSTERED\s*\(([^)]*)\)", ";CREATE UNIQUE INDEX $2 ON $1 ($3);",
+			@"PRIMARY KEY CLUSTERED", "PRIMARY KEY",
+			@"\s*ON \[PRIMARY\]", "",
+			@"\bsys\.objects\b", "(SELECT name, 'USER_TABLE' AS type_desc FROM sqlite_master WHERE type = 'table')",
+			@"\[dbo\]\.|\bdbo\.", "");
 
 		private readonly TcpClient _client;
 		private readonly Stream _stream;
@@ -200,7 +215,7 @@ namespace Retina.Stubs.SqlServer
 			{
 				database = "master";
 			}
-			_runner = new SqlRunner(_dataFolder, database);
+			_runner = new SqlRunner(Path.Combine(_dataFolder, database + ".sqlite"), Dialect);
 			reply.EnvChange(1, database, "master");
 			reply.EnvChangeBytes(7, new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }, new byte[0]);
 			reply.LoginAck();
@@ -256,7 +271,7 @@ namespace Retina.Stubs.SqlServer
 				{
 					variables[parameters[i].Name] = parameters[i].Value;
 				}
-				results = _runner.Call(procedure, parameters, variables);
+				results = _runner.Call(procedure, variables);
 			}
 			WriteResults(reply, results, true);
 			for (int i = first; i < parameters.Count; i++)
@@ -278,12 +293,17 @@ namespace Retina.Stubs.SqlServer
 			{
 				SqlResult result = results[i];
 				ushort more = (ushort)(inProcedure || i < results.Count - 1 ? 0x0001 : 0);
-				if (result.Columns != null)
+				if (result.Names != null)
 				{
-					reply.ColumnMetadata(result.Columns);
+					TdsColumn[] columns = new TdsColumn[result.Names.Length];
+					for (int c = 0; c < columns.Length; c++)
+					{
+						columns[c] = TdsColumn.For(result.Names[c], result.Types[c], result.Rows, c);
+					}
+					reply.ColumnMetadata(columns);
 					foreach (object[] row in result.Rows)
 					{
-						reply.Row(result.Columns, row);
+						reply.Row(columns, row);
 					}
 				}
 				ushort status = (ushort)(more | (result.RowCount >= 0 ? 0x0010 : 0));
@@ -324,22 +344,5 @@ namespace Retina.Stubs.SqlServer
 		}
 
 		#endregion
-	}
-
-	/// <summary>
-	/// An error to send back to the client as an ERROR token.
-	/// </summary>
-	internal sealed class SqlError : Exception
-	{
-		internal readonly int Number;
-
-		internal SqlError(string message) : this(50000, message)
-		{
-		}
-
-		internal SqlError(int number, string message) : base(message)
-		{
-			Number = number;
-		}
 	}
 }

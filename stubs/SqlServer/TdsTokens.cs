@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
+using Retina.Stubs.Sqlite;
 
 namespace Retina.Stubs.SqlServer
 {
@@ -362,6 +364,62 @@ namespace Retina.Stubs.SqlServer
 		{
 			Name = name;
 		}
+
+		/// <summary>
+		/// The TDS type of a result column: from its declared SQL type, or else from the values it holds.
+		/// </summary>
+		internal static TdsColumn For(string name, string declared, List<object[]> rows, int index)
+		{
+			string type = Regex.Replace((declared ?? string.Empty).ToLowerInvariant(), @"\s*\(.*$", string.Empty).Trim();
+			switch (type)
+			{
+				case "bit": return new TdsColumn(name, BitN, 1);
+				case "tinyint": return new TdsColumn(name, IntN, 1);
+				case "smallint": return new TdsColumn(name, IntN, 2);
+				case "int": return new TdsColumn(name, IntN, 4);
+				case "bigint": return new TdsColumn(name, IntN, 8);
+				case "float":
+				case "real": return new TdsColumn(name, FltN, 8);
+				case "money":
+				case "smallmoney": return new TdsColumn(name, MoneyN, 8);
+				case "datetime":
+				case "smalldatetime": return new TdsColumn(name, DateTimeN, 8);
+				case "datetime2": return new TdsColumn(name, DateTime2N, 8) { Scale = 7 };
+				case "date": return new TdsColumn(name, DateN, 3);
+				case "time": return new TdsColumn(name, TimeN, 5) { Scale = 7 };
+				case "datetimeoffset": return new TdsColumn(name, DateTimeOffsetN, 10) { Scale = 7 };
+				case "uniqueidentifier": return new TdsColumn(name, Guid, 16);
+				case "rowversion":
+				case "binary": return new TdsColumn(name, Binary, 8);
+				case "image":
+				case "varbinary": return new TdsColumn(name, VarBinary, Max);
+				case "char":
+				case "nchar":
+				case "varchar":
+				case "nvarchar":
+				case "text":
+				case "ntext": return new TdsColumn(name, NVarChar, Max);
+			}
+			bool integers = true, fitInt = true, any = false;
+			foreach (object[] row in rows)
+			{
+				object value = row[index];
+				if (value == null) continue;
+				any = true;
+				if (value is double || value is float) return new TdsColumn(name, FltN, 8);
+				if (value is byte[]) return new TdsColumn(name, VarBinary, Max);
+				if (value is DateTime) return new TdsColumn(name, DateTimeN, 8);
+				if (value is System.Guid) return new TdsColumn(name, Guid, 16);
+				if (value is bool) return new TdsColumn(name, BitN, 1);
+				if (!(value is long || value is int)) integers = false;
+				else if (Convert.ToInt64(value) > int.MaxValue || Convert.ToInt64(value) < int.MinValue) fitInt = false;
+			}
+			if (any && integers)
+			{
+				return new TdsColumn(name, IntN, fitInt ? 4 : 8);
+			}
+			return new TdsColumn(name, NVarChar, Max);
+		}
 	}
 
 	/// <summary>
@@ -373,17 +431,6 @@ namespace Retina.Stubs.SqlServer
 		internal bool IsOutput;
 		internal TdsType Type;
 		internal object Value;
-	}
-
-	/// <summary>
-	/// One result of a statement: rows with their columns, or only a count of rows affected (-1 for none).
-	/// </summary>
-	internal sealed class SqlResult
-	{
-		internal TdsColumn[] Columns;
-		internal List<object[]> Rows = new List<object[]>();
-		internal int RowCount = -1;
-		internal ushort Command;
 	}
 
 	internal sealed class TdsReader

@@ -1,8 +1,10 @@
-// Part of the SQL Server stand-in (see TdsServer.cs): runs the T-SQL of one connection on SQLite.
-// The statements the Retina providers send are rewritten where SQLite lacks them: sysobjects and
-// sysdatabases look-ups, IDENTITY and timestamp (rowversion) columns, table variables and OUTPUT
-// INTO (as RETURNING), variables set by SET and SELECT, SET ROWCOUNT, SCOPE_IDENTITY and NEWID.
-// The rest runs as it is (SQLite reads [bracketed] names and @parameters itself).
+// Part of the stand-ins for SQL Server, SQL Server CE, SharpHsql and VistaDB (see stubs/SqlServer,
+// stubs/SqlServerCe, stubs/Hsql, stubs/VistaDB): runs their SQL on SQLite, for one connection.
+// Each dialect rewrites what SQLite lacks; the engine then runs the batch statement by statement,
+// with what those databases have beyond SQLite: IDENTITY and timestamp (rowversion) columns,
+// table variables and OUTPUT INTO (as RETURNING), variables set by SET and SELECT, SET ROWCOUNT,
+// stored procedures, CREATE/DROP DATABASE. The rest runs as it is (SQLite reads [bracketed] and
+// "quoted" names and @parameters itself).
 
 using System;
 using System.Collections.Generic;
@@ -13,36 +15,95 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Mono.Data.Sqlite;
 
-namespace Retina.Stubs.SqlServer
+namespace Retina.Stubs.Sqlite
 {
-	internal sealed class SqlRunner : IDisposable
+	/// <summary>
+	/// The rewrites of one SQL dialect into SQLite, applied in order to a whole batch.
+	/// </summary>
+	public sealed class SqlDialect
 	{
 		private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
 
 		/// <summary>
-		/// Rewrites of the whole batch, in order.
+		/// What T-SQL needs beyond SQLite: N'' strings, + in LIKE patterns, IDENTITY and ROWGUIDCOL
+		/// columns, (max) lengths, SCOPE_IDENTITY() and @@IDENTITY, timestamp columns as rowversions.
 		/// </summary>
-		private static readonly KeyValuePair<Regex, string>[] Rewrites =
-		{
-			Rewrite(@"if exists \(select \* from dbo\.sysobjects where id = object_id\(N'(?:\[dbo\]\.)?\[?([^\]']+)\]?'\) and OBJECTPROPERTY\(id, N'IsUserTable'\) = 1\)\s*drop table \S+", ";DROP TABLE IF EXISTS [$1];"),
-			Rewrite(@"if exists \(select \* from dbo\.sysdatabases where dbid = db_id\(N'\[?([^\]']+)\]?'\)\)\s*drop database \S+", ";DROP DATABASE [$1];"),
-			Rewrite(@"select COUNT\(\*\) from dbo\.sysdatabases where dbid = db_id\(N'([^']+)'\)", "SELECT DB_COUNT('$1')"),
-			Rewrite(@"ALTER TABLE (\S+) WITH NOCHECK ADD\s+CONSTRAINT (\S+) PRIMARY KEY CLUSTERED\s*\(([^)]*)\)", ";CREATE UNIQUE INDEX $2 ON $1 ($3);"),
-			Rewrite(@"PRIMARY KEY CLUSTERED", "PRIMARY KEY"),
-			Rewrite(@"\s*ON \[PRIMARY\]", ""),
-			Rewrite(@"\bsys\.objects\b", "(SELECT name, 'USER_TABLE' AS type_desc FROM sqlite_master WHERE type = 'table')"),
-			Rewrite(@"\[dbo\]\.|\bdbo\.", ""),
-			Rewrite(@"(?<![\w'])N'", "'"),
-			Rewrite(@"\(max\)|\bFILESTREAM\b|\bROWGUIDCOL\b", ""),
-			Rewrite(@"DEFAULT \(0x\)", "DEFAULT (X'')"),
-			Rewrite(@"SCOPE_IDENTITY\(\)", "last_insert_rowid()"),
-			Rewrite(@"(\[\w+\]\s+)timestamp\b", "$1rowversion"),
-			Rewrite(@"CAST\(CURRENT_TIMESTAMP as BINARY\(8\)\)", "DATETIME_BINARY()"),
-		};
+		public static readonly SqlDialect TransactSql = new SqlDialect(null,
+			@"(?<![\w'])N'", "'",
+			@"\(max\)|\bFILESTREAM\b|\bROWGUIDCOL\b", "",
+			@"DEFAULT \(0x\)", "DEFAULT (X'')",
+			@"SCOPE_IDENTITY\(\)|@@IDENTITY", "last_insert_rowid()",
+			@"(\[\w+\]\s+)timestamp\b", "$1rowversion",
+			@"CAST\(CURRENT_TIMESTAMP as BINARY\(8\)\)", "DATETIME_BINARY()");
 
 		private static readonly Regex Like = new Regex(@"LIKE \(([^()]*)\)", Options);
+		private readonly List<KeyValuePair<Regex, string>> _rewrites = new List<KeyValuePair<Regex, string>>();
+
+		/// <summary>
+		/// A dialect of pattern and replacement pairs, applied before those of the dialect it extends.
+		/// </summary>
+		public SqlDialect(SqlDialect extends, params string[] patternsAndReplacements)
+		{
+			for (int i = 0; i < patternsAndReplacements.Length; i += 2)
+			{
+				_rewrites.Add(new KeyValuePair<Regex, string>(new Regex(patternsAndReplacements[i], Options), patternsAndReplacements[i + 1]));
+			}
+			if (extends != null)
+			{
+				_rewrites.AddRange(extends._rewrites);
+			}
+		}
+
+		internal string Rewrite(string sql)
+		{
+			foreach (KeyValuePair<Regex, string> rewrite in _rewrites)
+			{
+				sql = rewrite.Key.Replace(sql, rewrite.Value);
+			}
+			return Like.Replace(sql, m => "LIKE (" + m.Groups[1].Value.Replace(" + ", " || ") + ")");
+		}
+	}
+
+	/// <summary>
+	/// One result of a statement: rows with their column names and declared types, or only a count of
+	/// rows affected (-1 for none), with the command it came from (0xC1 SELECT, 0xC3 INSERT, 0xC4 DELETE,
+	/// 0xC5 UPDATE, as TDS numbers them).
+	/// </summary>
+	public sealed class SqlResult
+	{
+		public string[] Names;
+		public string[] Types;
+		public List<object[]> Rows = new List<object[]>();
+		public int RowCount = -1;
+		public ushort Command;
+	}
+
+	/// <summary>
+	/// An error of the database, with its number.
+	/// </summary>
+	public sealed class SqlError : Exception
+	{
+		public readonly int Number;
+
+		public SqlError(string message) : this(50000, message)
+		{
+		}
+
+		public SqlError(int number, string message) : base(message)
+		{
+			Number = number;
+		}
+	}
+
+	/// <summary>
+	/// Runs the SQL of one connection on its SQLite database file.
+	/// </summary>
+	public sealed class SqlRunner : IDisposable
+	{
+		private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
+
 		private static readonly Regex TableVariable = new Regex(@"DECLARE\s+(@\w+)\s+TABLE\s*\(", Options);
-		private static readonly Regex Identity = new Regex(@"(\[\w+\])\s+\w+\s+IDENTITY(\s+NOT NULL)?", Options);
+		private static readonly Regex Identity = new Regex(@"((?:\[\w+\])|(?:""\w+""))\s+\w+(?:\s*\(\d+\))?(?:\s+NOT NULL)?\s+IDENTITY(?:\s*\(\s*\d+\s*,\s*\d+\s*\))?(?:\s+NOT NULL)?", Options);
 		private static readonly Regex InlineKey = new Regex(@",\s*CONSTRAINT\s+\S+\s+PRIMARY KEY\s*\([^)]*\)", Options);
 		private static readonly Regex RowVersion = new Regex(@"(\[\w+\])\s+rowversion\b", Options);
 		private static readonly Regex OutputInto = new Regex(@"^((?:INSERT INTO \S+\s*\([^)]*\))|(?:UPDATE .*?))\s+OUTPUT\s+(.*?)\s+INTO\s+(\[tv_\w+\])\s*((?:VALUES|WHERE).*)$", Options);
@@ -51,6 +112,7 @@ namespace Retina.Stubs.SqlServer
 
 		private readonly SqliteConnection _db;
 		private readonly string _folder;
+		private readonly SqlDialect _dialect;
 		private SqliteTransaction _transaction;
 		private int _rowCount;
 
@@ -62,18 +124,17 @@ namespace Retina.Stubs.SqlServer
 			SqliteFunction.RegisterFunction(typeof(DbCountFunction));
 		}
 
-		internal SqlRunner(string folder, string database)
+		/// <summary>
+		/// Opens (and makes, if new) the database file; other databases CREATE DATABASE names go beside it.
+		/// </summary>
+		public SqlRunner(string file, SqlDialect dialect)
 		{
-			_folder = folder;
-			DbCountFunction.Folder = folder;
+			_folder = Path.GetDirectoryName(Path.GetFullPath(file));
+			_dialect = dialect;
+			DbCountFunction.Folder = _folder;
 			// WAL lets the connections of other sessions read while one writes.
-			_db = new SqliteConnection("Data Source=" + Path.Combine(folder, database + ".sqlite") + ";Version=3;Journal Mode=WAL;");
+			_db = new SqliteConnection("Data Source=" + file + ";Version=3;Journal Mode=WAL;");
 			_db.Open();
-		}
-
-		private static KeyValuePair<Regex, string> Rewrite(string pattern, string replacement)
-		{
-			return new KeyValuePair<Regex, string>(new Regex(pattern, Options), replacement);
 		}
 
 		public void Dispose()
@@ -81,18 +142,23 @@ namespace Retina.Stubs.SqlServer
 			_db.Dispose();
 		}
 
-		internal void Begin()
+		public bool InTransaction
+		{
+			get { return _transaction != null; }
+		}
+
+		public void Begin()
 		{
 			_transaction = _db.BeginTransaction();
 		}
 
-		internal void Commit()
+		public void Commit()
 		{
 			_transaction.Commit();
 			_transaction = null;
 		}
 
-		internal void Rollback()
+		public void Rollback()
 		{
 			_transaction.Rollback();
 			_transaction = null;
@@ -101,7 +167,7 @@ namespace Retina.Stubs.SqlServer
 		/// <summary>
 		/// Runs a stored procedure that CREATE PROCEDURE stored, with the call's parameters as its variables.
 		/// </summary>
-		internal List<SqlResult> Call(string procedure, List<RpcParameter> parameters, Dictionary<string, object> variables)
+		public List<SqlResult> Call(string procedure, Dictionary<string, object> variables)
 		{
 			object body = null;
 			if (Query(Command("SELECT name FROM sqlite_master WHERE name = '__procedures'", variables)).Rows.Count > 0)
@@ -120,7 +186,7 @@ namespace Retina.Stubs.SqlServer
 		/// Runs a batch, statement by statement, with the given parameters; variables the batch sets are
 		/// left in the dictionary, where output parameters are read.
 		/// </summary>
-		internal List<SqlResult> Execute(string sql, Dictionary<string, object> variables)
+		public List<SqlResult> Execute(string sql, Dictionary<string, object> variables)
 		{
 			// CREATE PROCEDURE is a batch of its own: the body is kept, to run when the procedure is called.
 			Match procedure = CreateProcedure.Match(sql);
@@ -132,12 +198,7 @@ namespace Retina.Stubs.SqlServer
 				Command("INSERT OR REPLACE INTO __procedures VALUES (@__name, @__body)", variables).ExecuteNonQuery();
 				return new List<SqlResult>();
 			}
-			foreach (KeyValuePair<Regex, string> rewrite in Rewrites)
-			{
-				sql = rewrite.Key.Replace(sql, rewrite.Value);
-			}
-			sql = Like.Replace(sql, m => "LIKE (" + m.Groups[1].Value.Replace(" + ", " || ") + ")");
-			sql = DeclareTableVariables(sql);
+			sql = DeclareTableVariables(_dialect.Rewrite(sql));
 			List<SqlResult> results = new List<SqlResult>();
 			_rowCount = 0;
 			foreach (string statement in Split(sql))
@@ -257,7 +318,7 @@ namespace Retina.Stubs.SqlServer
 			}
 			if (verb == "CREATE" && second == "DATABASE")
 			{
-				new SqlRunner(_folder, Unbracket(words[2])).Dispose();
+				new SqlRunner(Path.Combine(_folder, Unbracket(words[2]) + ".sqlite"), _dialect).Dispose();
 				return null;
 			}
 			if (verb == "DROP" && second == "DATABASE")
@@ -414,10 +475,12 @@ namespace Retina.Stubs.SqlServer
 					}
 					result.Rows.Add(row);
 				}
-				result.Columns = new TdsColumn[reader.FieldCount];
+				result.Names = new string[reader.FieldCount];
+				result.Types = new string[reader.FieldCount];
 				for (int i = 0; i < reader.FieldCount; i++)
 				{
-					result.Columns[i] = Column(reader.GetName(i), reader.GetDataTypeName(i), result.Rows, i);
+					result.Names[i] = reader.GetName(i);
+					result.Types[i] = reader.GetDataTypeName(i);
 				}
 			}
 			result.RowCount = result.Rows.Count;
@@ -449,63 +512,6 @@ namespace Retina.Stubs.SqlServer
 			if (value is TimeSpan) return ((TimeSpan)value).Ticks;
 			return value;
 		}
-
-		/// <summary>
-		/// The TDS type of a result column: from its declared SQL type, or else from the values it holds.
-		/// </summary>
-		private static TdsColumn Column(string name, string declared, List<object[]> rows, int index)
-		{
-			string type = Regex.Replace((declared ?? string.Empty).ToLowerInvariant(), @"\s*\(.*$", string.Empty).Trim();
-			switch (type)
-			{
-				case "bit": return new TdsColumn(name, TdsType.BitN, 1);
-				case "tinyint": return new TdsColumn(name, TdsType.IntN, 1);
-				case "smallint": return new TdsColumn(name, TdsType.IntN, 2);
-				case "int": return new TdsColumn(name, TdsType.IntN, 4);
-				case "bigint": return new TdsColumn(name, TdsType.IntN, 8);
-				case "float":
-				case "real": return new TdsColumn(name, TdsType.FltN, 8);
-				case "money":
-				case "smallmoney": return new TdsColumn(name, TdsType.MoneyN, 8);
-				case "datetime":
-				case "smalldatetime": return new TdsColumn(name, TdsType.DateTimeN, 8);
-				case "datetime2": return new TdsColumn(name, TdsType.DateTime2N, 8) { Scale = 7 };
-				case "date": return new TdsColumn(name, TdsType.DateN, 3);
-				case "time": return new TdsColumn(name, TdsType.TimeN, 5) { Scale = 7 };
-				case "datetimeoffset": return new TdsColumn(name, TdsType.DateTimeOffsetN, 10) { Scale = 7 };
-				case "uniqueidentifier": return new TdsColumn(name, TdsType.Guid, 16);
-				case "timestamp":
-				case "rowversion":
-				case "binary": return new TdsColumn(name, TdsType.Binary, 8);
-				case "image":
-				case "varbinary": return new TdsColumn(name, TdsType.VarBinary, TdsType.Max);
-				case "char":
-				case "nchar":
-				case "varchar":
-				case "nvarchar":
-				case "text":
-				case "ntext": return new TdsColumn(name, TdsType.NVarChar, TdsType.Max);
-			}
-			bool integers = true, fitInt = true, any = false;
-			foreach (object[] row in rows)
-			{
-				object value = row[index];
-				if (value == null) continue;
-				any = true;
-				if (value is double || value is float) return new TdsColumn(name, TdsType.FltN, 8);
-				if (value is byte[]) return new TdsColumn(name, TdsType.VarBinary, TdsType.Max);
-				if (value is DateTime) return new TdsColumn(name, TdsType.DateTimeN, 8);
-				if (value is Guid) return new TdsColumn(name, TdsType.Guid, 16);
-				if (value is bool) return new TdsColumn(name, TdsType.BitN, 1);
-				if (!(value is long || value is int)) integers = false;
-				else if (Convert.ToInt64(value) > int.MaxValue || Convert.ToInt64(value) < int.MinValue) fitInt = false;
-			}
-			if (any && integers)
-			{
-				return new TdsColumn(name, TdsType.IntN, fitInt ? 4 : 8);
-			}
-			return new TdsColumn(name, TdsType.NVarChar, TdsType.Max);
-		}
 	}
 
 	/// <summary>
@@ -530,7 +536,7 @@ namespace Retina.Stubs.SqlServer
 
 		public override object Invoke(object[] args)
 		{
-			return TdsType.ToBytes(Interlocked.Increment(ref s_Last));
+			return Values.BigEndian(Interlocked.Increment(ref s_Last));
 		}
 	}
 
@@ -545,7 +551,7 @@ namespace Retina.Stubs.SqlServer
 		{
 			DateTime now = DateTime.Now;
 			long value = ((long)(now.Date - new DateTime(1900, 1, 1)).TotalDays << 32) | (uint)Math.Round(now.TimeOfDay.TotalMilliseconds * 0.3);
-			return TdsType.ToBytes(value);
+			return Values.BigEndian(value);
 		}
 	}
 
@@ -560,6 +566,19 @@ namespace Retina.Stubs.SqlServer
 		public override object Invoke(object[] args)
 		{
 			return File.Exists(Path.Combine(Folder, args[0] + ".sqlite")) ? 1L : 0L;
+		}
+	}
+
+	internal static class Values
+	{
+		/// <summary>
+		/// The 8 bytes of a value, high byte first, as SQL Server sends a rowversion.
+		/// </summary>
+		internal static byte[] BigEndian(long value)
+		{
+			byte[] bytes = BitConverter.GetBytes(value);
+			Array.Reverse(bytes);
+			return bytes;
 		}
 	}
 }
