@@ -210,6 +210,13 @@ namespace Retina
 		SharedMemory,
 		BulkRowUpdate,
 		Triggers,
-		Views
+		Views,
+		Upsert,
+		Insert,
+		Update,
+		Delete,
+		Load,
+		Fetch,
+		Computed
 	}
 }

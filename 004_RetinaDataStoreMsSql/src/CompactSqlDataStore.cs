@@ -278,6 +278,9 @@ namespace Retina.DataStore.MsSql
                     return false;
                 case DataStoreFeature.Paging:
                     return true;
+                // Timestamp columns are rowversions that CE updates itself.
+                case DataStoreFeature.AutoUpdateTimeStampColumns:
+                    return true;
                 default:
                     return false;
             }

@@ -57,7 +57,11 @@ namespace Retina.DataStore.MsSql
             // Reset for each table so key columns from a previous table do not end up in this
             // table's constraint.
             _pks = new ArrayList();
-            base.CreateTable(entityType, isTableToBeDropped);
+            // CE runs one statement per command, so an existing table is dropped on its own first.
+            string tableName = base.GetTableName(entityType);
+            if (isTableToBeDropped && this.ExistTable(tableName))
+                base.ExecuteDdl(string.Format("drop table {0}", this.DataStore.GetQualifiedName(tableName)));
+            base.CreateTable(entityType, false);
 
             // The key constraint is added as a separate ALTER TABLE after the table exists. It
             // relies on _pks having been filled while the table DDL was built.
@@ -217,7 +221,7 @@ namespace Retina.DataStore.MsSql
             // Only identities generated in the data store get server-side generation. A Guid
             // becomes ROWGUIDCOL with a newid() default; any other type becomes IDENTITY.
             if (fieldDefn.IsIdentity
-                && (IdentityGenerationLocation.DataStore == fieldDefn.IdGenerationLocation))
+                && (IdentityGenerationLocation.Repository == fieldDefn.IdGenerationLocation))
             {
                 if (fieldDefn.DataType is GuidDataType) {
                     ddl.Append(" ROWGUIDCOL");

@@ -122,6 +122,7 @@ namespace Retina.Stubs.Sqlite
 			SqliteFunction.RegisterFunction(typeof(RowVersionFunction));
 			SqliteFunction.RegisterFunction(typeof(DateTimeBinaryFunction));
 			SqliteFunction.RegisterFunction(typeof(DbCountFunction));
+			SqliteFunction.RegisterFunction(typeof(DbtsFunction));
 		}
 
 		/// <summary>
@@ -318,12 +319,12 @@ namespace Retina.Stubs.Sqlite
 			}
 			if (verb == "CREATE" && second == "DATABASE")
 			{
-				new SqlRunner(Path.Combine(_folder, Unbracket(words[2]) + ".sqlite"), _dialect).Dispose();
+				new SqlRunner(DatabaseFile(words[2]), _dialect).Dispose();
 				return null;
 			}
 			if (verb == "DROP" && second == "DATABASE")
 			{
-				File.Delete(Path.Combine(_folder, Unbracket(words[2]) + ".sqlite"));
+				File.Delete(DatabaseFile(words[2]));
 				return null;
 			}
 			if (verb == "CREATE" && second == "TABLE")
@@ -347,7 +348,16 @@ namespace Retina.Stubs.Sqlite
 
 		private static string Unbracket(string name)
 		{
-			return name.Trim().Trim('[', ']');
+			return name.Trim().Trim('[', ']', '\'', '"');
+		}
+
+		/// <summary>
+		/// The file of a database named in CREATE or DROP DATABASE: a path as it is, or a name beside this one.
+		/// </summary>
+		private string DatabaseFile(string name)
+		{
+			name = Unbracket(name);
+			return name.IndexOfAny(new[] { '/', '.' }) >= 0 ? name : Path.Combine(_folder, name + ".sqlite");
 		}
 
 		private static SqlResult Counted(string verb, int count)
@@ -532,11 +542,23 @@ namespace Retina.Stubs.Sqlite
 	[SqliteFunction(Name = "ROWVERSION", Arguments = 0, FuncType = FunctionType.Scalar)]
 	internal sealed class RowVersionFunction : SqliteFunction
 	{
-		private static long s_Last = DateTime.UtcNow.Ticks;
+		internal static long s_Last = DateTime.UtcNow.Ticks;
 
 		public override object Invoke(object[] args)
 		{
 			return Values.BigEndian(Interlocked.Increment(ref s_Last));
+		}
+	}
+
+	/// <summary>
+	/// DBTS(): @@DBTS, the last rowversion given out.
+	/// </summary>
+	[SqliteFunction(Name = "DBTS", Arguments = 0, FuncType = FunctionType.Scalar)]
+	internal sealed class DbtsFunction : SqliteFunction
+	{
+		public override object Invoke(object[] args)
+		{
+			return Values.BigEndian(Interlocked.Read(ref RowVersionFunction.s_Last));
 		}
 	}
 

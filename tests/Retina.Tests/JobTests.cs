@@ -355,8 +355,10 @@ namespace Retina.Tests
 
 			IDbCommand command = Store.GetCommand("SELECT COUNT(*) FROM " + table);
 			Assert.Equal(2L, Convert.ToInt64(Broker.RunQueryScript(new DbCommandQueryScript(command)).Tables[0].Rows[0][0]));
-			CreateTagCountProcedure();
-			Assert.Equal(2L, Convert.ToInt64(Broker.RunQueryScript(new StoredProcedureQueryScript(TagCountProcedure)).Tables[0].Rows[0][0]));
+			if (CreateTagCountProcedure())
+			{
+				Assert.Equal(2L, Convert.ToInt64(Broker.RunQueryScript(new StoredProcedureQueryScript(TagCountProcedure)).Tables[0].Rows[0][0]));
+			}
 		}
 
 		[Fact]
@@ -399,7 +401,10 @@ namespace Retina.Tests
 
 		protected const string TagCountProcedure = "tag_count";
 
-		protected abstract void CreateTagCountProcedure();
+		/// <summary>
+		/// Makes the procedure tag_count, which returns the number of tags; false where the database has no procedures.
+		/// </summary>
+		protected abstract bool CreateTagCountProcedure();
 	}
 
 	public class PostgreJobTests : JobTests
@@ -414,9 +419,10 @@ namespace Retina.Tests
 			return new Retina.DataStore.Postgre.Postgre7DataStore(Settings.Postgre(database));
 		}
 
-		protected override void CreateTagCountProcedure()
+		protected override bool CreateTagCountProcedure()
 		{
 			Broker.ExecuteQueryScript(new SqlQueryScript("CREATE OR REPLACE FUNCTION tag_count() RETURNS bigint AS 'SELECT COUNT(*) FROM \"Tag\"' LANGUAGE sql"));
+			return true;
 		}
 	}
 
@@ -432,10 +438,11 @@ namespace Retina.Tests
 			return new Retina.DataStore.MySql.MySql4DataStore(Settings.MySql(database));
 		}
 
-		protected override void CreateTagCountProcedure()
+		protected override bool CreateTagCountProcedure()
 		{
 			Broker.ExecuteQueryScript(new SqlQueryScript("DROP PROCEDURE IF EXISTS tag_count"));
 			Broker.ExecuteQueryScript(new SqlQueryScript("CREATE PROCEDURE tag_count() SELECT COUNT(*) FROM `Tag`"));
+			return true;
 		}
 	}
 }

@@ -28,9 +28,10 @@ namespace Retina.Tests
 			return parameters;
 		}
 
-		protected override void CreateTagCountProcedure()
+		protected override bool CreateTagCountProcedure()
 		{
 			Broker.ExecuteQueryScript(new SqlQueryScript("CREATE PROCEDURE tag_count AS SELECT COUNT(*) FROM [Tag]"));
+			return true;
 		}
 	}
 
