@@ -217,6 +217,18 @@ namespace Retina
 		Delete,
 		Load,
 		Fetch,
-		Computed
+		Computed,
+		SchemaCreation,
+		SchemaDeletion,
+		SchemaGeneration,
+		IdentityKeys,
+		RowGuidKeys,
+		KeyPaging,
+		Storage,
+		IdentityColumns,
+		IdentityValues,
+		GuidPrimaryKeys,
+		DatabaseConstraints,
+		SpatialData
 	}
 }

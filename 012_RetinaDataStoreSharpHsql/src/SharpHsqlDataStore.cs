@@ -58,7 +58,7 @@ namespace Retina.DataStore.SharpHsql {
 		/// <param name="user">The user name.</param>
 		/// <param name="password">The user password.</param>
 		public SharpHsqlDataStore(string database, string user, string password) {
-			_connectionString = BuildConnectionString(database, user, password);
+			ConnectionString = BuildConnectionString(database, user, password);
 		}
 
 		/// <summary>
@@ -131,7 +131,7 @@ namespace Retina.DataStore.SharpHsql {
 		/// </summary>
 		/// <returns></returns>
 		public override IDbConnection GetConnection() {
-			return new SharpHsqlConnection(_connectionString);
+			return new SharpHsqlConnection(ConnectionString);
 		}
 
 		/// <summary>
@@ -178,7 +178,10 @@ namespace Retina.DataStore.SharpHsql {
 					return true;
 				case DataStoreFeature.KeyPaging:
 					return true;
-				case DataStoreFeature.OutParameters:
+				case DataStoreFeature.OutputParameters:
+					return true;
+				// The persister appends SET @p = IDENTITY() and the timestamp SELECT to the INSERT.
+				case DataStoreFeature.BatchQueryExecution:
 					return true;
 				case DataStoreFeature.SchemaGeneration:
 					return true;
@@ -197,13 +200,17 @@ namespace Retina.DataStore.SharpHsql {
 					// These operators build a literal instead of a parameter, so parameterIndex is
 					// unused for them. A value O'Brien gives field LIKE ('%O''Brien%').
 					return field + " LIKE ('" + GetWilcard(dataType) + EscapeLiteral(value) + GetWilcard(dataType) + "')";
-				case CriteriaOperator.BeginsWith:
+				case CriteriaOperator.StartsWith:
 					return field + " LIKE ('" + EscapeLiteral(value) + GetWilcard(dataType) + "')";
 				case CriteriaOperator.NotContains:
 					// The parentheses make NOT apply to the whole LIKE expression.
 					return "NOT (" + field + " LIKE ('" + GetWilcard(dataType) + EscapeLiteral(value) + GetWilcard(dataType) + "'))";
-				case CriteriaOperator.NotBeginsWith:
+				case CriteriaOperator.NotStartsWith:
 					return "NOT (" + field + " LIKE ('" + EscapeLiteral(value) + GetWilcard(dataType) + "'))";
+				case CriteriaOperator.EndsWith:
+					return field + " LIKE ('" + GetWilcard(dataType) + EscapeLiteral(value) + "')";
+				case CriteriaOperator.NotEndsWith:
+					return "NOT (" + field + " LIKE ('" + GetWilcard(dataType) + EscapeLiteral(value) + "'))";
 				default:
 					return base.GetComparisonSql(field, columnName, dataType, value, op, parameterIndex);
 			}

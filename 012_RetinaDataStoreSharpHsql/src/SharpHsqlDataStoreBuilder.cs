@@ -119,7 +119,7 @@ namespace Retina.DataStore.SharpHsql {
 			// Build the raw table script...
 			StringBuilder fullScript = new StringBuilder();
 			if(isTableToBeDropped) {
-				fullScript.AppendFormat("DROP TABLE IF EXIST {0};\n", DataStore.GetQualifiedName(tableName));
+				fullScript.AppendFormat("DROP TABLE {0} IF EXISTS;\n", DataStore.GetQualifiedName(tableName));
 			}
 			fullScript.AppendFormat("CREATE CACHED TABLE {0} (", DataStore.GetQualifiedName(tableName));
 			// The first key column has no leading comma and every later column has one. columnDdls
@@ -186,12 +186,62 @@ namespace Retina.DataStore.SharpHsql {
 			colScript.Append(" NOT NULL");
 			// IDENTITY is added only when the datastore generates the value. Ids generated
 			// elsewhere get a plain column.
-			if (fieldDefn.IsIdentity && fieldDefn.IdGenerationLocation == IdentityGenerationLocation.DataStore) {
+			if (fieldDefn.IsIdentity && fieldDefn.IdGenerationLocation == IdentityGenerationLocation.Repository) {
 				colScript.Append(" IDENTITY");
 			}
 
 
 			return colScript.ToString();
+		}
+
+		/// <summary>
+		/// Returns the HSQLDB type of a column; long text and binary data take no length.
+		/// </summary>
+		/// <param name="storageType"></param>
+		/// <param name="storageLength"></param>
+		/// <returns></returns>
+		public override string GetColumnTypeDdl(BaseDataType storageType, ref int storageLength) {
+
+			switch(storageType.BaseTypeName) {
+				case "Boolean":
+					return "BIT";
+				case "Byte":
+					return "TINYINT";
+				case "Int16":
+					return "SMALLINT";
+				case "Int32":
+					return "INTEGER";
+				case "Int64":
+				case "TimeSpan":
+					return "BIGINT";
+				case "Single":
+					return "REAL";
+				case "Double":
+					return "DOUBLE";
+				case "Decimal":
+					return "DECIMAL";
+				case "Char":
+					return "CHAR";
+				case "String":
+					if(storageType.IsLongText) {
+						storageLength = 0;
+						return "LONGVARCHAR";
+					}
+					return "VARCHAR";
+				case "Guid":
+					storageLength = 0;
+					return "UNIQUEIDENTIFIER";
+				case "DateTime":
+				case "Timestamp":
+					return "TIMESTAMP";
+				case "Stream":
+				case "Object":
+				case "Byte[]":
+					storageLength = 0;
+					return "LONGVARBINARY";
+				default:
+					throw new Exception("Could not map " + storageType.BaseTypeName + " to a SharpHsql type");
+			}
 		}
 	}
 }

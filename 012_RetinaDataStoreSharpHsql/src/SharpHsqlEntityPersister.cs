@@ -94,7 +94,14 @@ namespace Retina.DataStore.SharpHsql {
 		/// <returns></returns>
 		public override string GetTimestampFunction() {
 			
-			return String.Empty;
+			return "CURRENT_TIMESTAMP";
+		}
+
+		/// <summary>
+		/// Binary columns are written with the row.
+		/// </summary>
+		public override void UploadBinaryColumnStream(System.IO.Stream data, Entity entity, FieldDefn fieldDefn, EntityStorageDefn entityDefn, ITxnContext txnContext) {
+			throw new NotSupportedException();
 		}
 
 		/// <summary>

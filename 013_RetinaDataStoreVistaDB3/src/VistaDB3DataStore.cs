@@ -12,6 +12,24 @@ namespace Retina.DataStore.VistaDB3
 	/// </summary>
 	public class VistaDB3DataStore : BaseDataStore
 	{
+		#region Constructors
+		/// <summary>
+		/// Initializes a new instance of the <see cref="VistaDB3DataStore"/> class.
+		/// </summary>
+		public VistaDB3DataStore()
+		{
+		}
+
+		/// <summary>
+		/// Initializes a new instance from configuration parameters ("database" and "Password").
+		/// </summary>
+		/// <param name="parameters">The parameters.</param>
+		public VistaDB3DataStore(NameValueCollection parameters)
+			: base(parameters)
+		{
+		}
+		#endregion
+
 		#region Create Methods
 		/// <summary>
 		/// Gets the builder.
@@ -100,8 +118,8 @@ namespace Retina.DataStore.VistaDB3
 		/// <returns></returns>
 		public override string GetWilcard(BaseDataType dataType)
 		{
-			// The same "%" wildcard is returned for every data type.
-			return "%";
+			// The same quoted '%' wildcard is returned for every data type.
+			return "'%'";
 		}
 		#endregion
 
@@ -133,6 +151,9 @@ namespace Retina.DataStore.VistaDB3
 					return true;
 				case DataStoreFeature.SpatialData:
 					return true;
+				// Timestamp columns are row versions that the database updates itself.
+				case DataStoreFeature.AutoUpdateTimeStampColumns:
+					return true;
 			}
 
 			// Features not listed above are reported as unsupported.
@@ -151,6 +172,16 @@ namespace Retina.DataStore.VistaDB3
 			// Each call returns a new, unopened connection built from the current connection
 			// string.
 			return new VistaDBConnection(ConnectionString);
+		}
+
+		/// <summary>
+		/// Gets a connection to another database file.
+		/// </summary>
+		/// <param name="database">The database file; none for a connection that only creates databases.</param>
+		/// <returns></returns>
+		public override IDbConnection GetConnection(string database)
+		{
+			return new VistaDBConnection(BuildConnectionString(database, null));
 		}
 
 		/// <summary>

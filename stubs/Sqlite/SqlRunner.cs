@@ -123,6 +123,7 @@ namespace Retina.Stubs.Sqlite
 			SqliteFunction.RegisterFunction(typeof(DateTimeBinaryFunction));
 			SqliteFunction.RegisterFunction(typeof(DbCountFunction));
 			SqliteFunction.RegisterFunction(typeof(DbtsFunction));
+			SqliteFunction.RegisterFunction(typeof(CurrentDateTimeFunction));
 		}
 
 		/// <summary>
@@ -574,6 +575,18 @@ namespace Retina.Stubs.Sqlite
 			DateTime now = DateTime.Now;
 			long value = ((long)(now.Date - new DateTime(1900, 1, 1)).TotalDays << 32) | (uint)Math.Round(now.TimeOfDay.TotalMilliseconds * 0.3);
 			return Values.BigEndian(value);
+		}
+	}
+
+	/// <summary>
+	/// CURRENT_DATETIME(): the local date and time to the tick, as a DateTime parameter is stored.
+	/// </summary>
+	[SqliteFunction(Name = "CURRENT_DATETIME", Arguments = 0, FuncType = FunctionType.Scalar)]
+	internal sealed class CurrentDateTimeFunction : SqliteFunction
+	{
+		public override object Invoke(object[] args)
+		{
+			return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture);
 		}
 	}
 

@@ -39,4 +39,24 @@ namespace Retina.Tests
 			return new CompactSqlDataStore(parameters);
 		}
 	}
+
+	public class SharpHsqlJobTests : EmbeddedJobTests
+	{
+		protected override IDataStore CreateStoreOnDatabase(string database)
+		{
+			NameValueCollection parameters = new NameValueCollection();
+			parameters.Add("Database", File(database, string.Empty));
+			return new Retina.DataStore.SharpHsql.SharpHsqlDataStore(parameters);
+		}
+	}
+
+	public class VistaDB3JobTests : EmbeddedJobTests
+	{
+		protected override IDataStore CreateStoreOnDatabase(string database)
+		{
+			NameValueCollection parameters = new NameValueCollection();
+			parameters.Add("database", File(database, ".vdb3"));
+			return new Retina.DataStore.VistaDB3.VistaDB3DataStore(parameters);
+		}
+	}
 }
