@@ -426,6 +426,18 @@ namespace Retina.Tests
 		}
 	}
 
+	/// <summary>
+	/// The jobs through the Enterprise broker, whose writes run in COM+ transactions (here System.Transactions,
+	/// through the stand-in in stubs/EnterpriseServices) that PostgreSQL connections enlist in.
+	/// </summary>
+	public class PostgreEnterpriseJobTests : PostgreJobTests
+	{
+		protected override IDataStoreBroker CreateBroker(IDataStore store)
+		{
+			return new Retina.DataStoreBrokers.Enterprise.DataStoreBroker(store);
+		}
+	}
+
 	public class MySqlJobTests : JobTests
 	{
 		protected override IDataStore CreateStore()
