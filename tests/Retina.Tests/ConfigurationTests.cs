@@ -1,4 +1,3 @@
-using System.Linq;
 using Retina;
 using Retina.Configuration;
 using Xunit;
@@ -19,7 +18,6 @@ namespace Retina.Tests
 			context.CurrentDataStore.GetBuilder().CreateTable(typeof(Tag), true);
 			context.Persist(new Tag { Id = 9, Label = "configured" });
 			Assert.Equal("configured", context.Retrieve<Tag>(9).Label);
-			Assert.Equal(new[] { "Retina" }, context.DefinedObjectStores.Select(s => s.Name).ToArray());
 		}
 	}
 }

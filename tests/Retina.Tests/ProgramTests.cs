@@ -58,29 +58,7 @@ namespace Retina.Tests
 		private static List<string> Click(Form form, string connection)
 		{
 			form.Controls["txtConnectionString"].Text = connection;
-			List<string> messages = new List<string>();
-			Timer closer = new Timer { Interval = 200 };
-			closer.Tick += delegate
-			{
-				List<Form> dialogs = new List<Form>();
-				foreach (Form open in Application.OpenForms)
-				{
-					if (open != form)
-					{
-						dialogs.Add(open);
-					}
-				}
-				foreach (Form dialog in dialogs)
-				{
-					FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-					messages.Add(text == null ? dialog.Text : (string)text.GetValue(dialog));
-					dialog.Close();
-				}
-			};
-			closer.Start();
-			((Button)form.Controls["Button1"]).PerformClick();
-			closer.Stop();
-			return messages;
+			return Dialogs.Run(form, ((Button)form.Controls["Button1"]).PerformClick);
 		}
 
 		private static int Count(string connection)

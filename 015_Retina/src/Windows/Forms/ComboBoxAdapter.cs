@@ -31,10 +31,11 @@ namespace Retina.Windows.Forms {
                     BindingFlags.Public |
                     BindingFlags.NonPublic;
                 // For each item, ValueMember is read first as a public property, then as a field
-                // of any visibility. The first item whose value equals dataValue is selected.
+                // of any visibility; with neither, the item itself is its value. The first item
+                // whose value equals dataValue is selected.
                 foreach (object item in cb.Items)
                 {
-                    object itemValue = cb.ValueMember;
+                    object itemValue = item;
                     Type itemType = item.GetType();
                     PropertyInfo pi = itemType.GetProperty(cb.ValueMember);
                     if (pi != null)
