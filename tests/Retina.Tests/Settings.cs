@@ -24,6 +24,14 @@ namespace Retina.Tests
 			return "Server=" + Get("RETINA_MSSQL_SERVER", "127.0.0.1,14333") + ";User ID=sa;Password=x;Initial Catalog=" + catalog;
 		}
 
+		/// <summary>
+		/// The example web site (examples/WebForms) behind the nginx that .ci/run starts.
+		/// </summary>
+		internal static string WebSite
+		{
+			get { return Get("RETINA_WEB_URL", "http://127.0.0.1:8089/"); }
+		}
+
 		internal static NameValueCollection MySql(string database)
 		{
 			NameValueCollection parameters = new NameValueCollection();

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Retina.DataStoreBrokers.Department;
+using Retina.Examples;
 using Retina.Examples.WinForms;
 using Retina.Windows.Forms;
 using Xunit;

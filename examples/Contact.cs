@@ -1,9 +1,9 @@
 using System;
 
-namespace Retina.Examples.WinForms
+namespace Retina.Examples
 {
 	/// <summary>
-	/// The entity the example edits: a contact with a name that must be given.
+	/// The entity the examples edit: a contact with a name that must be given.
 	/// </summary>
 	[Serializable]
 	[TypeStorage(TableName = "Contact", DefaultPersistencePolicy = PersistencePolicy.None)]
