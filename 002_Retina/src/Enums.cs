@@ -229,6 +229,21 @@ namespace Retina
 		IdentityValues,
 		GuidPrimaryKeys,
 		DatabaseConstraints,
-		SpatialData
+		SpatialData,
+		BatchCommands,
+		SupportsRunProc,
+		SupportsPersister,
+		UsersPasswordProtected,
+		MultipleDataReaders,
+		TableJoins,
+		OuterJoins,
+		Schemas,
+		ActiveTransactions,
+		Streams,
+		InferredPkSearchExpression,
+		InFunction,
+		SelectForUpdate,
+		PagedSearch,
+		FillFactor
 	}
 }

@@ -100,8 +100,8 @@ namespace Retina.DataStore.Access
         /// <returns>The current timestamp SQL.</returns>
         public override string GetTimestampFunction()
         {
-            // No SQL function is given for the current timestamp.
-            return string.Empty;
+            // Inserts and updates set the timestamp column to Jet's current date and time.
+            return "Now()";
         }
 
         /// <summary>Sets the native db type for the data parameter.</summary>

@@ -239,6 +239,10 @@ namespace Retina.DataStore.Oracle
 					return "NOT ("+field+ " LIKE (" + GetWilcard(dataType)+CONCAT+GetParameterText(columnName,parameterIndex)+CONCAT+GetWilcard(dataType)+"))";
 				case CriteriaOperator.NotStartsWith:
 					return "NOT ("+field+ " LIKE ("+GetParameterText(columnName, parameterIndex)+CONCAT+GetWilcard(dataType)+"))";
+				case CriteriaOperator.EndsWith:
+					return field+ " LIKE ("+GetWilcard(dataType)+CONCAT+GetParameterText(columnName, parameterIndex)+")";
+				case CriteriaOperator.NotEndsWith:
+					return "NOT ("+field+ " LIKE ("+GetWilcard(dataType)+CONCAT+GetParameterText(columnName, parameterIndex)+"))";
 				default:
 					return base.GetComparisonSql(field, columnName, dataType, value, op, parameterIndex);
 			}

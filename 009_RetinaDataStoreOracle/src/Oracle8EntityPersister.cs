@@ -100,7 +100,8 @@ namespace Retina.DataStore.Oracle
 
 		public override string GetTimestampFunction()
 		{
-			return string.Empty;
+			// Oracle 8 has no TIMESTAMP: the column is a DATE, set to the database's time.
+			return "SYSDATE";
 		}
 
 		public override void SetParameterDataType(System.Data.IDbDataParameter param, BaseDataType dataType, object data)
@@ -336,7 +337,7 @@ namespace Retina.DataStore.Oracle
 					// With multiple inheritance, each column belongs to the table of the type that
 					// declares it. Every ancestor table is then added to FROM and tied to this
 					// table by equal key columns.
-					if(entityDef.Inheritance == EntityInheritance.Multiple)
+					if(entityDef.Inheritance == EntityInheritance.OneTablePerType)
 					{
 						tableName = EntityDefnCache.Get(columns[i].DeclaringType, true).TableName;
 					}
@@ -347,7 +348,7 @@ namespace Retina.DataStore.Oracle
 				sb.Append(dataStore.GetQualifiedName(table));
 
 				// handle multiple inheritance
-				if(entityDef.Inheritance == EntityInheritance.Multiple)
+				if(entityDef.Inheritance == EntityInheritance.OneTablePerType)
 				{
 					for(EntityStorageDefn parentDef = entityDef.ParentEntityStorageDefn; parentDef != null; parentDef = parentDef.ParentEntityStorageDefn)
 					{
@@ -458,7 +459,7 @@ namespace Retina.DataStore.Oracle
 						selectBuilder.Append(", ");
 
 						string tableName = table;
-						if(entityDef.Inheritance == EntityInheritance.Multiple)
+						if(entityDef.Inheritance == EntityInheritance.OneTablePerType)
 						{
 							tableName = EntityDefnCache.Get(field.DeclaringType, true).TableName;
 						}
@@ -470,7 +471,7 @@ namespace Retina.DataStore.Oracle
 				selectBuilder.AppendFormat(" FROM {0} ", dataStore.GetQualifiedName(table));
 			
 				// handle multiple inheritance
-				if(!keysOnly && entityDef.Inheritance == EntityInheritance.Multiple)
+				if(!keysOnly && entityDef.Inheritance == EntityInheritance.OneTablePerType)
 				{
 					for(EntityStorageDefn parentDef = entityDef.ParentEntityStorageDefn; parentDef != null; parentDef = parentDef.ParentEntityStorageDefn)
 					{
@@ -541,7 +542,7 @@ namespace Retina.DataStore.Oracle
 				selectBuilder.AppendFormat(" FROM {0} ", dataStore.GetQualifiedName(table));
 			
 				// handle multiple inheritance
-				if(entityDef.Inheritance == EntityInheritance.Multiple)
+				if(entityDef.Inheritance == EntityInheritance.OneTablePerType)
 				{
 					for(EntityStorageDefn parentDef = entityDef.ParentEntityStorageDefn; parentDef != null; parentDef = parentDef.ParentEntityStorageDefn)
 					{
@@ -632,7 +633,7 @@ namespace Retina.DataStore.Oracle
 				sb.Append(dataStore.GetQualifiedName(childCollectionDefn.ChildTableName));
 		
 				// handle multiple inheritance
-				if(defn.Inheritance == EntityInheritance.Multiple)
+				if(defn.Inheritance == EntityInheritance.OneTablePerType)
 				{
 					for(EntityStorageDefn parentDef = defn.ParentEntityStorageDefn; parentDef != null; parentDef = parentDef.ParentEntityStorageDefn)
 					{

@@ -217,17 +217,19 @@ namespace Retina.DataStore.Oracle
 					// ('%' || :Name0 || '%').
 					return field + " LIKE (" + this.GetWilcard(dataType) + CONCAT + this.GetParameterText(columnName, parameterIndex) + 
 						CONCAT + this.GetWilcard(dataType) + ")";
-				// No StartsWith case here; that operator and all others fall through to the base
-				// implementation.
+				case CriteriaOperator.StartsWith:
+					return field + " LIKE (" + this.GetParameterText(columnName, parameterIndex) + CONCAT + this.GetWilcard(dataType) + ")";
+				case CriteriaOperator.NotStartsWith:
+					return "NOT (" + field + " LIKE (" + this.GetParameterText(columnName, parameterIndex) + CONCAT + this.GetWilcard(dataType) + "))";
 				case CriteriaOperator.EndsWith:
-					return field + " LIKE (" + this.GetParameterText(columnName, parameterIndex) + 
-						CONCAT + this.GetWilcard(dataType) + ")";
+					return field + " LIKE (" + this.GetWilcard(dataType) + CONCAT + 
+						this.GetParameterText(columnName, parameterIndex) + ")";
 				case CriteriaOperator.NotContains:
 					return "NOT (" + field + " LIKE (" + this.GetWilcard(dataType) + CONCAT + 
 						this.GetParameterText(columnName, parameterIndex) + CONCAT + this.GetWilcard(dataType) + "))";
 				case CriteriaOperator.NotEndsWith:
-					return "NOT (" + field + " LIKE (" + this.GetParameterText(columnName, parameterIndex) + 
-						CONCAT + this.GetWilcard(dataType) + "))";
+					return "NOT (" + field + " LIKE (" + this.GetWilcard(dataType) + CONCAT + 
+						this.GetParameterText(columnName, parameterIndex) + "))";
 				default:
 					return base.GetComparisonSql(field, columnName, dataType, value, op, parameterIndex);
 			}

@@ -308,7 +308,7 @@ namespace Retina.DataStore.Oracle
 				case "Object":
 				case "Byte[]":
 					storageLength = 0;
-					return "RAW";
+					return "LONG RAW";
 				case "Timestamp":
 					// The database fills the value on insert; GetTimestampSelectString reads it
 					// back afterwards.

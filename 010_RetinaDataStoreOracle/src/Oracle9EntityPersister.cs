@@ -91,9 +91,8 @@ namespace Retina.DataStore.Oracle
 
 		public override string GetTimestampFunction()
 		{
-			// Empty because the column default SYSTIMESTAMP sets the value, not a SQL function in
-			// the statement.
-			return String.Empty;
+			// Inserts and updates set the timestamp column to the database's time.
+			return "SYSTIMESTAMP";
 		}
 
 		public override void SetParameterDataType(IDbDataParameter param, BaseDataType dataType, object data)
