@@ -2416,8 +2416,9 @@ namespace Retina
 
                     // Zero affected rows on an update means the key or version check matched
                     // nothing, so another writer changed the row. On an insert it means the row
-                    // was not saved.
-                    if (reader.RecordsAffected < 1)
+                    // was not saved. A count the provider can't give (-1, as for a procedure
+                    // called through a SELECT) is no such report.
+                    if (reader.RecordsAffected == 0)
                     {
                         if (entity.IsNew)
                         {
@@ -2492,7 +2493,7 @@ namespace Retina
 
                     rowsAffected = cmd.ExecuteNonQuery();
 
-                    if (rowsAffected < 1)
+                    if (rowsAffected == 0)
                     {
                         if (entity.IsNew)
                         {
@@ -2619,7 +2620,7 @@ namespace Retina
             {
                 rowsAffected = cmd.ExecuteNonQuery();
 
-                if (rowsAffected < 1)
+                if (rowsAffected == 0)
                 {
                     if (entity.IsNew)
                     {

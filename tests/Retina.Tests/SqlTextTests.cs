@@ -107,5 +107,26 @@ namespace Retina.Tests
 			Assert.Equal("INSERT INTO [Note] ( [Id], [Text], [Timestamp] )  VALUES ( @Id0, @Text1, Now() )", Sql(store, typeof(Note), "GetInsertCommand"));
 			Assert.Equal("[Customer].[Name] LIKE ('%' + @Name0)", Matches(store, CriteriaOperator.EndsWith));
 		}
+	
+		[Fact]
+		public void StoredProcedurePersistersCallTheTablesProcedures()
+		{
+			RecordedOracle9DataStore oracle = new RecordedOracle9DataStore(OracleParameters());
+			oracle.SetPersister(new Retina.DataStore.Oracle.Oracle9EntityPersisterSP(new NameValueCollection()));
+			RecordedAccessDataStore access = new RecordedAccessDataStore(new NameValueCollection { { "Database", "retina.mdb" } });
+			access.SetPersister(new Retina.DataStore.Access.AccessEntityPersisterSP(new NameValueCollection()));
+			foreach (IDataStore store in new IDataStore[] { oracle, access })
+			{
+				BaseEntityPersister persister = (BaseEntityPersister)store.GetPersister();
+				EntityStorageDefn defn = EntityDefnCache.Get(typeof(Customer));
+				IDbCommand insert = persister.GetInsertCommand(store, defn);
+				Assert.Equal(CommandType.StoredProcedure, insert.CommandType);
+				Assert.Equal(store.GetQualifiedName("Customer_Insert"), insert.CommandText);
+				Assert.Equal(new[] { "Id0", "Name1", "City2", "Active3", "Since4", "Credit5" }, insert.Parameters.Cast<IDataParameter>().Select(p => p.ParameterName.TrimStart(':', '@')));
+				Assert.Equal(store.GetQualifiedName("Customer_Select"), persister.GetSelectCommand(store, defn).CommandText);
+				Assert.Equal(store.GetQualifiedName("Customer_Update"), Sql(store, typeof(Customer), "GetUpdateCommand"));
+				Assert.Equal(store.GetQualifiedName("Customer_Delete"), Sql(store, typeof(Customer), "GetDeleteCommand"));
+			}
+		}
 	}
 }
