@@ -91,13 +91,7 @@ namespace Retina.DataStore.VistaDB3
 		/// </summary>
 		protected override string GetColumnDdl(string tableName, FieldDefn fieldDefn)
 		{
-			int length = fieldDefn.DataType.StorageLength;
-			StringBuilder ddl = new StringBuilder();
-			ddl.AppendFormat("{0} {1}", DataStore.GetQualifiedName(fieldDefn.ColumnName), GetColumnTypeDdl(fieldDefn.DataType, ref length));
-			if (length > 0)
-				ddl.AppendFormat(" ({0})", length);
-			ddl.Append(fieldDefn.DataType.IsNullable ? " NULL" : " NOT NULL");
-			return ddl.ToString();
+			return GetColumnTypedDdl(fieldDefn) + (fieldDefn.DataType.IsNullable ? " NULL" : " NOT NULL");
 		}
 
 		/// <summary>
@@ -106,15 +100,20 @@ namespace Retina.DataStore.VistaDB3
 		protected override string GetPkColumnDdl(string tableName, FieldDefn fieldDefn)
 		{
 			_pks.Add(fieldDefn.ColumnName);
-			int length = fieldDefn.DataType.StorageLength;
-			StringBuilder ddl = new StringBuilder();
-			ddl.AppendFormat("{0} {1}", DataStore.GetQualifiedName(fieldDefn.ColumnName), GetColumnTypeDdl(fieldDefn.DataType, ref length));
-			if (length > 0)
-				ddl.AppendFormat(" ({0})", length);
-			ddl.Append(" NOT NULL");
+			string ddl = GetColumnTypedDdl(fieldDefn) + " NOT NULL";
 			if (fieldDefn.IsIdentity && fieldDefn.IdGenerationLocation == IdentityGenerationLocation.Repository && !(fieldDefn.DataType is GuidDataType))
-				ddl.Append(" IDENTITY (1, 1)");
-			return ddl.ToString();
+				ddl += " IDENTITY (1, 1)";
+			return ddl;
+		}
+
+		/// <summary>
+		/// The column's name and type, with the length where the type keeps one.
+		/// </summary>
+		private string GetColumnTypedDdl(FieldDefn fieldDefn)
+		{
+			int length = fieldDefn.DataType.StorageLength;
+			string type = GetColumnTypeDdl(fieldDefn.DataType, ref length);
+			return DataStore.GetQualifiedName(fieldDefn.ColumnName) + " " + type + (length > 0 ? " (" + length + ")" : "");
 		}
 
 		/// <summary>

@@ -34,23 +34,25 @@ namespace Retina.Tests
 
 		internal static NameValueCollection MySql(string database)
 		{
-			NameValueCollection parameters = new NameValueCollection();
-			parameters.Add("Server", Get("RETINA_MY_HOST", "127.0.0.1"));
-			parameters.Add("Port", Get("RETINA_MY_PORT", "13306"));
-			parameters.Add("Database", database ?? Get("RETINA_MY_DATABASE", "retina"));
-			parameters.Add("User", Get("RETINA_MY_USER", "retina"));
-			parameters.Add("Password", Get("RETINA_MY_PASSWORD", "retina"));
-			return parameters;
+			return Server("RETINA_MY_", "13306", database);
 		}
 
 		internal static NameValueCollection Postgre(string database)
 		{
+			return Server("RETINA_PG_", "15432", database);
+		}
+
+		/// <summary>
+		/// A database server's parameters, read from the environment variables with the prefix.
+		/// </summary>
+		private static NameValueCollection Server(string prefix, string port, string database)
+		{
 			NameValueCollection parameters = new NameValueCollection();
-			parameters.Add("Server", Get("RETINA_PG_HOST", "127.0.0.1"));
-			parameters.Add("Port", Get("RETINA_PG_PORT", "15432"));
-			parameters.Add("Database", database ?? Get("RETINA_PG_DATABASE", "retina"));
-			parameters.Add("User", Get("RETINA_PG_USER", "retina"));
-			parameters.Add("Password", Get("RETINA_PG_PASSWORD", "retina"));
+			parameters.Add("Server", Get(prefix + "HOST", "127.0.0.1"));
+			parameters.Add("Port", Get(prefix + "PORT", port));
+			parameters.Add("Database", database ?? Get(prefix + "DATABASE", "retina"));
+			parameters.Add("User", Get(prefix + "USER", "retina"));
+			parameters.Add("Password", Get(prefix + "PASSWORD", "retina"));
 			return parameters;
 		}
 	}
