@@ -47,6 +47,9 @@ namespace Retina.Designer
 				// which case UpdateCompartments does nothing.
 				ICollection elements = GetModelClassForClassShapePropertiesFromLastLink((ClassHasProperty)e.ModelElement);
 				UpdateCompartments(elements, typeof(ClassShape), "Properties", repaintOnly);
+				// The model's subscribers hear of the property added to one of its classes.
+				foreach (ModelClass modelClass in elements)
+					if (modelClass.Model != null) modelClass.Model.OnModelPropertyAdded(e);
 			}
 		}
 		/// <summary>
@@ -137,6 +140,8 @@ namespace Retina.Designer
 			{
 				ICollection elements = CompartmentItemAddRule.GetModelClassForClassShapePropertiesFromLastLink((ClassHasProperty)e.ModelElement);
 				CompartmentItemAddRule.UpdateCompartments(elements, typeof(ClassShape), "Properties", repaintOnly);
+				foreach (ModelClass modelClass in elements)
+					if (modelClass.Model != null) modelClass.Model.OnModelPropertyDeleted(e);
 			}
 		}
 	}
@@ -165,6 +170,10 @@ namespace Retina.Designer
 			{
 				throw new ArgumentNullException("e");
 			}
+			// Any change of a property reaches the model's subscribers.
+			if (e.ModelElement is ModelProperty)
+				foreach (ModelClass modelClass in CompartmentItemAddRule.GetModelClassForClassShapeProperties((ModelProperty)e.ModelElement))
+					if (modelClass.Model != null) modelClass.Model.OnModelPropertyChanged(e);
 			// Only renames of a property refresh the compartment. Changes to any other domain
 			// property are ignored.
 			if (e.ModelElement is ModelProperty && e.DomainProperty.Id == NamedElement.NameDomainPropertyId)

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using Microsoft.VisualStudio.Modeling.Design;
 
 namespace Retina.Designer
 {

@@ -16,7 +16,6 @@ namespace Retina.Designer
 	/// Domain class: Model.
 	/// </summary>
 	[ValidationStateAttribute(ValidationState.Enabled)]
-	[ValidationStateAttribute(ValidationState.Enabled)]
 	[DescriptionResourceAttribute(@"Retina.Designer.Model.Description", typeof(global::Retina.Designer.RetinaDesignerDomainModel), @"Retina.Designer.GeneratedCode.DomainModelResx")]
 	[DisplayNameResourceAttribute(@"Retina.Designer.Model.DisplayName", typeof(global::Retina.Designer.RetinaDesignerDomainModel), @"Retina.Designer.GeneratedCode.DomainModelResx")]
 	[CLSCompliant(true)]

@@ -4,7 +4,6 @@ namespace Retina.Designer
 	using System.ComponentModel;
 	using Microsoft.VisualStudio.Modeling;
 	using Microsoft.VisualStudio.Modeling.Diagrams;
-	using Microsoft.VisualStudio.Modeling.Shell;
 
 	/// <summary>
 	/// RetinaDesignerSerializationBehavior serialization behavior.
