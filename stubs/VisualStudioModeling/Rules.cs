@@ -119,7 +119,8 @@ namespace Microsoft.VisualStudio.Modeling
 			public RuleOnAttribute On;
 		}
 
-		private readonly List<Registration> registrations = new List<Registration>();
+		/// <summary>In priority order (lowest first), kept so as rules are registered.</summary>
+		private List<Registration> registrations = new List<Registration>();
 		private readonly HashSet<Type> enabled = new HashSet<Type>();
 
 		internal void Add(Type ruleType)
@@ -130,6 +131,7 @@ namespace Microsoft.VisualStudio.Modeling
 				registrations.Add(new Registration { Rule = rule, On = on });
 				if (!on.InitiallyDisabled) enabled.Add(ruleType);
 			}
+			registrations = registrations.OrderBy(r => r.On.Priority).ToList();
 		}
 
 		public void EnableRule(Type ruleType) { enabled.Add(ruleType); }
@@ -139,7 +141,7 @@ namespace Microsoft.VisualStudio.Modeling
 			RolePlayerChangedEventArgs rolePlayerChange = e as RolePlayerChangedEventArgs;
 			ModelElement subject = rolePlayerChange != null ? rolePlayerChange.ElementLink : ((ElementEventArgs)e).ModelElement;
 			HashSet<Rule> fired = new HashSet<Rule>();
-			foreach (Registration r in registrations.OrderBy(r => r.On.Priority).ToList())
+			foreach (Registration r in registrations)
 			{
 				if (!enabled.Contains(r.Rule.GetType()) || !r.On.TypeRuleOn.IsInstanceOfType(subject) || !fired.Add(r.Rule)) continue;
 				if (e is ElementAddedEventArgs && r.Rule is AddRule) ((AddRule)r.Rule).ElementAdded((ElementAddedEventArgs)e);
