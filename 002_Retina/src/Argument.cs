@@ -129,9 +129,9 @@ namespace Retina {
         #region ICloneable Members
 
         /// <summary>
-        /// Function and unknown types give null, and so does ArgumentType.AggregateFunction. Clone
-        /// builds a plain Argument, so FieldArgument and AggregateFunction lose their subclass
-        /// data, and a cloned Field argument has no Name or DataType.
+        /// Function and unknown types give null, and so does ArgumentType.AggregateFunction here;
+        /// AggregateFunction overrides Clone. Clone builds a plain Argument, so FieldArgument loses
+        /// its subclass data, and a cloned Field argument has no Name or DataType.
         /// </summary>
         public virtual Argument Clone() {
             switch(type) {
@@ -155,7 +155,7 @@ namespace Retina {
         public override string ToString() {
             switch(type) {
                 case ArgumentType.Field:
-                    // Throws if Field is null, as with FieldArgument(string), which never sets it.
+                    // Throws if Field is null; FieldArgument falls back to its FieldName instead.
                     return field.ColumnName;
                 case ArgumentType.Value:
                     // Throws NullReferenceException for a null value.
@@ -191,10 +191,17 @@ namespace Retina {
         }
 
         public string FieldName {set;get; }
+
+        public override string ToString() {
+            if (Field == null && Type == ArgumentType.Field) {
+                return FieldName;
+            }
+            return base.ToString();
+        }
     }
 
     /// <summary>
-    /// Its Type is AggregateFunction, which Clone does not handle, so Clone returns null.
+    /// Its Type is AggregateFunction, which the base Clone does not handle, so it overrides Clone.
     /// </summary>
     public sealed class AggregateFunction : FieldArgument {
         public AggregateFunction(string fieldName, AggregateFunctionType type)
@@ -203,6 +210,12 @@ namespace Retina {
         }
 
         public AggregateFunctionType AggregateFunctionType {set;get; }
+
+        public override Argument Clone() {
+            AggregateFunction copy = new AggregateFunction(FieldName, AggregateFunctionType);
+            copy.Field = Field;
+            return copy;
+        }
     }
 
     internal class ArgumentCollection : List<Argument>, ICloneable {
