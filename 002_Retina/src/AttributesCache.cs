@@ -27,19 +27,25 @@ namespace Retina
 		{
 			string cacheKey = String.Format("{0}.{1}.{2}", member.DeclaringType.FullName, member.Name, attributeType.FullName);
 
-			if (!AttributesCache.MemberTypeAttributesCache.ContainsKey(cacheKey))
-				AttributesCache.MemberTypeAttributesCache.Add(cacheKey, Attribute.GetCustomAttributes(member, attributeType));
-			return AttributesCache.MemberTypeAttributesCache[cacheKey];
+			lock (AttributesCache.MemberTypeAttributesCache)
+			{
+				if (!AttributesCache.MemberTypeAttributesCache.ContainsKey(cacheKey))
+					AttributesCache.MemberTypeAttributesCache.Add(cacheKey, Attribute.GetCustomAttributes(member, attributeType));
+				return AttributesCache.MemberTypeAttributesCache[cacheKey];
+			}
 		}
 		public static T[] GetAttributes<T>(MemberInfo member) where T : Attribute
 		{
 			string cacheKey = String.Format("{0}.{1}.{2}", member.DeclaringType.FullName, member.Name, typeof(T).FullName);
 
-			if (!AttributesCache.MemberTypeAttributesCache.ContainsKey(cacheKey))
-				AttributesCache.MemberTypeAttributesCache.Add(cacheKey, Attribute.GetCustomAttributes(member, typeof(T)));
-			// The cast relies on Attribute.GetCustomAttributes returning an array typed to the
-			// requested attribute type, so an empty result still casts.
-			return (T[])AttributesCache.MemberTypeAttributesCache[cacheKey];
+			lock (AttributesCache.MemberTypeAttributesCache)
+			{
+				if (!AttributesCache.MemberTypeAttributesCache.ContainsKey(cacheKey))
+					AttributesCache.MemberTypeAttributesCache.Add(cacheKey, Attribute.GetCustomAttributes(member, typeof(T)));
+				// The cast relies on Attribute.GetCustomAttributes returning an array typed to the
+				// requested attribute type, so an empty result still casts.
+				return (T[])AttributesCache.MemberTypeAttributesCache[cacheKey];
+			}
 		}
 		public static T GetAttribute<T>(MemberInfo member) where T :Attribute
 		{
