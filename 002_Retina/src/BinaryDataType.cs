@@ -52,7 +52,7 @@ namespace Retina {
 				return false;
 			}
 			if (data == null) {
-				return true;
+				return false;
 			}
 			return minLength <= data.Length && data.Length <= maxLength;
 		}
