@@ -64,10 +64,9 @@ namespace Retina.Caching
 
 		public override string ToString()
 		{
-			// Cache keys are built from this string, which uses the type's short name and the
-			// hash. Two different entities whose names and hashes coincide would share one cache
-			// slot.
-			return this._type.Name + "#" + this._hash.ToString();
+			// Cache keys are built from this string, which uses the type's full name, the key
+			// name and the id, so different entities and collections get distinct cache slots.
+			return this._type.FullName + "#" + this._name + "#" + this._id.ToString();
 		}
 	}
 }
