@@ -69,9 +69,9 @@ namespace Retina.Caching
 			lock (SyncLock)
 			{
 				key = new EntityKey(entityType, IdentityMap.NormalizeId(id)).ToString();
-				// NotRemovable keeps items from being dropped under memory pressure; they still
+				// Normal priority lets items be dropped under memory pressure; they also
 				// leave on expiry or an explicit remove.
-				entityStorage.Insert(key, value, null, absoluteExpiration, slidingExpiration, CacheItemPriority.NotRemovable, CacheItemRemoved);
+				entityStorage.Insert(key, value, null, absoluteExpiration, slidingExpiration, CacheItemPriority.Normal, CacheItemRemoved);
 			}
 		}
         public override void SetCollection(ChildCollectionDefn defn, object id, Dictionary<object, Type> value)
@@ -92,7 +92,7 @@ namespace Retina.Caching
             lock (SyncLock)
             {
                 key = new EntityKey(defn.ParentMember.DeclaringType, IdentityMap.NormalizeId(id), defn.ParentMember.Name).ToString();
-                entityStorage.Insert(key, value, null, absoluteExpiration, slidingExpiration, CacheItemPriority.NotRemovable, CacheItemRemoved);
+                entityStorage.Insert(key, value, null, absoluteExpiration, slidingExpiration, CacheItemPriority.Normal, CacheItemRemoved);
             }
         }
 		#endregion
