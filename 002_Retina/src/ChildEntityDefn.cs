@@ -158,8 +158,7 @@ namespace Retina
 
 		/// <summary>
 		/// Only the first matching entry has its keys removed. Positions after the removed item
-		/// shift down while the maps keep the old positions, so index-based key lookups can become
-		/// stale.
+		/// shift down and the maps are moved down with them.
 		/// </summary>
 		public override void Remove(object obj)
 		{
@@ -173,7 +172,11 @@ namespace Retina
 					_keys.Remove(i);
 					_indexes.Remove(key);
 				}
-				base.Remove(obj);
+				if (i != -1)
+				{
+					base.RemoveAt(i);
+					ShiftKeys(i);
+				}
 			}
 			else
 			{
@@ -194,6 +197,21 @@ namespace Retina
 				_indexes.Remove(key);
 			}
 			base.RemoveAt(index);
+			ShiftKeys(index);
+		}
+
+		private void ShiftKeys(int index)
+		{
+			for (int j = index + 1; j <= base.Count; j++)
+			{
+				object key = _keys[j];
+				_keys.Remove(j);
+				if (key != null)
+				{
+					_keys[j - 1] = key;
+					_indexes[key] = j - 1;
+				}
+			}
 		}
 
 		/// <summary>
@@ -373,7 +391,11 @@ namespace Retina
 				_keys.Remove(i);
 				_indexes.Remove(key);
 			}
-			base.Remove(obj);
+			if (i != -1)
+			{
+				base.RemoveAt(i);
+				ShiftKeys(i);
+			}
 		}
 
 		public override void RemoveAt(int index)
@@ -385,6 +407,21 @@ namespace Retina
 				_indexes.Remove(key);
 			}
 			base.RemoveAt(index);
+			ShiftKeys(index);
+		}
+
+		private void ShiftKeys(int index)
+		{
+			for (int j = index + 1; j <= base.Count; j++)
+			{
+				object key = _keys[j];
+				_keys.Remove(j);
+				if (key != null)
+				{
+					_keys[j - 1] = key;
+					_indexes[key] = j - 1;
+				}
+			}
 		}
 
 		public override void RemoveRange(int index, int count)
