@@ -95,9 +95,10 @@ namespace Retina
 		public override Criteria Clone()
 		{
 			// Nodes are copied through CriteriaCollection.Clone, which clones each node; isJoin is
-			// not copied and is recomputed from the nodes when IsJoin is read.
+			// copied so the copy emits the same joins.
 			Conjunction c = new Conjunction(EntityType, Name, op);
 			c.nodes = nodes.Clone();
+			c.isJoin = isJoin;
 			return c;
 		}
 		[EditorBrowsable(EditorBrowsableState.Never)]
