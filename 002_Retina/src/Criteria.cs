@@ -47,7 +47,6 @@ namespace Retina
 		private OrderByCollection orderBy;
 		private string name;
 
-		private static string[] _stringOps;
 		private static string[] _stringFunc;
 
 		private static string[] _separators;
@@ -319,14 +318,12 @@ namespace Retina
 			if (expression.Length == 0) return null;
 
 
-			// The operator strings are cached from the first data store that reaches here and
-			// reused for every later call, whatever store is passed.
-			if (_stringOps == null)
+			// The operator strings are built from the data store passed to this call.
+			string[] stringOps = new string[_operators.Length];
 			{
-				_stringOps = new string[_operators.Length];
 				for (int i = 0; i < _operators.Length; i++)
 				{
-					_stringOps[i] = dataStore.ComparisonOperatorToString(_operators[i]);
+					stringOps[i] = dataStore.ComparisonOperatorToString(_operators[i]);
 				}
 			}
 
@@ -334,7 +331,7 @@ namespace Retina
 			int operatorIndex;
 			// The earliest match wins. At equal positions the longer operator string wins, so a
 			// two-character operator is not cut down to its first character.
-			opPos = IndexOfAnyString(expression, _stringOps, out operatorIndex);
+			opPos = IndexOfAnyString(expression, stringOps, out operatorIndex);
 			
 			if (opPos < 0) 
 			{
@@ -345,7 +342,7 @@ namespace Retina
 			Argument leftArg = ParseArgument(entityType, expression.Substring(0, opPos));
 			
 			// the operator
-			string stringOp = _stringOps[operatorIndex];
+			string stringOp = stringOps[operatorIndex];
 
 			// right of op
 			Argument rightArg = ParseArgument(entityType, expression.Substring(opPos + stringOp.Length));
