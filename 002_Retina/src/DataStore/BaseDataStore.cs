@@ -4,6 +4,7 @@ namespace Retina.DataStore
 	using System.Collections;
 	using System.Collections.Specialized;
 	using System.Data;
+	using System.Globalization;
 	using System.Text;
 
 	/// <summary>
@@ -600,7 +601,7 @@ namespace Retina.DataStore
 				case "UInt32":
 				case "UInt64":
 				case "Byte":
-					return value.ToString();
+					return Convert.ToString(value, CultureInfo.InvariantCulture);
 				default:
 					return string.Format("'{0}'", value.ToString().Replace("'", "''"));
 			}
@@ -712,6 +713,10 @@ namespace Retina.DataStore
 						// Cast it and let the caller worry about it.
 						valueText = value.ToString();
 					}
+					if (value is ICollection && ((ICollection)value).Count == 0)
+					{
+						return "1 = 0";
+					}
 					return field + " IN (" + valueText + ")";
 				}
 				case CriteriaOperator.NotIn:
@@ -736,6 +741,10 @@ namespace Retina.DataStore
 					{
 						// Cast it and let the caller worry about it.
 						valueText = value.ToString();
+					}
+					if (value is ICollection && ((ICollection)value).Count == 0)
+					{
+						return "1 = 1";
 					}
 					return field + " NOT IN (" + valueText + ")";
 				}
