@@ -12,6 +12,8 @@ namespace Retina.DataStoreBrokers.Enterprise
 	/// </summary>
 	internal sealed class Reader : IDisposable
 	{
+		private bool disposed = false;
+
 		/// <summary>
 		/// Enters a COM+ service domain for the calling thread; every public method runs inside it
 		/// until Dispose leaves it.
@@ -417,12 +419,13 @@ namespace Retina.DataStoreBrokers.Enterprise
 
 		internal void Dispose(bool disposing) 
 		{
-			// The domain is left only while a transaction is active.
-			if (ContextUtil.IsInTransaction) 
+			// The domain is left only on deterministic disposal, from the thread that entered it.
+			if (!disposed && disposing) 
 			{
 				// Leave the Service Domain
 				ServiceDomain.Leave();
 			}
+			disposed = true;
 		}
 	}
 }
