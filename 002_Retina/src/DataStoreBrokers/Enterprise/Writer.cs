@@ -18,6 +18,8 @@ namespace Retina.DataStoreBrokers.Enterprise
 
         private const int DefaultTransactionTimeout = 0;
 
+        private bool disposed = false;
+
         /// <summary>
         /// Create a new instance of the Writer class
         /// </summary>
@@ -254,11 +256,12 @@ namespace Retina.DataStoreBrokers.Enterprise
 
 		internal void Dispose(bool disposing) 
 		{
-			if (ContextUtil.IsInTransaction) 
+			if (!disposed && ContextUtil.IsInTransaction) 
 			{
 				// Leave the Service Domain
 				ServiceDomain.Leave();
 			}
+			disposed = true;
 		}
     }
 }
