@@ -388,6 +388,25 @@ namespace Retina.DataStoreBrokers
 								Delete(txnContext, appContext, fetcher.PersistentClass,
 								       fetcher.Identifier);
 							}
+							else
+							{
+								childEntity = fetcher.GetImplementation() as Entity;
+								bool isKeyNullified = false;
+								int index = 0;
+								foreach (FieldDefn parentFieldDefn in childCollectionDefn.ParentKeyFieldDefns)
+								{
+									if(childCollectionDefn.ChildKeyFieldDefns[index].DataType.IsNullable)
+									{
+										childCollectionDefn.ChildKeyFieldDefns[index].Member.SetValue(childEntity, null);
+										isKeyNullified = true;
+									}
+									index++;
+								}
+								if (isKeyNullified)
+								{
+									Persist(txnContext, appContext, childEntity);
+								}
+							}
 						}
 						else if(childCollectionDefn.IsManyToMany)
 						{
