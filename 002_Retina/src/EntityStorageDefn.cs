@@ -174,10 +174,9 @@ namespace Retina {
                                         }
                                         break;
                                     case PersistencePolicy.PrivateProtectedFields:
-                                        // PrivateProtectedFields needs both flags at once, so
-                                        // fields that are only private or only protected are
-                                        // skipped.
-                                        if (!fi.IsPrivate || !fi.IsFamily) {
+                                        // PrivateProtectedFields takes fields that are private or
+                                        // protected, so fields that are neither are skipped.
+                                        if (!fi.IsPrivate && !fi.IsFamily) {
                                             continue;
                                         }
                                         break;
@@ -587,7 +586,7 @@ namespace Retina {
                 if (!typeList.Contains(ced.ChildType)) {
                     typeList.Add(ced.ChildType);
                     EntityStorageDefn esd = EntityDefnCache.Get(ced.ChildType);
-                    if (esd.HasChildJoins(typeList)) {
+                    if (esd._hasChildJoins || esd.HasChildJoins(typeList)) {
                         _hasChildJoins = true;
                         return true;
                     }
@@ -616,7 +615,7 @@ namespace Retina {
                 if (!typeList.Contains(ccd.ChildType)) {
                     typeList.Add(ccd.ChildType);
                     EntityStorageDefn esd = EntityDefnCache.Get(ccd.ChildType);
-                    if (esd.HasCollectionJoins(typeList)) {
+                    if (esd._hasCollectionJoins || esd.HasCollectionJoins(typeList)) {
                         _hasCollectionJoins = true;
                         return true;
                     }
@@ -885,9 +884,8 @@ namespace Retina {
                                 }
                                 txnContext.DataStore.GetPersister().RetrieveChildEntities(txnContext, identityMap, childEsd, childEntity, maxDepth, currentDepth);
                                 txnContext.DataStore.GetPersister().RetrieveChildCollections(txnContext, identityMap, childEsd, childEntity, maxDepth, currentDepth);
-                                // The parent member is assigned only when the child is new to the
-                                // identity map. A child found in the map is not attached to this
-                                // parent here.
+                                // The parent member is assigned here for a new child, and again
+                                // below for a child that was already in the identity map.
                                 childDefn.ParentMember.SetValue(parent, childEntity);
                                 
                                 identityMap.AddItem(childDefn.ChildType, keyValue, childEntity);
@@ -902,6 +900,7 @@ namespace Retina {
                         // get the cached entity
                         childEntity = identityMap.GetItem(childDefn.ChildType, keyValue);
                     }
+                    childDefn.ParentMember.SetValue(parent, childEntity);
                     // The offset moves past this child's key and loaded columns, and then the
                     // grandchildren are read from the same row in depth-first order.
                     columnOffset += childEsd.KeyDefns.Count + childEsd.LoadedColumns.Count;
@@ -959,9 +958,9 @@ namespace Retina {
                                     if (childIds == null) {
                                         childIds = new Dictionary<object, Type>();
                                     }
-                                    // Dictionary.Add throws when the key is already present, so an
-                                    // id that is already in the cached set fails here.
-                                    childIds.Add(keyValue, childCollDefn.ChildType);
+                                    // An id that is already in the cached set is simply
+                                    // overwritten with the same type.
+                                    childIds[keyValue] = childCollDefn.ChildType;
                                     CacheManager.Instance.SetCollection(childCollDefn, pkValue, childIds);
                                 }
                                 
@@ -1179,9 +1178,9 @@ namespace Retina {
                         throw new Exception(string.Format("The foreign key specified ({0}) does not exist on the type {1}", fkIdName, childStorageAttr.ChildType.FullName));
                     }
                     
-                    // This lookup uses default binding flags, so only public members of the
-                    // associate type are found, unlike the other lookups.
-                    mi = childStorageAttr.AssociateType.GetMember(pkIdName);
+                    // Like the other lookups, this one finds public and non-public members of
+                    // the associate type.
+                    mi = childStorageAttr.AssociateType.GetMember(pkIdName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     if (mi.Length > 0) {
                         childAssociateFieldDefns[j++] = GetFieldDefn(childStorageAttr.AssociateType, mi[0]);
                     }
@@ -1362,6 +1361,7 @@ namespace Retina {
             esd._hasChildJoins = _hasChildJoins;
             esd._hasCollectionJoins = _hasCollectionJoins;
             esd._hasDbGenKeys = _hasDbGenKeys;
+            esd._hasBLOBColumns = _hasBLOBColumns;
             esd._keyDefns = (FieldDefnCollection) _keyDefns.Clone();
             esd._loadedColumns = (FieldDefnCollection) _loadedColumns.Clone();
             esd._savedColumns = (FieldDefnCollection) _savedColumns.Clone();
