@@ -197,7 +197,10 @@ namespace Retina
 				this._indexes.Remove(key);
 			}
 
-			base.Remove(obj);
+			if(i != - 1)
+			{
+				base.RemoveAt(i);
+			}
 
 			if(i != - 1)
 			{
