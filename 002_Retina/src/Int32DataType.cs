@@ -623,7 +623,7 @@ namespace Retina
           
 				try
 				{
-					Convert.ToDecimal((SqlMoney) p_Value);      
+					Convert.ToDecimal(((SqlMoney) p_Value).Value);      
 					returnValue = true;
 				}
 				catch
@@ -666,7 +666,7 @@ namespace Retina
 				if  (((INullable)p_Value).IsNull)
 					return null;
 
-				return Convert.ToDecimal((SqlMoney)p_Value);
+				return Convert.ToDecimal(((SqlMoney)p_Value).Value);
 			}
 
 			// Convert.ToDecimal turns a CLR null into 0, so a null value reaching this line is
