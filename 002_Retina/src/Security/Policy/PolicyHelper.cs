@@ -33,9 +33,9 @@ namespace Retina.Security.Policy
 			try
 			{
 				// System.Uri needs an absolute path or URI, so a relative path throws here and
-				// ends in a null zone. The value passed on is the URI's AbsolutePath, which is
-				// percent-escaped.
-				path = (new System.Uri(path)).AbsolutePath;
+				// ends in a null zone. The value passed on is the original string, unescaped and
+				// with its scheme and host.
+				path = (new System.Uri(path)).OriginalString;
 				zone = Zone.CreateFromUrl(path);
 			}
 			catch(Exception ex)
@@ -212,7 +212,10 @@ namespace Retina.Security.Policy
 						for (int i = 0; i < children.Count; i++)
 						{
 							if (ChangeCodeGroupPolicy(name, ((CodeGroup)children[i]), statement))
+							{
+								group.Children = children;
 								return true;
+							}
 						}
 						return false;
 					}
