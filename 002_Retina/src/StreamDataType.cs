@@ -26,6 +26,9 @@ namespace Retina {
             if (IsNullable && dataValue == null) { 
                 return true;
             }
+            if (dataValue == null) {
+                return false;
+            }
             try {
                 Stream tmp = (Stream)dataValue;
             } catch {
