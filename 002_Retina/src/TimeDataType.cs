@@ -13,9 +13,7 @@ namespace Retina {
                 return true;
             }
             if (dataValue == null || dataValue == DBNull.Value) {
-                if (IsNullable) {
-                    return true;
-                }
+                return IsNullable;
             }
             try {
                 Convert.ToDateTime(dataValue);
@@ -45,7 +43,7 @@ namespace Retina {
         }
         public override object GetStorageValue(object dataValue) {
             long ticks = ((TimeSpan)dataValue).Ticks;
-            if (ticks == 0) { 
+            if (ticks == 0 && IsNullable) { 
                 return DBNull.Value;
             }
             return ticks;
