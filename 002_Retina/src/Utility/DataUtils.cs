@@ -62,10 +62,15 @@ namespace Retina.Utility
             BuildTableSimple(entityTable, entityDefn, string.Empty);
             entityDataSet.Tables.Add(entityTable);
             // Key columns were added with an empty prefix, so the plain member name finds them.
+            ArrayList keyColumns = new ArrayList();
             foreach (FieldDefn fieldDefn in entityDefn.KeyDefns)
             {
                 DataColumn column = entityTable.Columns[fieldDefn.Member.Name];
-                UniqueConstraint constraint = new UniqueConstraint(column, true);
+                keyColumns.Add(column);
+            }
+            if (keyColumns.Count > 0)
+            {
+                UniqueConstraint constraint = new UniqueConstraint((DataColumn[])keyColumns.ToArray(typeof(DataColumn)), true);
                 entityTable.Constraints.Add(constraint);
             }
 			foreach (ChildCollectionDefn childCollectionDefn in entityDefn.ChildCollectionDefns)
@@ -75,7 +80,7 @@ namespace Retina.Utility
 				if (childCollectionDefn.IsManyToMany)
 				{
 					// Many-to-many children also need an association table holding key pairs.
-					AddAssociateTableToDataSet(entityDataSet, childCollectionDefn.AssociateType.Name, childCollectionDefn.AssociateKeyChildFieldDefns, childCollectionDefn.AssociateKeyParentFieldDefns);
+					AddAssociateTableToDataSet(entityDataSet, childCollectionDefn.AssociateType.Name, childCollectionDefn.AssociateKeyParentFieldDefns, childCollectionDefn.AssociateKeyChildFieldDefns);
 				}
 			}
 			foreach (ChildEntityDefn childEntityDefn in entityDefn.ChildEntityDefns)
@@ -91,14 +96,19 @@ namespace Retina.Utility
 			{
 				table = new DataTable(tableName);
 				// The two arrays are paired by index and must be the same length.
+				ArrayList pairColumns = new ArrayList();
 				for (int lp=0; lp<parentFields.Length; lp++)
 				{
 					DataColumn dcParent = table.Columns.Add(	parentFields[lp].Member.Name,
 																parentFields[lp].Member.MemberType);
 					DataColumn dcChild = table.Columns.Add(	childFields[lp].Member.Name,
 															childFields[lp].Member.MemberType);
-					UniqueConstraint constraint = new UniqueConstraint(	new DataColumn[] {	dcParent,
-																							dcChild},
+					pairColumns.Add(dcParent);
+					pairColumns.Add(dcChild);
+				}
+				if (pairColumns.Count > 0)
+				{
+					UniqueConstraint constraint = new UniqueConstraint(	(DataColumn[])pairColumns.ToArray(typeof(DataColumn)),
 																		true);
 					table.Constraints.Add(constraint);
 				}
@@ -157,7 +167,10 @@ namespace Retina.Utility
 						ILazyInitializer lazyInit = (childEntity as IRetinaProxy).RetinaLazyInitializer;
 						entityTarget = lazyInit.GetImplementation() as Entity;
 					}
-					PopulateDataSet(entityDataSet, BaseEntitySet.CreateInstance(childEntityDefn.ChildType, new Entity[] {entityTarget}));
+					if (entityTarget != null)
+					{
+						PopulateDataSet(entityDataSet, BaseEntitySet.CreateInstance(childEntityDefn.ChildType, new Entity[] {entityTarget}));
+					}
 				}
 			}
 		}
