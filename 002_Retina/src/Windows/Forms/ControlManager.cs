@@ -130,19 +130,29 @@ namespace Retina.Windows.Forms
 					picker.Checked = true;
 				}
 			}
-			// The value is assigned as a DateTime whether or not it was flagged null, so a null
-			// nullable value must still unbox to DateTime for this cast to succeed.
-			picker.Value = (DateTime)controlValue;
+			// A nullable date is unwrapped to its DateTime; a null one leaves the picker's date as it is.
+			if (controlValue is NullableTypes.NullableDateTime)
+			{
+				NullableTypes.NullableDateTime nullableDateValue = (NullableTypes.NullableDateTime)controlValue;
+				if (!nullableDateValue.IsNull)
+				{
+					picker.Value = nullableDateValue.Value;
+				}
+			}
+			else
+			{
+				picker.Value = (DateTime)controlValue;
+			}
 		}
 
 		public Object GetValue(Object control, EntityMember member)
 		{
 			DateTimePicker picker = (DateTimePicker)control;
-			// An unchecked picker means the user chose no date; the value is then passed through
-			// the member's data type conversion instead of being returned as the raw DateTime.
+			// An unchecked picker means the user chose no date; a null date is then returned
+			// instead of the raw DateTime.
 			if (!picker.Checked)
 			{
-				return member.GetDataType().ConvertValue(picker.Value);
+				return NullableTypes.NullableDateTime.Null;
 			}
 
 			return picker.Value;
@@ -168,7 +178,7 @@ namespace Retina.Windows.Forms
 			ComboBox combobox = (ComboBox)control;
 			if (combobox.DropDownStyle == ComboBoxStyle.DropDown)
 			{
-				combobox.Text = controlValue.ToString();
+				combobox.Text = controlValue == null ? string.Empty : controlValue.ToString();
 			}
 			else
 			{
@@ -222,6 +232,10 @@ namespace Retina.Windows.Forms
 				// The item's value is read through a public ValueMember property only; fields are
 				// not consulted here, so the whole item is returned when no such property exists.
 				object item = combobox.SelectedItem;
+				if (item == null)
+				{
+					return null;
+				}
 				Type itemType = item.GetType();
 				System.Reflection.PropertyInfo valueMemberProperty = itemType.GetProperty(combobox.ValueMember);
 				if (valueMemberProperty != null)
@@ -296,8 +310,8 @@ namespace Retina.Windows.Forms
 		}
 
 		/// <summary>
-		/// Walks the control tree depth first and registers only leaf controls whose Tag is a
-		/// ControlEntityTag; a container's own tag is never checked. Each bound control is stored
+		/// Walks the control tree depth first and registers every control whose Tag is a
+		/// ControlEntityTag, containers included. Each bound control is stored
 		/// under its entity id and field name and gets its own tooltip keyed by control name, so a
 		/// duplicate field name within one entity or a duplicate control name throws from
 		/// Hashtable.Add.
@@ -311,7 +325,6 @@ namespace Retina.Windows.Forms
 					AddEntityControls(child);
 				}
 			}
-			else
 			{
 				if (IsEntityControl(control))
 				{
