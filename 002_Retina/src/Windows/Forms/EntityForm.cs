@@ -386,6 +386,9 @@ namespace Retina.Windows.Forms
 			ITxnScript txnScript = new DeleteEntitiesTxnScript(entities);
 			_broker.ExecuteTxnScript(_appContext, txnScript);
 
+			// Clear state.
+			_formManager.BeginEdit();
+
 			Cursor.Current = Cursors.Default;
 
 			_result = EntityFormResult.Saved;
