@@ -43,6 +43,15 @@ namespace Retina.Windows.Forms
 
 			// Get handle to the object context.
 			_oc = oc;
+
+			// Closing from the title bar counts as cancelling; OK and Cancel hide the form first.
+			this.Closing += new System.ComponentModel.CancelEventHandler(this.SelectDataStore_Closing);
+		}
+
+		private void SelectDataStore_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+		{
+			if (Visible)
+				Cancelled = true;
 		}
 
 		/// <summary>
