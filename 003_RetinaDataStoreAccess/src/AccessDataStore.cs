@@ -153,6 +153,13 @@ namespace Retina.DataStore.Access
             // Only the data source part is swapped; provider and credentials stay. If the search
             // text is not found, Replace returns the string unchanged and the connection still
             // points at the original file.
+            if (DatabaseFile == null)
+            {
+                // Built from a raw connection string: set the data source key directly.
+                OleDbConnectionStringBuilder builder = new OleDbConnectionStringBuilder(ConnectionString);
+                builder.DataSource = database;
+                return new OleDbConnection(builder.ConnectionString);
+            }
             return new OleDbConnection(ConnectionString.Replace(string.Format("data source={0}", DatabaseFile), string.Format("data source={0}", database)));
         }
         /// <summary>Returns an ADO data adapter for the specified select ADO command object.</summary>
