@@ -3,6 +3,7 @@ namespace Retina.DataStore.MsSql
     using System;
     using System.Text;
     using System.Data;
+    using System.Data.Common;
     using System.Data.SqlServerCe;
     using System.Collections.Specialized;
     /// <summary>
@@ -223,6 +224,15 @@ namespace Retina.DataStore.MsSql
             // Only the Data Source segment is swapped, so LCID, Encrypt and Password carry over.
             // If the stored name is not found in that exact form, Replace changes nothing and the
             // connection still points at the original file.
+            // A store made from a complete connection string has no stored name, so its Data
+            // Source is set through a connection string builder instead.
+            if (this.DatabaseFileName == null)
+            {
+                DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
+                builder.ConnectionString = this.ConnectionString;
+                builder["Data Source"] = database;
+                return new SqlCeConnection(builder.ConnectionString);
+            }
             return new SqlCeConnection(this.ConnectionString.Replace(
                 String.Format("Data Source='{0}'", this.DatabaseFileName), 
                 String.Format("Data Source='{0}'", database)));

@@ -46,7 +46,7 @@ namespace System.Data.SqlServerCe
 			@"@@DBTS", "DBTS()");
 
 		public SqlCeConnection(string connectionString)
-			: base(connectionString, Regex.Match(connectionString, @"Data Source='([^']*)'", RegexOptions.IgnoreCase).Groups[1].Value)
+			: base(connectionString, Regex.Match(connectionString, @"Data Source\s*=\s*'?([^';]*)", RegexOptions.IgnoreCase).Groups[1].Value)
 		{
 		}
 
