@@ -75,8 +75,7 @@ namespace Retina.DataStore.MsSql
 		/// <param name="integrated">Determines whether to use Integrated Security or SQL Security.</param>
 		public SqlDataStore( string server, string database, string user, string password, bool integrated )
 		{
-			// BuildConnectionString also sets DatabaseName, which GetConnection(string) and the
-			// builder rely on.
+			// BuildConnectionString also sets DatabaseName, which the builder relies on.
 			base.ConnectionString = BuildConnectionString( server, database, user, password, integrated );
 		}
 
@@ -97,8 +96,7 @@ namespace Retina.DataStore.MsSql
 		{
 			StringBuilder sb = new StringBuilder();
 			
-			// DatabaseName must match the "initial catalog" text written below exactly, because
-			// GetConnection(string) finds the catalog by replacing that text.
+			// DatabaseName matches the "initial catalog" value written below.
 			DatabaseName = database;
 
 			if( integrated )
@@ -169,11 +167,11 @@ namespace Retina.DataStore.MsSql
 
 		public override IDbConnection GetConnection(string database)
 		{
-			// Switches catalog by text replacement. With DatabaseName "Shop",
-			// GetConnection("master") turns "initial catalog=Shop" into "initial catalog=master".
-			// The match is case-sensitive; if the text is not found, the string is unchanged and
-			// the original catalog is used.
-			return new SqlConnection( base.ConnectionString.Replace( string.Format("initial catalog={0}", DatabaseName), string.Format("initial catalog={0}", database) ) );
+			// Switches catalog by parsing the stored connection string and setting its initial
+			// catalog, whatever key spelling or letter case the string uses.
+			SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder( base.ConnectionString );
+			builder.InitialCatalog = database;
+			return new SqlConnection( builder.ConnectionString );
 		}
 
 		public override IDataAdapter GetDataAdapter( IDbCommand selectCommand )
@@ -247,7 +245,7 @@ namespace Retina.DataStore.MsSql
 		
 				case "Int16":
 				case "NullableInt16":
-					return "tinyint";
+					return "smallint";
 
 				// UInt16 reaches 65535, which needs an int column.
 				case "UInt16":
