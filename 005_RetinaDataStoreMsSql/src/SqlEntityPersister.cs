@@ -14,7 +14,7 @@ namespace Retina.DataStore.MsSql
 	/// </summary>
 	public class SqlEntityPersister: BaseEntityPersister
 	{
-		private const string pagingCommand = "DECLARE @Sort {0};\nSET ROWCOUNT {1};\nSELECT @Sort = {2} {3} {4} ORDER BY {5};\nSET ROWCOUNT {6};\n{7} WHERE {2} >= @Sort {8} ORDER BY {9};\nSET ROWCOUNT 0;";
+		private const string pagingCommand = "DECLARE @Sort {0};\nSET ROWCOUNT {1};\nSELECT @Sort = {2} {3} {4} ORDER BY {5};\nSET ROWCOUNT {6};\n{7} WHERE {2} {10} @Sort {8} ORDER BY {9};\nSET ROWCOUNT 0;";
 
 		private const string DEF_CL_FROM = " FROM ";
 		private const string DEF_CL_WHERE = " WHERE ";
@@ -46,11 +46,12 @@ namespace Retina.DataStore.MsSql
 			// Bounds are inclusive: startRow 21 and endRow 30 give 10 rows.
 			int rows = endRow - startRow + 1;
 			string tempColumnType = "varchar(255)";
+			string compareOp = ">=";
 			string dataName = string.Empty;
 			string keyName = string.Empty;
 
-			// A single key is used directly. Composite keys are concatenated inside one CAST to
-			// varchar for @Sort, and listed comma-separated for ORDER BY.
+			// A single key is used directly. Composite keys are each cast to varchar and
+			// concatenated for @Sort, and listed comma-separated for ORDER BY.
 			bool hasSingleKey = entityDefn.KeyDefns.Length == 1;
 			if( hasSingleKey )
 			{
@@ -63,7 +64,7 @@ namespace Retina.DataStore.MsSql
 				dataName += dataStore.GetQualifiedName (entityDefn.TableName, entityDefn.KeyDefns[0].ColumnName);
 				for( int i = 1; i < entityDefn.KeyDefns.Length; ++i )
 				{
-					dataName += " + ";
+					dataName += " AS VARCHAR) + CAST( ";
 					dataName += dataStore.GetQualifiedName (entityDefn.TableName, entityDefn.KeyDefns[i].ColumnName);
 				}
 				dataName += " AS VARCHAR)";
@@ -122,8 +123,9 @@ namespace Retina.DataStore.MsSql
 				}
 			}
 
-			// An explicit ORDER BY replaces the key-based sort value with its columns cast to
-			// varchar and concatenated. Split always yields at least one element.
+			// An explicit ORDER BY replaces the key-based sort value: a single column is used as
+			// it is, several columns are cast to varchar and concatenated. Split always yields at
+			// least one element.
 			if( idxCLorder != -1 )
 			{
 				tempSortOrder = tempCLorder;
@@ -132,12 +134,19 @@ namespace Retina.DataStore.MsSql
 
 				if( cols.Length > 0 )
 				{
-					dataName = dataName + "( CAST(" + cols[0] + " AS VARCHAR)";
+					dataName = dataName + "( CAST(" + StripSortDirection( cols[0] ) + " AS VARCHAR)";
 					for( int i = 1; i < cols.Length; ++i )
 					{
-						dataName = dataName + " + CAST(" + cols[i] + " AS VARCHAR)";
+						dataName = dataName + " + CAST(" + StripSortDirection( cols[i] ) + " AS VARCHAR)";
 					}
 					dataName += " )";
+					if( cols.Length == 1 )
+					{
+						tempColumnType = "sql_variant";
+						dataName = StripSortDirection( cols[0] );
+					}
+					if( cols[0].Trim().ToUpper().EndsWith( " DESC" ) )
+						compareOp = "<=";
 				}
 			}
 			else
@@ -160,7 +169,19 @@ namespace Retina.DataStore.MsSql
 				rows,
 				baseSelectClause,
 				tempCLwhere,
-				tempSortOrder );
+				tempSortOrder,
+				compareOp );
+		}
+
+		private static string StripSortDirection( string column )
+		{
+			string trimmed = column.Trim();
+			string upper = trimmed.ToUpper();
+			if( upper.EndsWith( " DESC" ) )
+				return trimmed.Substring( 0, trimmed.Length - 5 );
+			if( upper.EndsWith( " ASC" ) )
+				return trimmed.Substring( 0, trimmed.Length - 4 );
+			return trimmed;
 		}
 
 		public override string GetIdentitySelectString( IDataStore dataStore, string paramName, FieldDefn field )
