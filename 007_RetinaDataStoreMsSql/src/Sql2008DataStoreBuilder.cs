@@ -63,11 +63,13 @@ namespace Retina.DataStore.MsSql {
 
         private void DropDB(string db) {
             string qualifiedName = DataStore.GetQualifiedName(db);
+            // Idle pooled connections to the database would block the drop.
+            SqlConnection.ClearAllPools();
 
-            // The bracketed name is both the drop target and, escaped, the lookup text passed to
-            // db_id.
+            // The bracketed name is the drop target; the plain name, escaped, is the lookup text
+            // passed to db_id.
             ExecuteScalar(String.Format(
-                "if exists (select * from dbo.sysdatabases where dbid = db_id(N'{1}'))\n  drop database {0}", qualifiedName, EscapeLiteral(qualifiedName)),
+                "if exists (select * from dbo.sysdatabases where dbid = db_id(N'{1}'))\n  drop database {0}", qualifiedName, EscapeLiteral(db)),
                 "MASTER");
         }
 
