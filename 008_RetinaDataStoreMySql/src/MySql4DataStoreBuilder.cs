@@ -81,10 +81,11 @@ namespace Retina.DataStore.MySql
 
 		private bool ExistsDB(string db)
 		{
-			// Runs against the "mysql" database. COUNT(*) comes back as a 64-bit value, hence the
-			// cast to long. The name is escaped because it is inlined.
-			long result = (long) ExecuteScalar(string.Format("select COUNT(*) from db where db.Db = '{0}';", MySql4DataStore.EscapeLiteral(db)), "mysql");
-			return (result > 0);
+			// Runs against the "mysql" database. SHOW DATABASES returns the name when the database
+			// exists and no row otherwise. The name is escaped because it is inlined, and LIKE
+			// wildcards are escaped so only the exact name matches.
+			object result = ExecuteScalar(string.Format("SHOW DATABASES LIKE '{0}';", MySql4DataStore.EscapeLiteral(db).Replace("_", "\\_").Replace("%", "\\%")), "mysql");
+			return (result != null && result != DBNull.Value);
 		}
 
 		private void CreateDB(string db)
