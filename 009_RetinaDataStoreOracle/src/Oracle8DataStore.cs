@@ -322,6 +322,7 @@ namespace Retina.DataStore.Oracle
 						fromString.Append(", ");
 						fromString.Append(GetQualifiedName(childDefn.TableName));
 	
+						whereString.Append(" AND ");
 						whereString.Append(GetQualifiedName(ccd.AssociateTableName, ccd.AssociateKeyChildFieldDefns[0].ColumnName));
 						whereString.Append(" = ");
 						whereString.Append(GetQualifiedName(childDefn.TableName, ccd.ChildKeyFieldDefns[0].ColumnName));
