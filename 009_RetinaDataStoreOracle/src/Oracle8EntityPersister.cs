@@ -494,6 +494,10 @@ namespace Retina.DataStore.Oracle
 					selectBuilder.Append(" = ");
 					selectBuilder.Append(dataStore.GetParameterText(entityDef.SelectorColumnName, 0));
 				}
+				else if(joinSb.Length > 0)
+				{
+					selectBuilder.Append(" WHERE 1 = 1");
+				}
 
 				selectBuilder.Append(joinSb.ToString());
 
@@ -563,6 +567,10 @@ namespace Retina.DataStore.Oracle
 					selectBuilder.Append(dataStore.GetQualifiedName(table, entityDef.SelectorColumnName));
 					selectBuilder.Append(" = ");
 					selectBuilder.Append(dataStore.GetParameterText(entityDef.SelectorColumnName, 0));
+				}
+				else if(joinSb.Length > 0)
+				{
+					selectBuilder.Append(" WHERE 1 = 1");
 				}
 
 				selectBuilder.Append(joinSb.ToString());
