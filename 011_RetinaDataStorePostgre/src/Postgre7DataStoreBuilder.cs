@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Text;
+using System.Data.Common;
 using Npgsql;
 
 namespace Retina.DataStore.Postgre
@@ -59,14 +60,10 @@ namespace Retina.DataStore.Postgre
 
         private void DropDB(String db)
         {
-            try
-            {
-                // Any failure while dropping is swallowed.
-                base.ExecuteScalar(String.Format("DROP DATABASE {0};", DataStore.GetQualifiedName(db)), "template1");
-            }
-            catch
-            {
-            }
+            // Idle pooled connections to the database would block the drop, so the pools are
+            // cleared first. Any failure while dropping is passed on to the caller.
+            NpgsqlConnection.ClearAllPools();
+            base.ExecuteScalar(String.Format("DROP DATABASE {0};", DataStore.GetQualifiedName(db)), "template1");
         }
 
         private string GetUser()
@@ -74,10 +71,15 @@ namespace Retina.DataStore.Postgre
             try
             {
                 string strCon = DataStore.ConnectionString;
-                // 8 is the length of "User ID=". For example, "User ID=app;Password=x;" yields
-                // "app". If anything throws, an empty string is returned.
-                int index = strCon.IndexOf("User ID=") + 8;
-                return strCon.Substring(index, strCon.IndexOf(";", index) - index);
+                // The user key is read case-insensitively under its common spellings. For example,
+                // "User ID=app;Password=x;" yields "app". If anything throws, an empty string is returned.
+                DbConnectionStringBuilder csb = new DbConnectionStringBuilder();
+                csb.ConnectionString = strCon;
+                object user;
+                if (csb.TryGetValue("User ID", out user) || csb.TryGetValue("UserName", out user)
+                    || csb.TryGetValue("User Name", out user) || csb.TryGetValue("UID", out user))
+                    return user.ToString();
+                return String.Empty;
             }
             catch { return String.Empty; }
         }
