@@ -149,9 +149,9 @@ namespace Retina.DataStore.SharpHsql {
 			// length is passed by ref because GetColumnTypeDdl may change it, and the size clause
 			// below prints the returned value.
 			colScript.AppendFormat("{0} {1}", DataStore.GetQualifiedName(fieldDefn.ColumnName), GetColumnTypeDdl(fieldDefn.DataType, ref length));
-			// For ordinary columns the declared StorageLength decides whether a size clause is
-			// added.
-			if(fieldDefn.DataType.StorageLength > 0) {
+			// For ordinary columns the length returned by GetColumnTypeDdl decides whether a size
+			// clause is added.
+			if(length > 0) {
 				colScript.AppendFormat(" ({0})", length);
  			}
 			// Add nullability...
