@@ -155,7 +155,7 @@ namespace Retina
 
 		/// <summary>
 		/// Writes the BeginEdit snapshot back to both the entity and the value table. Data type
-		/// errors logged since then stay in _dataTypeErrorTable.
+		/// errors are recomputed from the restored values.
 		/// </summary>
 		public void CancelEdit()
 		{
@@ -167,6 +167,11 @@ namespace Retina
 				memberValue = _originalMemberValueTable[member.Name];
 				member.SetValue(_entity, memberValue);
 				_memberValueTable[member.Name] = memberValue;
+				_dataTypeErrorTable.Remove(member.Name);
+
+				BaseDataType dataType = _memberDataTypeTable[member.Name] as BaseDataType;
+				if ((dataType != null) && (!dataType.IsValidValue(memberValue)))
+					_dataTypeErrorTable.Add(member.Name, new ValidationError(dataType.GetErrorMessage(memberValue), member.Name));
 			}
 
 			_isDirty = false;
