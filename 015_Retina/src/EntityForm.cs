@@ -341,6 +341,7 @@ namespace Retina.Windows.Forms {
                 Entity[] entities = _formManager.GetEntities();
                 ITxnScript tx = new DeleteEntitiesTxnScript(entities);
                 _broker.ExecuteTxnScript(_appContext, tx);
+                _formManager.BeginEdit();
             Cursor.Current = Cursors.Default;
 
             _result = EntityFormResult.Saved;
