@@ -94,6 +94,10 @@ namespace Retina.Web.Forms
 				{
 					dataValueText = dataValueField.GetValue(dataValue).ToString();
 				}
+				else
+				{
+					dataValueText = dataValue.ToString();
+				}
 
 				if (dataValueText == dropDownList.SelectedItem.Value)
 					return dataValue;
