@@ -94,8 +94,8 @@ namespace Retina.Web.Forms
 		/// <param name="control"></param>
 		public void AddEntityControls(Control control)
 		{
-			// If this control has any controls keep looking
-			if (control.HasControls())
+			// If this control has any controls and is not itself an entity control keep looking
+			if (control.HasControls() && !IsEntityControl(control))
 			{
 				foreach (Control childControl in control.Controls)
 				{
