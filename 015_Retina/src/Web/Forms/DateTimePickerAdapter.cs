@@ -13,13 +13,16 @@ namespace Retina.Web.Forms
 		}
 
 		/// <summary>
-		/// The direct DateTime cast throws InvalidCastException if dataValue is null.
+		/// A null dataValue clears the selected date of the calendar.
 		/// </summary>
 		public void SetValue(object control, EntityMember member, object dataValue)
 		{
 			Calendar calendarControl = (Calendar) control;
 
-			calendarControl.SelectedDate = (DateTime) dataValue;
+			if (dataValue == null)
+				calendarControl.SelectedDates.Clear();
+			else
+				calendarControl.SelectedDate = (DateTime) dataValue;
 		}
 
 		public object GetValue(object control, EntityMember member)
