@@ -47,12 +47,12 @@ namespace Retina.Windows.Forms {
         }
 
         /// <summary>
-        /// Only leaf controls are considered, so a container with children is never bound itself
-        /// even if tagged. Binding the same field name twice for one entity, or calling this twice,
+        /// A tagged control is bound itself, even if it has children; an untagged container is
+        /// searched for tagged children. Binding the same field name twice for one entity, or calling this twice,
         /// throws on the duplicate key.
         /// </summary>
         public void AddEntityControls(Control control) {
-            if (control.HasChildren) {
+            if (control.HasChildren && !IsEntityControl(control)) {
                 foreach (Control c in control.Controls) {
                     AddEntityControls(c);
                 }
