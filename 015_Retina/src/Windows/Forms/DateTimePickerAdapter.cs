@@ -39,7 +39,7 @@ namespace Retina.Windows.Forms {
         public object GetValue(object control, EntityMember member) {
             DateTimePicker dtp = (DateTimePicker)control;
             if (!dtp.Checked)
-                return member.GetDataType().ConvertValue(dtp.Value);
+                return null;
             else
                 return dtp.Value;
         }
