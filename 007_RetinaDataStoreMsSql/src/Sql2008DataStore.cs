@@ -57,8 +57,7 @@ namespace Retina.DataStore.MsSql {
             string user, string password, string mirror, bool integrated, string extra) {
             StringBuilder sb = new StringBuilder();
 
-            // Side effect: GetConnection(string) and the builder's create and drop steps read
-            // DatabaseName.
+            // Side effect: the builder's create and drop steps read DatabaseName.
             DatabaseName = database;
 
             // MultipleActiveResultSets is always on, so one connection can hold several open
@@ -120,13 +119,13 @@ namespace Retina.DataStore.MsSql {
         }
 
         /// <summary>
-        /// Only the exact "initial catalog=&lt;DatabaseName&gt;" text from BuildConnectionString is
-        /// swapped; if it isn't found, the connection string is used unchanged.
+        /// The stored connection string is parsed and its initial catalog set, whatever key
+        /// spelling or letter case the string uses.
         /// </summary>
         public override IDbConnection GetConnection(string database) {
-            return new SqlConnection(ConnectionString.Replace(
-                string.Format("initial catalog={0}", DatabaseName),
-                string.Format("initial catalog={0}", database)));
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(ConnectionString);
+            builder.InitialCatalog = database;
+            return new SqlConnection(builder.ConnectionString);
         }
 
         public override IDataAdapter GetDataAdapter(IDbCommand selectCommand) {

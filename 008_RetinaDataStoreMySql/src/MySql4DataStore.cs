@@ -128,16 +128,14 @@ namespace Retina.DataStore.MySql
 		}
 
 		/// <summary>
-		/// Swaps only the exact "database=&lt;DatabaseName&gt;" text written by
-		/// BuildConnectionString. If that text is not found, Replace changes nothing and the
-		/// connection points at the original database.
+		/// The stored connection string is parsed and its database set, whatever key spelling or
+		/// letter case the string uses.
 		/// </summary>
 		public override IDbConnection GetConnection(string database)
 		{
-			string connectionStr = ConnectionString;
-			return new MySqlConnection(connectionStr.Replace(string.Format("database={0}",
-				DatabaseName),
-				string.Format("database={0}", database)));
+			MySqlConnectionStringBuilder builder = new MySqlConnectionStringBuilder(ConnectionString);
+			builder.Database = database;
+			return new MySqlConnection(builder.ConnectionString);
 		}
 
 		public override IDataAdapter GetDataAdapter(IDbCommand selectCommand)

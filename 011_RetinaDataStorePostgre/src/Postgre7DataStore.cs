@@ -134,9 +134,11 @@ namespace Retina.DataStore.Postgre
 
         public override IDbConnection GetConnection(String database)
         {
-            // Text replacement on the segment written by BuildConnectionString. For example,
-            // "Database=shop" becomes "Database=template1".
-            return new NpgsqlConnection(ConnectionString.Replace(String.Format("Database={0}", DatabaseName), String.Format("Database={0}", database)));
+            // The stored connection string is parsed and its database set, whatever key spelling
+            // or letter case the string uses.
+            NpgsqlConnectionStringBuilder builder = new NpgsqlConnectionStringBuilder(ConnectionString);
+            builder.Database = database;
+            return new NpgsqlConnection(builder.ConnectionString);
         }
 
         public override IDataAdapter GetDataAdapter(IDbCommand selectCommand)
