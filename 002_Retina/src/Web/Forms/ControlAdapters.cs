@@ -109,8 +109,11 @@ namespace Retina.Web.Forms
 		public void SetValue(object control, EntityMember member, object controlValue)
 		{
 			WebCtrl.Calendar target = (WebCtrl.Calendar)control;
-			// The value must be a DateTime; a null or nullable wrapper makes this cast throw.
-			target.SelectedDate = (DateTime)controlValue;
+			// A null value clears the selected date.
+			if (controlValue == null)
+				target.SelectedDates.Clear();
+			else
+				target.SelectedDate = (DateTime)controlValue;
 		}
 
 
@@ -214,6 +217,10 @@ namespace Retina.Web.Forms
 				else if (fieldInfo != null)
 				{
 					value = fieldInfo.GetValue(o).ToString();
+				}
+				else
+				{
+					value = o.ToString();
 				}
 
 				if (value == ctrl.SelectedItem.Value)

@@ -79,9 +79,9 @@ namespace Retina.Web.Forms
 		/// <param name="control"></param>
 		public void AddEntityControls(Control control)
 		{
-			// Only leaf controls are registered; a control that has children is never bound
-			// itself, even if it carries an entity tag.
-			if (control.HasControls())
+			// A tagged control is bound itself, even if it has children; an untagged container
+			// is searched for tagged children.
+			if (control.HasControls() && !IsEntityControl(control))
 			{
 				foreach (Control c in control.Controls)
 				{
