@@ -65,7 +65,10 @@ namespace Retina.DataStore.MsSql
 
 		private void DropDB( string db )
 		{
-			base.ExecuteScalar( string.Format( "if exists (select * from dbo.sysdatabases where dbid = db_id(N'{0}'))\n  drop database {0}", this.DataStore.GetQualifiedName( db ) ), "MASTER" );
+			// Idle pooled connections to the database would block the drop, so the pools are
+			// cleared first. db_id takes the plain name, escaped; the drop takes the bracketed one.
+			SqlConnection.ClearAllPools();
+			base.ExecuteScalar( string.Format( "if exists (select * from dbo.sysdatabases where dbid = db_id(N'{1}'))\n  drop database {0}", this.DataStore.GetQualifiedName( db ), db.Replace( "'", "''" ) ), "MASTER" );
 		}
 
 		protected override string GetTableDdl( bool isTableToBeDropped, string tableName, string[] pkcolumnDdls, string[] columnDdls )
