@@ -22,6 +22,17 @@ namespace Retina.Tests
 		public string Hidden { get { return hidden; } }
 	}
 
+	[TypeStorage(DefaultPersistencePolicy = PersistencePolicy.PrivateProtectedFields)]
+	public class PrivateProtectedFieldsEntity : Entity
+	{
+		[FieldStorage(IsKey = true)]
+		public int Id;
+		private string secret;
+		protected string shared;
+		public string Open;
+		public string Secret { get { return secret; } }
+	}
+
 	public class NoKeyEntity : Entity
 	{
 		[FieldStorage]
@@ -76,6 +87,7 @@ namespace Retina.Tests
 			EntityStorageDefn defn = EntityDefnCache.Get(typeof(PublicFieldsEntity));
 			Assert.Equal(new[] { "Name", "Count" }, defn.FieldDefns.Cast<FieldDefn>().Select(f => f.Member.Name).ToArray());
 			Assert.True(defn.FieldDefns["Count"].DataType.IsNullable);
+			Assert.Equal(new[] { "secret", "shared" }, EntityDefnCache.Get(typeof(PrivateProtectedFieldsEntity)).FieldDefns.Cast<FieldDefn>().Select(f => f.Member.Name).OrderBy(n => n).ToArray());
 			Assert.Throws<MissingPrimaryKeyException>(() => EntityDefnCache.Get(typeof(NoKeyEntity)));
 			Assert.Throws<VersionFieldNotFoundException>(() => EntityDefnCache.Get(typeof(WrongVersionEntity)));
 			Assert.Throws<RetinaPersistenceException>(() => EntityDefnCache.Get(typeof(WritableSelectorEntity)));
@@ -101,6 +113,10 @@ namespace Retina.Tests
 			Assert.True(BaseDataType.GetNullableDataType(BaseDataType.InferDataType(typeof(string))).IsValidValue(null));
 			Assert.Equal(new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), BaseDataType.InferDataType(typeof(Guid)).ConvertValue("0f8fad5b-d9cb-469f-a165-70867728950e"));
 			Assert.Equal(new DateTime(2021, 3, 4), new DateDataType(false).ConvertValue(new DateTime(2021, 3, 4, 10, 30, 0)));
+			Assert.Equal(0L, new TimeDataType(false).GetStorageValue(TimeSpan.Zero));
+			Assert.False(new TimeDataType(false).IsValidValue(null));
+			Assert.False(new BinaryDataType(0, 10, false).IsValidValue(null));
+			Assert.True(new SqlMoneyDataType().IsValidValue(new System.Data.SqlTypes.SqlMoney(1.5m)));
 		}
 
 		[Fact]
@@ -125,6 +141,19 @@ namespace Retina.Tests
 			Expression among = new Expression(new FieldArgument(typeof(Customer), "City"), CriteriaOperator.In, new Argument(new[] { "Oslo", "O'Hare" }));
 			index = 0;
 			Assert.Equal("\"Customer\".\"City\" IN ('Oslo','O''Hare')", among.GetCriteriaString(store, ref index));
+			System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				index = 0;
+				Assert.Equal("\"Customer\".\"Credit\" IN (1.5,2)", new Expression(new FieldArgument(typeof(Customer), "Credit"), CriteriaOperator.In, new Argument(new[] { 1.5m, 2m })).GetCriteriaString(store, ref index));
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
+			index = 0;
+			Assert.Equal("1 = 0", new Expression(new FieldArgument(typeof(Customer), "City"), CriteriaOperator.In, new Argument(new string[0])).GetCriteriaString(store, ref index));
 			Conjunction highest = new Conjunction(typeof(Customer), CriteriaConjunction.And, new Expression(new AggregateFunction("Credit", AggregateFunctionType.Max), CriteriaOperator.GreaterThan, new Argument(10)));
 			index = 0;
 			Assert.Equal("MAX(\"Customer\".\"Credit\") > :Credit0", highest.GetCriteriaString(store, ref index));

@@ -77,6 +77,9 @@ namespace Retina.Tests
 			created.GetBuilder().CreateTable(typeof(Tag), true);
 			new DataStoreBroker(created).Persist(new Tag { Id = 1, Label = "new" });
 			Assert.Equal("new", ((Tag)new DataStoreBroker(created).Retrieve(typeof(Tag), 1)).Label);
+
+			created.GetBuilder().Create(true);
+			Assert.ThrowsAny<Exception>(() => new DataStoreBroker(created).Retrieve(typeof(Tag), 1));
 		}
 
 		[Fact]

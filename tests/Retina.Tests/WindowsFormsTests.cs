@@ -128,6 +128,12 @@ namespace Retina.Tests
 			Assert.Equal("Enterprise", context.Name);
 			Assert.IsType<Retina.DataStoreBrokers.Enterprise.DataStoreBroker>(context.CurrentBroker);
 			select.Close();
+
+			SelectDataStore closed = new SelectDataStore(context);
+			closed.Show();
+			((ListView)closed.Controls["lvwConfig"]).Items[0].Selected = true;
+			closed.Close();
+			Assert.True(closed.Cancelled);
 		}
 	}
 }
