@@ -171,9 +171,6 @@ namespace Retina
 					object key = _keys[i];
 					_keys.Remove(i);
 					_indexes.Remove(key);
-				}
-				if (i != -1)
-				{
 					base.RemoveAt(i);
 					ShiftKeys(i);
 				}
@@ -390,9 +387,6 @@ namespace Retina
 				object key = _keys[i];
 				_keys.Remove(i);
 				_indexes.Remove(key);
-			}
-			if (i != -1)
-			{
 				base.RemoveAt(i);
 				ShiftKeys(i);
 			}

@@ -195,15 +195,9 @@ namespace Retina
 				object key = this._keys[i];
 				this._keys.Remove(i);
 				this._indexes.Remove(key);
-			}
 
-			if(i != - 1)
-			{
 				base.RemoveAt(i);
-			}
 
-			if(i != - 1)
-			{
 				this.ShiftKeys(i);
 			}
 		}
