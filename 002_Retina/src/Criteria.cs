@@ -320,11 +320,9 @@ namespace Retina
 
 			// The operator strings are built from the data store passed to this call.
 			string[] stringOps = new string[_operators.Length];
+			for (int i = 0; i < _operators.Length; i++)
 			{
-				for (int i = 0; i < _operators.Length; i++)
-				{
-					stringOps[i] = dataStore.ComparisonOperatorToString(_operators[i]);
-				}
+				stringOps[i] = dataStore.ComparisonOperatorToString(_operators[i]);
 			}
 
 			int opPos;
