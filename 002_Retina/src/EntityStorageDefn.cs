@@ -884,9 +884,6 @@ namespace Retina {
                                 }
                                 txnContext.DataStore.GetPersister().RetrieveChildEntities(txnContext, identityMap, childEsd, childEntity, maxDepth, currentDepth);
                                 txnContext.DataStore.GetPersister().RetrieveChildCollections(txnContext, identityMap, childEsd, childEntity, maxDepth, currentDepth);
-                                // The parent member is assigned here for a new child, and again
-                                // below for a child that was already in the identity map.
-                                childDefn.ParentMember.SetValue(parent, childEntity);
                                 
                                 identityMap.AddItem(childDefn.ChildType, keyValue, childEntity);
                             }
@@ -900,6 +897,8 @@ namespace Retina {
                         // get the cached entity
                         childEntity = identityMap.GetItem(childDefn.ChildType, keyValue);
                     }
+                    // The parent member is assigned for a new child and for one already in the
+                    // identity map alike.
                     childDefn.ParentMember.SetValue(parent, childEntity);
                     // The offset moves past this child's key and loaded columns, and then the
                     // grandchildren are read from the same row in depth-first order.
