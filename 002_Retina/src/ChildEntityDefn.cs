@@ -167,13 +167,7 @@ namespace Retina
 			{
 				int i = IndexOf(obj);
 				if (i != -1)
-				{
-					object key = _keys[i];
-					_keys.Remove(i);
-					_indexes.Remove(key);
-					base.RemoveAt(i);
-					ShiftKeys(i);
-				}
+					RemoveAt(i);
 			}
 			else
 			{
@@ -194,21 +188,7 @@ namespace Retina
 				_indexes.Remove(key);
 			}
 			base.RemoveAt(index);
-			ShiftKeys(index);
-		}
-
-		private void ShiftKeys(int index)
-		{
-			for (int j = index + 1; j <= base.Count; j++)
-			{
-				object key = _keys[j];
-				_keys.Remove(j);
-				if (key != null)
-				{
-					_keys[j - 1] = key;
-					_indexes[key] = j - 1;
-				}
-			}
+			FieldDefnCollection.ShiftKeys(_keys, _indexes, index, base.Count);
 		}
 
 		/// <summary>
@@ -383,13 +363,7 @@ namespace Retina
 		{
 			int i = IndexOf(obj);
 			if (i != -1)
-			{
-				object key = _keys[i];
-				_keys.Remove(i);
-				_indexes.Remove(key);
-				base.RemoveAt(i);
-				ShiftKeys(i);
-			}
+				RemoveAt(i);
 		}
 
 		public override void RemoveAt(int index)
@@ -401,21 +375,7 @@ namespace Retina
 				_indexes.Remove(key);
 			}
 			base.RemoveAt(index);
-			ShiftKeys(index);
-		}
-
-		private void ShiftKeys(int index)
-		{
-			for (int j = index + 1; j <= base.Count; j++)
-			{
-				object key = _keys[j];
-				_keys.Remove(j);
-				if (key != null)
-				{
-					_keys[j - 1] = key;
-					_indexes[key] = j - 1;
-				}
-			}
+			FieldDefnCollection.ShiftKeys(_keys, _indexes, index, base.Count);
 		}
 
 		public override void RemoveRange(int index, int count)

@@ -191,14 +191,7 @@ namespace Retina
 
 			if(i != - 1)
 			{
-				// remove the key from the key querying the value via the array index
-				object key = this._keys[i];
-				this._keys.Remove(i);
-				this._indexes.Remove(key);
-
-				base.RemoveAt(i);
-
-				this.ShiftKeys(i);
+				this.RemoveAt(i);
 			}
 		}
 		
@@ -220,21 +213,22 @@ namespace Retina
 
 			base.RemoveAt(index);
 
-			this.ShiftKeys(index);
+			ShiftKeys(this._keys, this._indexes, index, base.Count);
 		}
 
-		// moves the keys of the elements after a removed element down by one position
-		private void ShiftKeys(int removedIndex)
+		// moves the keys of the elements after a removed element down by one position; the
+		// position-keyed collections of child definitions share it
+		internal static void ShiftKeys(Hashtable keys, Hashtable indexes, int removedIndex, int count)
 		{
 			// After removing position 2 from five items, keys at 3 and 4 move to 2 and 3, and the
 			// old last slot 4 is dropped.
-			for(int i = removedIndex; i < base.Count; i++)
+			for(int i = removedIndex; i < count; i++)
 			{
-				object key = this._keys[i + 1];
-				this._keys[i] = key;
-				this._indexes[key] = i;
+				object key = keys[i + 1];
+				keys[i] = key;
+				indexes[key] = i;
 			}
-			this._keys.Remove(base.Count);
+			keys.Remove(count);
 		}
 		
 		/// <summary>
