@@ -390,22 +390,7 @@ namespace Retina.DataStoreBrokers
 							}
 							else
 							{
-								childEntity = fetcher.GetImplementation() as Entity;
-								bool isKeyNullified = false;
-								int index = 0;
-								foreach (FieldDefn parentFieldDefn in childCollectionDefn.ParentKeyFieldDefns)
-								{
-									if(childCollectionDefn.ChildKeyFieldDefns[index].DataType.IsNullable)
-									{
-										childCollectionDefn.ChildKeyFieldDefns[index].Member.SetValue(childEntity, null);
-										isKeyNullified = true;
-									}
-									index++;
-								}
-								if (isKeyNullified)
-								{
-									Persist(txnContext, appContext, childEntity);
-								}
+								DetachChild(txnContext, appContext, childCollectionDefn, fetcher.GetImplementation() as Entity);
 							}
 						}
 						else if(childCollectionDefn.IsManyToMany)
@@ -443,24 +428,7 @@ namespace Retina.DataStoreBrokers
 						}
 						else
 						{
-							// Remove reference to parent - One to many reference objects can delete child reference when this removed (from)
-							bool isKeyNullified = false;
-							// Only nullable foreign key columns are cleared. If none is nullable,
-							// the child is not saved and keeps pointing at the parent.
-							int index = 0;
-							foreach (FieldDefn parentFieldDefn in childCollectionDefn.ParentKeyFieldDefns)
-							{
-								if(childCollectionDefn.ChildKeyFieldDefns[index].DataType.IsNullable)
-								{
-									childCollectionDefn.ChildKeyFieldDefns[index].Member.SetValue(childEntity, null);
-									isKeyNullified = true;
-								}
-								index++;
-							}
-							if (isKeyNullified)
-							{
-								Persist(txnContext, appContext, childEntity);
-							}
+							DetachChild(txnContext, appContext, childCollectionDefn, childEntity);
 						}
 					}
 				}
@@ -705,6 +673,30 @@ namespace Retina.DataStoreBrokers
 			foreach (Entity entity in existingEntities)
 			{
 				Delete(txnContext, appContext, entity);
+			}
+		}
+
+		/// <summary>
+		/// Remove reference to parent - One to many reference objects can delete child reference when this removed (from)
+		/// </summary>
+		private static void DetachChild(ITxnContext txnContext, object appContext, ChildCollectionDefn childCollectionDefn, Entity childEntity)
+		{
+			bool isKeyNullified = false;
+			// Only nullable foreign key columns are cleared. If none is nullable,
+			// the child is not saved and keeps pointing at the parent.
+			int index = 0;
+			foreach (FieldDefn parentFieldDefn in childCollectionDefn.ParentKeyFieldDefns)
+			{
+				if(childCollectionDefn.ChildKeyFieldDefns[index].DataType.IsNullable)
+				{
+					childCollectionDefn.ChildKeyFieldDefns[index].Member.SetValue(childEntity, null);
+					isKeyNullified = true;
+				}
+				index++;
+			}
+			if (isKeyNullified)
+			{
+				Persist(txnContext, appContext, childEntity);
 			}
 		}
 
