@@ -699,8 +699,12 @@ namespace Retina.DataStore
 
 					if (value is ICollection)
 					{
-						// Handle for collections.
+						// Handle for collections; an empty one matches no row.
 						ICollection collection = (ICollection)value;
+						if (collection.Count == 0)
+						{
+							return "1 = 0";
+						}
 						ArrayList values = new ArrayList();
 						foreach (object item in collection)
 						{
@@ -712,10 +716,6 @@ namespace Retina.DataStore
 					{
 						// Cast it and let the caller worry about it.
 						valueText = value.ToString();
-					}
-					if (value is ICollection && ((ICollection)value).Count == 0)
-					{
-						return "1 = 0";
 					}
 					return field + " IN (" + valueText + ")";
 				}
@@ -728,8 +728,12 @@ namespace Retina.DataStore
 
 					if (value is ICollection)
 					{
-						// Handle for collections.
+						// Handle for collections; an empty one excludes no row.
 						ICollection collection = (ICollection)value;
+						if (collection.Count == 0)
+						{
+							return "1 = 1";
+						}
 						ArrayList values = new ArrayList();
 						foreach (object item in collection)
 						{
@@ -741,10 +745,6 @@ namespace Retina.DataStore
 					{
 						// Cast it and let the caller worry about it.
 						valueText = value.ToString();
-					}
-					if (value is ICollection && ((ICollection)value).Count == 0)
-					{
-						return "1 = 1";
 					}
 					return field + " NOT IN (" + valueText + ")";
 				}
