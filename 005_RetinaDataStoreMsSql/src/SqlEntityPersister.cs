@@ -134,16 +134,19 @@ namespace Retina.DataStore.MsSql
 
 				if( cols.Length > 0 )
 				{
-					dataName = dataName + "( CAST(" + StripSortDirection( cols[0] ) + " AS VARCHAR)";
-					for( int i = 1; i < cols.Length; ++i )
-					{
-						dataName = dataName + " + CAST(" + StripSortDirection( cols[i] ) + " AS VARCHAR)";
-					}
-					dataName += " )";
 					if( cols.Length == 1 )
 					{
 						tempColumnType = "sql_variant";
 						dataName = StripSortDirection( cols[0] );
+					}
+					else
+					{
+						dataName = dataName + "( CAST(" + StripSortDirection( cols[0] ) + " AS VARCHAR)";
+						for( int i = 1; i < cols.Length; ++i )
+						{
+							dataName = dataName + " + CAST(" + StripSortDirection( cols[i] ) + " AS VARCHAR)";
+						}
+						dataName += " )";
 					}
 					if( cols[0].Trim().ToUpper().EndsWith( " DESC" ) )
 						compareOp = "<=";
