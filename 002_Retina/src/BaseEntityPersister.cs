@@ -654,9 +654,8 @@ namespace Retina
                         {
                             if (entityDef.Inheritance == EntityInheritance.OneTablePerType && entityType != savedColumnFieldDefns[x].DeclaringType)
                             {
-                                // Columns declared by another type in OneTablePerType still use up
-                                // an index, so the numbering matches the full field list.
-                                paramIndex++;
+                                // Columns declared by another type in OneTablePerType use up no
+                                // index, as in the parameters added below.
                                 continue;
                             }
                             if (savedColumnFieldDefns[x].DataType is StreamDataType &&
@@ -2001,14 +2000,12 @@ namespace Retina
                             if (CacheManager.CachingEnabled && childEntityDefn.Cacheable != CachingBehavior.None)
                             {
                                 CacheManager.Instance.Set(childCollDefn.ChildType, childKeyObj, childEntityDefn.GetEntityData(childEntity));
-                                // Only children of cacheable types are recorded in
-                                // childIdsAndTypes. When caching is off, the collection stored in
-                                // the identity map is empty, and a later lookup treats that as a
-                                // complete hit with zero children.
-                                childIdsAndTypes.Add(childKeyObj, childCollDefn.ChildType);
                             }
-                            retrievedEntrys.Add(childEntity);
                         }
+                        // Every child, new or already in the identity map, is recorded in the
+                        // collection and in the ids that the map and the cache keep for it.
+                        childIdsAndTypes.Add(childKeyObj, childCollDefn.ChildType);
+                        retrievedEntrys.Add(childEntity);
                     }
                     reader.Close();
 
@@ -2719,13 +2716,6 @@ namespace Retina
         {
             if (entityDefn == null) entityDefn = EntityDefnCache.Get(entity.GetType());
 
-            
-            // Parent rows are deleted before the subtype row, in the same order as Persist.
-            if (entityDefn.ParentEntityStorageDefn != null)
-            {
-                Delete(txnContext, appContext, entity, entityDefn.ParentEntityStorageDefn);
-            }
-
             IDbCommand cmd = GetDeleteCommand(txnContext.DataStore, entityDefn);
             SetCommandProperties(cmd, txnContext);
 
@@ -2751,6 +2741,12 @@ namespace Retina
             }
             AuditManager.PublishAudit(entityDefn, entity, PersistenceAction.Delete, txnContext.Id, cmd);
 
+            // Parent rows are deleted after the subtype row, in the reverse order of Persist, so
+            // a subtype table that references its parent's is never left pointing at a gone row.
+            if (entityDefn.ParentEntityStorageDefn != null)
+            {
+                Delete(txnContext, appContext, entity, entityDefn.ParentEntityStorageDefn);
+            }
         }
 
         #endregion

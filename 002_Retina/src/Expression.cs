@@ -8,7 +8,7 @@ namespace Retina
 	/// One comparison of a criteria: a field (or aggregate or custom function) on the left, an operator and a
 	/// value on the right. It renders through the data store's GetComparisonSql, which names its parameters
 	/// after the column and the parameter index; Between takes a two-element list, In and NotIn a collection
-	/// that is written into the SQL.
+	/// that is written into the SQL, or a single value bound as a parameter.
 	/// </summary>
 	public class Expression : Criteria
 	{
@@ -117,9 +117,14 @@ namespace Retina
 			{
 				case CriteriaOperator.IsNull:
 				case CriteriaOperator.NotIsNull:
+					return new string[0];
 				case CriteriaOperator.In:
 				case CriteriaOperator.NotIn:
-					return new string[0];
+					if (Value is ICollection)
+					{
+						return new string[0];
+					}
+					break;
 			}
 			string columnName = _left.Type == ArgumentType.Function ? _left.Name : Field.ColumnName;
 			string name = dataStore.GetParameterText(columnName, index);

@@ -24,7 +24,7 @@ namespace Retina.DataStore.MsSql
 		#region Constructors
 
 
-		public SqlDataStore(string connectionString) : base(connectionString) { }
+		public SqlDataStore(string connectionString) : base(connectionString) { DatabaseName = new SqlConnectionStringBuilder(connectionString).InitialCatalog; }
 		public SqlDataStore(NameValueCollection parameters) : base(parameters) {}
 
 		# endregion

@@ -477,6 +477,9 @@ namespace Retina.DataStore.MsSql
 						// only those declared on the type or on a base type below Entity.
 						while(declaringType != typeof(Entity)) {
 							if(entityDef.Inheritance == EntityInheritance.OneTablePerType || declaringType == savedColumns[0].DeclaringType) {
+								if(savedColumns[0].DataType is StreamDataType && dataStore.Supports(DataStoreFeature.StreamedUploadBinaryColumns)) {
+									break;
+								}
 								updateText.Append(dataStore.GetQualifiedName(savedColumns[0].ColumnName));
 								updateText.AppendFormat(" = {0}", dataStore.GetParameterText(savedColumns[0].ColumnName, i++));
 								break;
@@ -490,7 +493,9 @@ namespace Retina.DataStore.MsSql
 									if(savedColumns[j].DataType is StreamDataType && dataStore.Supports(DataStoreFeature.StreamedUploadBinaryColumns)) {
 										break;
 									}
-									updateText.Append(", ");
+									if(i > 0) {
+										updateText.Append(", ");
+									}
 									updateText.Append(dataStore.GetQualifiedName(savedColumns[j].ColumnName));
 									updateText.AppendFormat(" = {0}", dataStore.GetParameterText(savedColumns[j].ColumnName, i++));
 									break;

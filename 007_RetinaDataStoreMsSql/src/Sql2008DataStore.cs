@@ -13,6 +13,7 @@ namespace Retina.DataStore.MsSql {
 
         public Sql2008DataStore(string connectionString)
             : base(connectionString) {
+            DatabaseName = new SqlConnectionStringBuilder(connectionString).InitialCatalog;
         }
 
         public Sql2008DataStore(NameValueCollection parameters)

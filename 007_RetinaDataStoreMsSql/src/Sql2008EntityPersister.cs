@@ -580,14 +580,18 @@ namespace Retina.DataStore.MsSql
                         Type dataBlockType = entityType;
 
                         // Walks from the entity type up to Entity to find whether the first saved
-                        // column belongs to this type's hierarchy. If it never matches, no
-                        // assignment is written, and the ", " before the next column leaves
-                        // invalid SQL.
+                        // column belongs to this type's hierarchy. A stream column is skipped as
+                        // below; the ", " before a column is written only after an assignment.
                         while (dataBlockType != typeof(Entity))
                         {
                             if (entityDef.Inheritance == EntityInheritance.OneTablePerType ||
                                 dataBlockType == savedColumns[0].DeclaringType)
                             {
+                                if ((savedColumns[0].DataType is StreamDataType) &&
+                                    dataStore.Supports(DataStoreFeature.StreamedUploadBinaryColumns))
+                                {
+                                    break;
+                                }
                                 sb.Append(dataStore.GetQualifiedName(savedColumns[0].ColumnName));
                                 sb.AppendFormat(" = {0}",
                                     dataStore.GetParameterText(savedColumns[0].ColumnName, paramIndex++));
@@ -611,7 +615,10 @@ namespace Retina.DataStore.MsSql
                                     {
                                         break;
                                     }
-                                    sb.Append(", ");
+                                    if (paramIndex > 0)
+                                    {
+                                        sb.Append(", ");
+                                    }
                                     sb.Append(dataStore.GetQualifiedName(savedColumns[i].ColumnName));
                                     sb.AppendFormat(" = {0}",
                                         dataStore.GetParameterText(savedColumns[i].ColumnName, paramIndex++));

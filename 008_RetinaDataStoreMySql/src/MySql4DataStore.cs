@@ -20,6 +20,7 @@ namespace Retina.DataStore.MySql
 		}
 		public MySql4DataStore(string connectionString) : base(connectionString)
 		{
+			DatabaseName = new MySqlConnectionStringBuilder(connectionString).Database;
 		}
 		public MySql4DataStore(NameValueCollection parameters) : base (parameters)
 		{
@@ -311,8 +312,8 @@ namespace Retina.DataStore.MySql
 		}
 
 		/// <summary>
-		/// Set by BuildConnectionString; used to rewrite connection strings and by the builder to
-		/// create or drop the database.
+		/// Set by BuildConnectionString, or read from a connection string given as it is; used by
+		/// the builder to create or drop the database.
 		/// </summary>
 		internal string DatabaseName;
 

@@ -259,11 +259,11 @@ namespace Retina.DataStore.Oracle
 				case "Int16":
 					return "SMALLINT";
 				case "UInt16":
-					return "SMALLINT UNSIGNED";
+					return "NUMBER(5)";
 				case "Int32":
 					return "INT";
 				case "UInt32":
-					return "INT UNSIGNED";
+					return "NUMBER(10)";
 				case "Int64":
 				case "TimeSpan":
 					return "NUMERIC(19)";

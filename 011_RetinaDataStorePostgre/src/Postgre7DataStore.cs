@@ -18,8 +18,8 @@ namespace Retina.DataStore.Postgre
         private const String CONCAT = " || ";
 
         /// <summary>
-        /// Set only by BuildConnectionString. GetConnection(String) looks for "Database=" followed
-        /// by this exact value, and the builder uses it to create, drop and check for the database.
+        /// Set by BuildConnectionString, or read from a connection string given as it is. The
+        /// builder uses it to create, drop and check for the database.
         /// </summary>
         internal String DatabaseName;
 
@@ -39,6 +39,7 @@ namespace Retina.DataStore.Postgre
         public Postgre7DataStore(String connectionString)
             : base(connectionString)
         {
+            DatabaseName = new NpgsqlConnectionStringBuilder(connectionString).Database;
         }
 
         /// <summary>
@@ -52,10 +53,10 @@ namespace Retina.DataStore.Postgre
 
         public override string DecodeParameters(NameValueCollection parameters)
         {
-            // A missing "Port" entry becomes PostgreSQL's default, 5432. A non-numeric value makes
-            // Int32.Parse throw FormatException.
+            // A missing "Port" entry becomes -1. A non-numeric value makes Int32.Parse throw
+            // FormatException.
             if (parameters["Port"] == null)
-                return BuildConnectionString(parameters["Server"], parameters["Database"], parameters["User"], parameters["Password"], 5432);
+                return BuildConnectionString(parameters["Server"], parameters["Database"], parameters["User"], parameters["Password"], -1);
             else
                 return BuildConnectionString(parameters["Server"], parameters["Database"], parameters["User"], parameters["Password"], Int32.Parse(parameters["Port"]));
         }
@@ -79,14 +80,15 @@ namespace Retina.DataStore.Postgre
             // Side effect: records the name that GetConnection(String) later swaps out.
             DatabaseName = database;
             StringBuilder sb = new StringBuilder();
-            // Values are inserted as they are, with no escaping, so none may contain ';'.
+            // Values are inserted as they are, with no escaping, so none may contain ';'. A port
+            // of -1 is PostgreSQL's default, 5432.
             sb.AppendFormat(
                 "Server={0};Database={1};User ID={2};Password={3};Port={4};Encoding=UTF8;",
                 server,
                 database,
                 user,
                 password,
-                port);
+                port == -1 ? 5432 : port);
             return sb.ToString();
         }
 

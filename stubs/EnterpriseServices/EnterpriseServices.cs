@@ -2,7 +2,7 @@
 // Retina's Enterprise broker calls. A service domain that asks for a transaction is a
 // System.Transactions TransactionScope on the calling thread; connections that enlist in the ambient
 // transaction (Npgsql's Enlist) take part in it. Leaving a domain whose vote is Commit completes its
-// scope; an Abort vote rolls the transaction back.
+// scope; an Abort vote rolls the transaction back. Leave tells how the domain's transaction ended.
 
 using System.Collections.Generic;
 using System.Transactions;
@@ -26,6 +26,14 @@ namespace System.EnterpriseServices
 		Abort = 1
 	}
 
+	public enum TransactionStatus
+	{
+		Commited = 0,
+		LocallyOk = 1,
+		Aborting = 3,
+		Aborted = 4
+	}
+
 	public sealed class ServiceConfig
 	{
 		public TransactionOption Transaction { get; set; }
@@ -44,6 +52,7 @@ namespace System.EnterpriseServices
 		{
 			internal TransactionScope Scope;
 			internal TransactionVote Vote;
+			internal bool Joined;
 		}
 
 		internal static Domain Current
@@ -72,17 +81,34 @@ namespace System.EnterpriseServices
 			{
 				s_Domains = new Stack<Domain>();
 			}
-			s_Domains.Push(new Domain { Scope = new TransactionScope(TransactionScopeOption.Required, options), Vote = TransactionVote.Commit });
+			bool joined = Transaction.Current != null;
+			s_Domains.Push(new Domain { Scope = new TransactionScope(TransactionScopeOption.Required, options), Vote = TransactionVote.Commit, Joined = joined });
 		}
 
-		public static void Leave()
+		/// <summary>
+		/// A domain that joined its caller's transaction tells its own vote (LocallyOk or Aborting); the
+		/// domain that started it tells whether it committed.
+		/// </summary>
+		public static TransactionStatus Leave()
 		{
 			Domain domain = s_Domains.Pop();
 			if (domain.Vote == TransactionVote.Commit)
 			{
 				domain.Scope.Complete();
 			}
-			domain.Scope.Dispose();
+			try
+			{
+				domain.Scope.Dispose();
+			}
+			catch (TransactionAbortedException)
+			{
+				return TransactionStatus.Aborted;
+			}
+			if (domain.Joined)
+			{
+				return domain.Vote == TransactionVote.Commit ? TransactionStatus.LocallyOk : TransactionStatus.Aborting;
+			}
+			return domain.Vote == TransactionVote.Commit ? TransactionStatus.Commited : TransactionStatus.Aborted;
 		}
 	}
 

@@ -18,7 +18,7 @@ namespace Retina.Tests
 	/// </summary>
 	public abstract class JobTests
 	{
-		protected static readonly Type[] TableTypes = { typeof(Customer), typeof(Order), typeof(Product), typeof(Tag), typeof(ProductTag), typeof(Note), typeof(Account), typeof(Person), typeof(Employee), typeof(Animal), typeof(Country), typeof(Photo) };
+		protected static readonly Type[] TableTypes = { typeof(Customer), typeof(Order), typeof(Product), typeof(Tag), typeof(ProductTag), typeof(Note), typeof(Account), typeof(Person), typeof(Employee), typeof(Manager), typeof(Animal), typeof(Country), typeof(Photo), typeof(Team), typeof(Player) };
 
 		protected readonly IDataStore Store;
 		protected readonly IDataStoreBroker Broker;
@@ -159,6 +159,8 @@ namespace Retina.Tests
 			Assert.Equal("Linus", employee.Name);
 			Assert.Equal("Engineer", employee.Title);
 			Assert.Equal("Linus", ((Person)Broker.Retrieve(typeof(Person), 7)).Name);
+			Broker.Persist(new Manager { Id = 8, Name = "Grace", Team = "Compilers" });
+			Assert.Equal("Compilers", ((Manager)Broker.Retrieve(typeof(Manager), 8)).Team);
 
 			Broker.Persist(new Animal { Id = 1, Name = "Tom" });
 			Broker.Persist(new Dog { Id = 2, Name = "Rex" });
@@ -180,6 +182,21 @@ namespace Retina.Tests
 			BaseChildCollection shallow = (BaseChildCollection)((Product)Broker.Retrieve(typeof(Product), product.Id, 0)).Tags;
 			Assert.False(shallow.IsLoaded);
 			Assert.True(((BaseChildCollection)((Product)Broker.Retrieve(typeof(Product), product.Id, 1)).Tags).IsLoaded);
+		}
+
+		[Fact]
+		public void EagerCollectionsHoldChildrenTheIdentityMapAlreadyHolds()
+		{
+			Team blue = new Team { Id = 1, Name = "Blue" };
+			blue.Players.Add(new Player { Id = 1, Team = blue, Name = "Ann" });
+			blue.Players.Add(new Player { Id = 2, Team = blue, Name = "Abe" });
+			Broker.Persist(blue);
+			// The players are read before their team loads its collection.
+			Assert.Equal(2, Broker.RetrieveMatches<Player>(new Conjunction(typeof(Player), CriteriaConjunction.And))[0].Team.Players.Count);
+			// The join gives the team once a player; the second row finds its collection in the identity map.
+			Conjunction byPlayer = new Conjunction(typeof(Team), CriteriaConjunction.And);
+			byPlayer.Add(Where(typeof(Player), "Name", CriteriaOperator.StartsWith, "A"));
+			Assert.All(Broker.RetrieveMatches(byPlayer).Cast<Team>(), team => Assert.Equal(2, team.Players.Count));
 		}
 
 		protected void SaveCustomers()
@@ -205,6 +222,7 @@ namespace Retina.Tests
 			Assert.Equal(1L, Broker.RetrieveMatchCount(london));
 			Assert.True(Broker.RetrieveMatchExists(london));
 			Assert.False(Broker.RetrieveMatchExists(Where(typeof(Customer), "Name", CriteriaOperator.EndsWith, "xyz")));
+			Assert.Equal(3, Broker.RetrieveMatches(Where(typeof(Customer), "City", CriteriaOperator.In, "London")).Count);
 			Assert.Single(Broker.RetrieveKeyMatches(london));
 			Assert.Equal(new[] { "Ada" }, Broker.RetrieveEntityReader<Customer>(null, london, 0).Select(c => c.Name).ToArray());
 			Assert.Equal(new[] { "Ada" }, Broker.RetrieveEnumerable(null, london, 0).Cast<Customer>().Select(c => c.Name).ToArray());
@@ -427,6 +445,22 @@ namespace Retina.Tests
 			Broker.ExecuteQueryScript(new SqlQueryScript("CREATE OR REPLACE FUNCTION tag_count() RETURNS bigint AS 'SELECT COUNT(*) FROM \"Tag\"' LANGUAGE sql"));
 			return true;
 		}
+
+		[Fact]
+		public void DeleteRemovesASubtypeRowBeforeTheParentRowItReferences()
+		{
+			Broker.ExecuteQueryScript(new SqlQueryScript("ALTER TABLE \"Employee\" ADD CONSTRAINT employee_person FOREIGN KEY (\"Id\") REFERENCES \"Person\" (\"Id\")"));
+			try
+			{
+				Broker.Persist(new Employee { Id = 7, Name = "Linus", Title = "Engineer" });
+				Broker.Delete((Employee)Broker.Retrieve(typeof(Employee), 7));
+				Assert.Null(Broker.Retrieve(typeof(Person), 7));
+			}
+			finally
+			{
+				Broker.ExecuteQueryScript(new SqlQueryScript("ALTER TABLE \"Employee\" DROP CONSTRAINT employee_person"));
+			}
+		}
 	}
 
 	/// <summary>
@@ -438,6 +472,55 @@ namespace Retina.Tests
 		protected override IDataStoreBroker CreateBroker(IDataStore store)
 		{
 			return new Retina.DataStoreBrokers.Enterprise.DataStoreBroker(store);
+		}
+
+		[Fact]
+		public void CommitReportsATransactionThatAnotherBrokerRolledBack()
+		{
+			IDataStoreBroker inner = CreateBroker(Store);
+			Broker.BeginTransaction();
+			Broker.Persist(new Tag { Id = 1, Label = "outer" });
+			inner.BeginTransaction();
+			inner.Persist(new Tag { Id = 2, Label = "inner" });
+			inner.Rollback();
+			Assert.Throws<RetinaPersistenceException>(() => Broker.Commit());
+			Assert.Null(Broker.Retrieve(typeof(Tag), 1));
+		}
+	}
+
+	/// <summary>
+	/// The PostgreSQL store's connection strings, and the connections the Department broker's transactions hold.
+	/// </summary>
+	public class PostgreConnectionTests
+	{
+		[Fact]
+		public void APortOfMinusOneIsTheDefaultPort()
+		{
+			Retina.DataStore.Postgre.Postgre7DataStore store = new Retina.DataStore.Postgre.Postgre7DataStore("127.0.0.1", "retina", "retina", "retina", -1);
+			Assert.Equal(5432, new Npgsql.NpgsqlConnectionStringBuilder(store.ConnectionString).Port);
+		}
+
+		[Fact]
+		public void TransactionsGiveTheirConnectionBackAndAFailedBeginLeavesNone()
+		{
+			// A pool of one connection: a transaction that kept it would leave none for the next call.
+			IDataStore store = new Retina.DataStore.Postgre.Postgre7DataStore(new Retina.DataStore.Postgre.Postgre7DataStore(Settings.Postgre(null)).ConnectionString + "Maximum Pool Size=1;Timeout=2;");
+			store.GetBuilder().CreateTable(typeof(Tag), true);
+			DataStoreBroker broker = new DataStoreBroker(store);
+			broker.BeginTransaction();
+			broker.Persist(new Tag { Id = 1, Label = "kept" });
+			broker.Commit();
+			broker.BeginTransaction();
+			broker.Persist(new Tag { Id = 2, Label = "dropped" });
+			broker.Rollback();
+			using (IDbConnection held = store.GetConnection())
+			{
+				held.Open();
+				Assert.ThrowsAny<Exception>(() => broker.BeginTransaction());
+			}
+			broker.Persist(new Tag { Id = 3, Label = "alone" });
+			Assert.NotNull(broker.Retrieve(typeof(Tag), 3));
+			Assert.Null(broker.Retrieve(typeof(Tag), 2));
 		}
 	}
 
@@ -458,6 +541,16 @@ namespace Retina.Tests
 			Broker.ExecuteQueryScript(new SqlQueryScript("DROP PROCEDURE IF EXISTS tag_count"));
 			Broker.ExecuteQueryScript(new SqlQueryScript("CREATE PROCEDURE tag_count() SELECT COUNT(*) FROM `Tag`"));
 			return true;
+		}
+
+		[Fact]
+		public void CreateMakesTheDatabaseAPlainConnectionStringNames()
+		{
+			IDataStore plain = new Retina.DataStore.MySql.MySql4DataStore(((Retina.DataStore.BaseDataStore)CreateStoreOnDatabase("retina_plain")).ConnectionString);
+			plain.GetBuilder().Create(true);
+			plain.GetBuilder().CreateTable(typeof(Tag), true);
+			new DataStoreBroker(plain).Persist(new Tag { Id = 1, Label = "plain" });
+			Assert.Equal("plain", ((Tag)new DataStoreBroker(plain).Retrieve(typeof(Tag), 1)).Label);
 		}
 	}
 }

@@ -183,6 +183,15 @@ namespace Retina.Tests
 		public string Title;
 	}
 
+	// Its own column is a property, listed after the inherited fields.
+	[Serializable]
+	[TypeStorage(TableName = "Manager", Inheritance = EntityInheritance.OneTablePerType, DefaultPersistencePolicy = PersistencePolicy.None)]
+	public class Manager : Person
+	{
+		[FieldStorage]
+		public string Team { get; set; }
+	}
+
 	[Serializable]
 	[TypeStorage(TableName = "Animal", DefaultPersistencePolicy = PersistencePolicy.None)]
 	public class Animal : Entity
@@ -201,6 +210,40 @@ namespace Retina.Tests
 	[TypeStorage(TableName = "Animal", Inheritance = EntityInheritance.TypeBasedMapping, SelectorFieldName = "Kind", SelectorFieldValue = "Dog", DefaultPersistencePolicy = PersistencePolicy.None)]
 	public class Dog : Animal
 	{
+	}
+
+	// A team loads its players, and a player its team, at once.
+	[Serializable]
+	[TypeStorage(TableName = "Team", DefaultPersistencePolicy = PersistencePolicy.None)]
+	public class Team : Entity
+	{
+		[FieldStorage(IsKey = true)]
+		public int Id;
+
+		[FieldStorage]
+		public string Name;
+
+		[ChildStorage(ChildType = typeof(Player))]
+		[ForeignKey(ParentFieldName = "Id", ChildFieldName = "TeamId")]
+		public IList<Player> Players;
+	}
+
+	[Serializable]
+	[TypeStorage(TableName = "Player", DefaultPersistencePolicy = PersistencePolicy.None)]
+	public class Player : Entity
+	{
+		[FieldStorage(IsKey = true)]
+		public int Id;
+
+		[FieldStorage]
+		public int TeamId;
+
+		[FieldStorage]
+		public string Name;
+
+		[ChildStorage(ChildType = typeof(Team), IsReference = true)]
+		[ForeignKey(ParentFieldName = "TeamId", ChildFieldName = "Id")]
+		public Team Team;
 	}
 
 	[Serializable]

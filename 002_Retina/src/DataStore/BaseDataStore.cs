@@ -622,10 +622,10 @@ namespace Retina.DataStore
 		///		comparison.</para>
 		///		<note>The base implementation of this method with 
 		///		<c>CriteriaOperator.In</c> and 
-		///		<c>CriteriaOperator.NotIn</c> cast performs
-		///		the IN or NOT IN comparison with the raw value that's the task of
-		///		subclasses to overload this method and handle
-		///		the appropriat solution to the string and other types that require differnt
+		///		<c>CriteriaOperator.NotIn</c> writes
+		///		the values of a collection as literals, and binds a single value
+		///		as a parameter; subclasses may overload this method
+		///		where the string and other types require differnt
 		///		statements for parameter values.</note>
 		/// </remarks>
 		public virtual string GetComparisonSql(string field, string columnName, BaseDataType dataType, object value,
@@ -714,8 +714,8 @@ namespace Retina.DataStore
 					}
 					else
 					{
-						// Cast it and let the caller worry about it.
-						valueText = value.ToString();
+						// A single value is bound as the list's one parameter.
+						valueText = this.GetParameterText(columnName, parameterIndex);
 					}
 					return field + " IN (" + valueText + ")";
 				}
@@ -743,8 +743,8 @@ namespace Retina.DataStore
 					}
 					else
 					{
-						// Cast it and let the caller worry about it.
-						valueText = value.ToString();
+						// A single value is bound as the list's one parameter.
+						valueText = this.GetParameterText(columnName, parameterIndex);
 					}
 					return field + " NOT IN (" + valueText + ")";
 				}

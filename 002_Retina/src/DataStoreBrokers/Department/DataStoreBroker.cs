@@ -55,12 +55,12 @@ namespace Retina.DataStoreBrokers.Department
             // raise the count.
             if (this.transaction == null)
             {
-                // InTransaction is set before the connection opens. If Open or BeginTransaction
-                // throws, the flag stays true while transaction is still null.
-                this.InTransaction = true;
+                // InTransaction is set once the transaction has begun, so a failed Open or
+                // BeginTransaction leaves the broker outside a transaction.
                 IDbConnection connection = this.DataStore.GetConnection();
                 connection.Open();
                 this.transaction = connection.BeginTransaction();
+                this.InTransaction = true;
             }
             this.tranCount++;
         }
@@ -130,8 +130,11 @@ namespace Retina.DataStoreBrokers.Department
             this.tranCount--;
             if (this.tranCount == 0)
             {
+                // The connection opened by BeginTransaction is closed with it.
+                IDbConnection connection = this.transaction.Connection;
                 this.transaction.Commit();
                 this.transaction.Dispose();
+                connection.Close();
                 this.transaction = null;
                 this.InTransaction = false;
             }
@@ -146,8 +149,10 @@ namespace Retina.DataStoreBrokers.Department
             // A rollback at any depth ends the whole transaction. Any later Commit from an outer
             // level then throws, because transaction is null.
             this.tranCount = 0;
+            IDbConnection connection = this.transaction.Connection;
             this.transaction.Rollback();
             this.transaction.Dispose();
+            connection.Close();
             this.transaction = null;
             this.InTransaction = false;
         }

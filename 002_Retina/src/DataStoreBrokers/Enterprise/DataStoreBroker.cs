@@ -45,9 +45,16 @@ namespace Retina.DataStoreBrokers.Enterprise
                 _tranCount--;
                 if (_tranCount == 0)
                 {
+                    // The writer is let go even when Dispose reports an aborted transaction.
                     _writer.Commit();
-                    _writer.Dispose();
-                    _writer = null;
+                    try
+                    {
+                        _writer.Dispose();
+                    }
+                    finally
+                    {
+                        _writer = null;
+                    }
                     return;
                 }
             }

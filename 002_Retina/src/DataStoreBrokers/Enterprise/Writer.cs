@@ -244,11 +244,15 @@ namespace Retina.DataStoreBrokers.Enterprise
 		{
 			try
 			{
-				// Exceptions from leaving are swallowed. If Dispose(true) throws, finalization is
-				// not suppressed and the finalizer tries again.
+				// Exceptions from leaving are swallowed, but for the report of an aborted
+				// transaction. If Dispose(true) throws, finalization is not suppressed.
 				Dispose(true);
 				GC.SuppressFinalize(this);
 			} 
+			catch (RetinaPersistenceException)
+			{
+				throw;
+			}
 			catch 
 			{
 			}
@@ -258,8 +262,14 @@ namespace Retina.DataStoreBrokers.Enterprise
 		{
 			if (!disposed && ContextUtil.IsInTransaction) 
 			{
-				// Leave the Service Domain
-				ServiceDomain.Leave();
+				// Leave the Service Domain. A transaction that ended aborted although this writer
+				// voted to commit has lost its writes, which the caller is told.
+				bool commit = ContextUtil.MyTransactionVote == TransactionVote.Commit;
+				disposed = true;
+				if (ServiceDomain.Leave() == TransactionStatus.Aborted && commit)
+				{
+					throw new RetinaPersistenceException("The transaction was aborted and its writes were rolled back.");
+				}
 			}
 			disposed = true;
 		}
